@@ -365,7 +365,7 @@ namespace MiraVia.Abilities.CancerBeam
                         // is no Item.
                         RadSpecials.ScheduleMitosis(at, mark.Owner, mine != null ? mine.OwnerId : mark.Owner, baseScale);
                     }
-                    RadioactiveLook.Burst((Vector2)at, 2.6f, mark.Generation == 0 ? RadioactiveLook.Style.Mine : RadioactiveLook.Style.Dirty);
+                    RadioactiveLook.Burst((Vector2)at, 2.6f, mark.Generation == 0 ? RadioactiveLook.Style.Mitosis : RadioactiveLook.Style.Dirty);
                     break;
 
                 case RadioactiveMark.Kind.Nuke:

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using UnityEngine;
+using BoplFixedMath;
 using MiraVia.Shared;
 using Fix = BoplFixedMath.Fix;
 

@@ -1,0 +1,26 @@
+using System.Linq;
+using BoplFixedMath;
+using MiraVia.Abilities.CancerBeam;
+using UnityEngine;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace MiraVia.Tests
+{
+    public class StartTests
+    {
+        // J0: the plug-in loads into the game and the ability is there to pick.
+        [Fact]
+        public void PluginPutsCancerousBeamIntoTheAbilityList()
+        {
+            Game.Start();
+            var entry = SteamManager.instance.abilityIcons.sprites.Single(s => s.name == "Cancerous Beam");
+            Assert.NotNull(entry.associatedGameObject.GetComponent<CancerBeamGun>());
+            Assert.Null(entry.associatedGameObject.GetComponent<ShootScaleChange>());
+            Assert.Equal(CancerTuning.Cooldown, entry.associatedGameObject.GetComponent<Ability>().Cooldown);
+            // No icon ships beside the plug-in, so a placeholder in the ability's colour stands in.
+            Assert.Equal(new Color(0.4f, 1f, 0.2f), entry.sprite.texture.GetPixel(0, 0));
+        }
+    }
+}
