@@ -30,7 +30,7 @@ public static class Program
         });
         Console.WriteLine("-- players");
         foreach (Player p in PlayerHandler.Get().PlayerList())
-            Console.WriteLine($"player {p.Id}: {(p.IsAlive ? "alive" : "dead, killed by " + p.KilledBy)}, scale {p.Scale}, "
+            Console.WriteLine($"player {p.Id}: {(p.IsAlive ? "alive" : "dead, killed by " + p.KilledBy)} at {p.Position}, scale {p.Scale}, "
                 + $"infected {Radiation.Find(p.Id) != null}, exposure {Exposure.Of(p.Id):0.00}");
         Console.WriteLine("-- live objects");
         foreach (var g in UnityEngine.Object.FindObjectsOfType<Transform>().Where(t => t.parent == null).GroupBy(t => t.name).OrderBy(g => g.Key))

@@ -61,8 +61,11 @@ public static class Match
     private static object BoxOf(Fix hx, Fix hy) => (System.Action<GameObject>)(go => go.AddComponent<DPhysicsBox>().extents = new Vec2(hx, hy));
     private static object[] Ability(params object[] parts) => parts;
 
+    /// <summary>An item's template, which a level can spawn by name.</summary>
+    private static GameObject Prefab(string name, string layer, params object[] parts) => prefabs[name] = Make(name, layer, parts);
+
     /// <summary>An inactive template: a posed object on a layer with its parts, and a blank sprite.</summary>
-    private static GameObject Prefab(string name, string layer, params object[] parts)
+    private static GameObject Make(string name, string layer, object[] parts)
     {
         var go = new GameObject(name);
         go.SetActive(false);
@@ -74,13 +77,12 @@ public static class Match
             if (part is System.Type t) go.AddComponent(t);
             else ((System.Action<GameObject>)part)(go);
         }
-        prefabs[name] = go;
         return go;
     }
 
     private static GameObject Stock(string name, object[] parts)
     {
-        GameObject go = Prefab(name, "Default", parts);
+        GameObject go = Make(name, "Default", parts);
         go.AddComponent<Ability>();
         SteamManager.instance.abilityIcons.sprites.Add(new NamedSprite(name, Blank(name.GetHashCode()), go));
         return go;

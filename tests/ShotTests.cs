@@ -1,0 +1,187 @@
+using System.IO;
+using System.Linq;
+using BoplFixedMath;
+using MiraVia.Abilities.CancerBeam;
+using Xunit;
+using static MiraVia.Tests.Play;
+
+namespace MiraVia.Tests
+{
+    public class ShotTests
+    {
+        // J1: while the button is held the charge runs (3 s to full) and slows other players inside the aura.
+        [Fact]
+        public void ChargingSlowsOthersInsideTheAura()
+        {
+            Fix near0 = default, far0 = default;
+            Run(@"water -6
+                platform 0 -2 30 1
+                player 1 -2 0 Cancerous_Beam
+                player 2 1 0 Grow
+                player 3 14 0 Grow
+                at 0.1 1 press 0 1 0
+                at 0.3 2 stick -1 0
+                at 0.3 3 stick 1 0
+                time 1.3", t =>
+            {
+                if (t > 0.49f && t < 0.51f) { near0 = P(2).Position.x; far0 = P(3).Position.x; }
+            });
+            Fix near = near0 - P(2).Position.x, far = P(3).Position.x - far0;
+            Assert.True(near < far * X(0.85), $"inside the aura {near}, outside {far}");
+            Assert.Equal(Fix.One, ChargeAura.Slow(1));
+            ChargeState charge = UnityEngine.Object.FindObjectsOfType<ChargeState>().Single();
+            Assert.True(charge.Active);
+            Assert.InRange((float)charge.Power, 0.35f, 0.42f);
+        }
+
+        // J2: letting go fires a bolt whose speed, width and bounces follow the charge.
+        [Fact]
+        public void ReleaseFiresABoltOfTheChargedPower()
+        {
+            int fired = CancerBolts.DebugFired;
+            Run(@"space
+                platform 0 -2 8 1
+                player 1 -6 0 Cancerous_Beam
+                at 0.1 1 press 0 0 1
+                at 1.6 1 release 0
+                time 1.7");
+            Assert.Equal(fired + 1, CancerBolts.DebugFired);
+            CancerBolts.Bolt b = CancerBolts.DebugNewest;
+            Assert.InRange((float)b.Power, 0.45f, 0.55f);
+            Assert.Equal(CancerTuning.ThinSpeed + (CancerTuning.FullSpeed - CancerTuning.ThinSpeed) * b.Power, b.Speed);
+            Assert.Equal(3, b.MaxBounces);
+            Assert.False(b.Full);
+            Assert.True(b.Dir.y > X(0.99), "fired where the stick aimed");
+        }
+
+        // J2: water bounces a bolt up, a full bolt splits on the bounce, a wall absorbs what reaches it.
+        [Fact]
+        public void WaterBouncesAndSplitsAFullBoltAndWallsAbsorbIt()
+        {
+            int water = CancerBolts.DebugWaterBounces, splits = CancerBolts.DebugSplits;
+            Run(@"water -6
+                platform -10 -2 4 1
+                platform 16 0 1 8
+                player 1 -6.5 0 Cancerous_Beam
+                at 0.1 1 press 0 1 -0.3
+                at 3.3 1 release 0
+                time 4");
+            Assert.True(CancerBolts.DebugWaterBounces > water);
+            Assert.True(CancerBolts.DebugSplits > splits);
+            Assert.Equal(0, CancerBolts.Count);
+            Assert.True(SickPlatforms.Count >= 1, "the wall the bolts reached turned sick");
+        }
+
+        // J2: a black hole bends the path of a bolt that passes it.
+        [Fact]
+        public void BlackHoleBendsABoltPassingIt()
+        {
+            Load(@"space
+                platform 0 -2 8 1
+                player 1 -6 0 Cancerous_Beam
+                item blackhole 4 4
+                at 0.1 1 press 0 1 0
+                at 0.5 1 release 0
+                time 0.6").Play();
+            CancerBolts.Bolt b = CancerBolts.DebugNewest;
+            Steps(6);
+            Assert.True(b.Dir.y > X(0.05), $"the bolt turned toward the hole: {b.Dir}");
+        }
+
+        // J3: the shipped level: the bolt hits player 2, who grows, and the radiation kills them, credited to player 1.
+        [Fact]
+        public void HitPlayerGrowsAndDiesCreditedToTheShooter()
+        {
+            Level level = Level.Load(File.ReadAllLines(Path.Combine(Root(), "example", "levels", "beam.txt")));
+            Fix grown = Fix.Zero;
+            level.Play(t => { if (Radiation.Find(2) != null) grown = P(2).Scale; });
+            Assert.False(P(2).IsAlive);
+            Assert.Equal(1, P(2).KilledBy);
+            Assert.True(grown > X(1.3), $"grew to {grown}");
+        }
+
+        // J3: a second hit shortens the case and moves the kill to the last shooter.
+        [Fact]
+        public void SecondHitShortensTheCase()
+        {
+            Run(@"water -6
+                platform 0 -2 14 1
+                player 1 -8 0 Cancerous_Beam
+                player 3 -8 4 Cancerous_Beam
+                player 2 8 0 Grow
+                platform -8 3 2 0.5
+                at 0.1 1 press 0 1 0
+                at 0.6 1 release 0
+                at 2 3 press 0 1 -0.27
+                at 2.5 3 release 0
+                time 3");
+            Radiation.Case c = Radiation.Find(2);
+            Assert.Equal(2, c.Hits);
+            Assert.Equal(3, c.Killer);
+            Assert.True(c.Remaining < CancerTuning.InfectTime - CancerTuning.ReHitPenalty - X(2));
+        }
+
+        // J3: a sick player infects a player who stays near.
+        [Fact]
+        public void SickPlayerInfectsThoseWhoStayNear()
+        {
+            int contagions = Radiation.DebugContagions;
+            Run(@"water -6
+                platform 0 -2 14 1
+                player 1 -8 0 Cancerous_Beam
+                player 2 8 0 Grow
+                player 3 9.5 0 Grow
+                at 0.1 1 press 0 1 0
+                at 0.6 1 release 0
+                time 12");
+            Assert.NotNull(Radiation.Find(3));
+            Assert.Equal(contagions + 1, Radiation.DebugContagions);
+        }
+
+        // J10: two bolts of different shots meet: both die, a blast, a cloud and a starburst of eight follow.
+        [Fact]
+        public void BoltsOfTwoShotsMeetInABlast()
+        {
+            int collisions = CancerBolts.DebugCollisions, bursts = CancerBolts.DebugStarbursts, fired = CancerBolts.DebugFired;
+            Run(@"space
+                platform 0 -2 14 1
+                player 1 -8 0 Cancerous_Beam
+                player 2 8 0 Cancerous_Beam
+                at 0.1 1 press 0 1 0
+                at 0.1 2 press 0 -1 0
+                at 0.6 1 release 0
+                at 0.6 2 release 0
+                time 0.9");
+            Assert.Equal(collisions + 1, CancerBolts.DebugCollisions);
+            Assert.Equal(bursts + 1, CancerBolts.DebugStarbursts);
+            Assert.Equal(fired + 2 + 8, CancerBolts.DebugFired);
+            Assert.Equal(1, RadZones.CountOf(RadZones.Kind.Cloud));
+        }
+
+        // J11: a player in rock form is hit: the rock splits into twins that merge again.
+        [Fact]
+        public void RockFormSplitsIntoTwinsThatMerge()
+        {
+            int splits = CancerBolts.DebugRockSplits, merges = RockMitosis.DebugMerges;
+            Run(@"water -6
+                platform 0 -2 14 1
+                player 1 -8 0 Cancerous_Beam
+                player 2 4 0 Rock
+                at 0.1 2 press 0 -1 0
+                at 0.2 2 release 0
+                at 0.1 1 press 0 1 0
+                at 0.6 1 release 0
+                time 6");
+            Assert.Equal(splits + 1, CancerBolts.DebugRockSplits);
+            Assert.Equal(merges + 1, RockMitosis.DebugMerges);
+            Assert.Null(Radiation.Find(2));
+        }
+
+        internal static string Root()
+        {
+            string dir = System.AppContext.BaseDirectory;
+            while (!File.Exists(Path.Combine(dir, "MiraVia.sln"))) dir = Path.GetDirectoryName(dir);
+            return dir;
+        }
+    }
+}
