@@ -239,7 +239,7 @@ public class StretchableLightning : SimBehaviour, IPlayerIdHolder
 /// <summary>A spike thrust out of the ground: its head points along -up. It withdraws after a while.</summary>
 public class SpikeAttack : SimBehaviour, IPlayerIdHolder
 {
-    private static readonly Fix Life = (Fix)2;
+    private static readonly Fix Life = (Fix)5;
     public int ownerId = -1;
     private Fix age;
 

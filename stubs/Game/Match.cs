@@ -133,6 +133,10 @@ public static class Match
         BoplBody body = go.AddComponent<BoplBody>();
         body.isKinematic = true;
         body.gravityScale = Fix.Zero;
+        // A solid slab: its mass is its area, and it turns as hard as a rectangle of that size.
+        Fix mass = (Fix)4 * halfSize.x * halfSize.y;
+        body.inverseMass = Fix.One / mass;
+        body.inverseMomentOfInertia = (Fix)3 / (mass * (halfSize.x * halfSize.x + halfSize.y * halfSize.y));
         Platform(go, halfSize - new Vec2(radius, radius), radius);
         go.AddComponent<AnimateVelocity>().HomePosition = center;
         go.AddComponent<ShakablePlatform>();

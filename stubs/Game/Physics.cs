@@ -417,6 +417,11 @@ public class DetPhysics : SimBehaviour
             }
             else return;
             if (!touching) continue;
+            // What it met is told first, with the speed it came in at; then it is pushed out.
+            var info = new CollisionInformation { layer = rr.layer, colliderPP = roundedRects.physicsParents[i], contactPoint = m.point };
+            body.GetComponent<Arrow>()?.OnCollide(info);
+            if (!body.IsDestroyed) body.GetComponent<Missile>()?.OnCollide(info);
+            if (body.IsDestroyed || body.isKinematic) return;
             body.position += m.normal * m.depth;
             Fix into = Vec2.Dot(body.velocity, m.normal);
             if (into < Fix.Zero)
@@ -424,9 +429,6 @@ public class DetPhysics : SimBehaviour
                 body.velocity -= m.normal * into * (Fix.One + body.bounciness);
                 body.velocity *= (Fix)0.9;
             }
-            var info = new CollisionInformation { layer = rr.layer, colliderPP = roundedRects.physicsParents[i], contactPoint = m.point };
-            body.GetComponent<Arrow>()?.OnCollide(info);
-            if (!body.IsDestroyed) body.GetComponent<Missile>()?.OnCollide(info);
         }
         if (body.IsDestroyed || circle == null && box == null) return;
         // Flying projectiles meet players too.
@@ -456,12 +458,11 @@ public static class PhysTools
         Fix deepest = Fix.Zero;
         foreach (Vec2 p in new[] { b1.center, b1.center + b1.right + b1.up, b1.center + b1.right - b1.up, b1.center - b1.right + b1.up, b1.center - b1.right - b1.up })
         {
-            Vec2 q = Geo.ClosestOnBox(r2.box, p);
-            Fix d = Vec2.Magnitude(p - q);
+            Vec2 q = Geo.Surface(r2.box, p, out Vec2 n, out Fix d);
             Fix depth = r2.radius - d;
             if (depth <= Fix.Zero || depth <= deepest) continue;
             hit = true; deepest = depth;
-            manifold = new CollisionManifold { normal = Geo.OutNormal(r2.box, p, q), point = p, depth = depth };
+            manifold = new CollisionManifold { normal = n, point = q + n * r2.radius, depth = depth };
         }
         return hit;
     }
@@ -470,11 +471,9 @@ public static class PhysTools
     [MethodImpl(MethodImplOptions.NoInlining)]
     public static bool CollisionTest(Circle c, RoundedRect rb, ref CollisionManifold manifold)
     {
-        Vec2 q = Geo.ClosestOnBox(rb.box, c.center);
-        Fix d = Vec2.Magnitude(c.center - q);
+        Vec2 q = Geo.Surface(rb.box, c.center, out Vec2 n, out Fix d);
         Fix depth = rb.radius + c.radius - d;
         if (depth <= Fix.Zero) return false;
-        Vec2 n = Geo.OutNormal(rb.box, c.center, q);
         manifold = new CollisionManifold { normal = n, point = q + n * rb.radius, depth = depth };
         return true;
     }
@@ -485,8 +484,8 @@ public static class PhysTools
         switch (col)
         {
             case DPhysicsCircle c: return Vec2.NormalizedSafe(p - c.Ft.position);
-            case DPhysicsBox b: { Box box = b.Compile(); return Geo.OutNormal(box, p, Geo.ClosestOnBox(box, p)); }
-            case DPhysicsRoundedRect r: { Box box = r.Compile().box; return Geo.OutNormal(box, p, Geo.ClosestOnBox(box, p)); }
+            case DPhysicsBox b: Geo.Surface(b.Compile(), p, out Vec2 nb, out _); return nb;
+            case DPhysicsRoundedRect r: Geo.Surface(r.Compile().box, p, out Vec2 nr, out _); return nr;
             default: return Vec2.zero;
         }
     }
@@ -529,16 +528,20 @@ internal static class Geo
         return b.center + ax * Fix.Clamp(Vec2.Dot(d, ax), -hx, hx) + ay * Fix.Clamp(Vec2.Dot(d, ay), -hy, hy);
     }
 
-    /// <summary>From the box out toward p; from inside the box, out through the nearest face.</summary>
-    public static Vec2 OutNormal(Box b, Vec2 p, Vec2 closest)
+    /// <summary>The nearest point of the box's outline to p, the outward normal there, and p's distance from it (negative inside).</summary>
+    public static Vec2 Surface(Box b, Vec2 p, out Vec2 normal, out Fix dist)
     {
-        Vec2 n = Vec2.NormalizedSafe(p - closest);
-        if (n != Vec2.zero) return n;
+        Vec2 q = ClosestOnBox(b, p);
+        normal = Vec2.NormalizedSafe(p - q);
+        if (normal != Vec2.zero) { dist = Vec2.Magnitude(p - q); return q; }
+        // Inside: out through the nearest face.
         Axes(b, out Vec2 ax, out Fix hx, out Vec2 ay, out Fix hy);
         Vec2 d = p - b.center;
         Fix lx = Vec2.Dot(d, ax), ly = Vec2.Dot(d, ay);
-        if (hx - Fix.Abs(lx) < hy - Fix.Abs(ly)) return lx < Fix.Zero ? -ax : ax;
-        return ly < Fix.Zero ? -ay : ay;
+        Fix sx = lx < Fix.Zero ? -Fix.One : Fix.One, sy = ly < Fix.Zero ? -Fix.One : Fix.One;
+        if (hx - Fix.Abs(lx) < hy - Fix.Abs(ly)) { normal = ax * sx; dist = Fix.Abs(lx) - hx; return b.center + ax * (hx * sx) + ay * ly; }
+        normal = ay * sy; dist = Fix.Abs(ly) - hy;
+        return b.center + ax * lx + ay * (hy * sy);
     }
 
     public static bool RayCircle(Vec2 o, Vec2 dir, Vec2 c, Fix r, out Fix near, out Fix far)

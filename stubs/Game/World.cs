@@ -24,7 +24,8 @@ public class SimBehaviour : MonoBehaviour
 public class Updater : MonoBehaviour
 {
     public static int SimulationTicks;
-    private static ulong seed = 0x9E3779B97F4A7C15UL;
+    private const ulong Seed = 0x9E3779B97F4A7C15UL;
+    private static ulong seed = Seed;
 
     /// <summary>One fixed step of the game: players, then everything else that is simulated, then physics.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -49,6 +50,8 @@ public class Updater : MonoBehaviour
             if (s is not DetPhysics && !s.IsDestroyed) DestroyFix(s.gameObject);
         PlayerHandler.Get()?.PlayerList().Clear();
         SimulationTicks = 0;
+        // Every machine starts the level's random sequence from the same seed.
+        seed = Seed;
     }
 
     /// <summary>Takes a simulated object out of the game at once; its GameObject goes at the frame's end.</summary>
