@@ -298,20 +298,22 @@ public class DetPhysics : SimBehaviour
 
     public RaycastInformation RaycastToClosestRoundedRect(Vec2 origin, Vec2 dir, Fix maxDist) => Cast(origin, dir, maxDist, ~0, false);
 
+    /// <summary>The nearest shape the ray enters, or starts inside of; one that it is only leaving is not met.</summary>
     private RaycastInformation Cast(Vec2 origin, Vec2 dir, Fix maxDist, int layerMask, bool allShapes)
     {
         var best = new RaycastInformation { nearDist = Fix.MaxValue };
+        Fix near, far;
         for (int i = 0; allShapes && i < circles.Length; i++)
-            if (InMask(circles.colliders[i].layer, layerMask) && Geo.RayCircle(origin, dir, circles.colliders[i].center, circles.colliders[i].radius, out Fix near, out _))
-                Keep(ref best, near, origin, dir, maxDist, circles.physicsParents[i], circles.colliders[i].layer);
+            if (InMask(circles.colliders[i].layer, layerMask) && Geo.RayCircle(origin, dir, circles.colliders[i].center, circles.colliders[i].radius, out near, out far))
+                Keep(ref best, near, far, origin, dir, maxDist, circles.physicsParents[i], circles.colliders[i].layer);
         for (int i = 0; allShapes && i < boxes.Length; i++)
-            if (InMask(boxes.colliders[i].layer, layerMask) && Geo.RayBox(origin, dir, boxes.colliders[i], Fix.Zero, Fix.Zero, out Fix near, out _))
-                Keep(ref best, near, origin, dir, maxDist, boxes.physicsParents[i], boxes.colliders[i].layer);
+            if (InMask(boxes.colliders[i].layer, layerMask) && Geo.RayBox(origin, dir, boxes.colliders[i], Fix.Zero, Fix.Zero, out near, out far))
+                Keep(ref best, near, far, origin, dir, maxDist, boxes.physicsParents[i], boxes.colliders[i].layer);
         for (int i = 0; i < roundedRects.Length; i++)
         {
-            Fix near = default, far = default;
+            near = far = default;
             if (InMask(roundedRects.colliders[i].layer, layerMask) && Raycast.RayCastRoundedRect(origin, dir, roundedRects.colliders[i], ref near, ref far))
-                Keep(ref best, near, origin, dir, maxDist, roundedRects.physicsParents[i], roundedRects.colliders[i].layer);
+                Keep(ref best, near, far, origin, dir, maxDist, roundedRects.physicsParents[i], roundedRects.colliders[i].layer);
         }
         return best.pp.fixTrans != null ? best : default;
     }
@@ -342,8 +344,11 @@ public class DetPhysics : SimBehaviour
 
     private static bool InMask(int layer, int mask) => layer >= 0 && (mask & (1 << layer)) != 0;
 
-    private static void Keep(ref RaycastInformation best, Fix near, Vec2 origin, Vec2 dir, Fix maxDist, PhysicsParent pp, int layer)
+    private static readonly Fix Leaving = (Fix)0.001;
+
+    private static void Keep(ref RaycastInformation best, Fix near, Fix far, Vec2 origin, Vec2 dir, Fix maxDist, PhysicsParent pp, int layer)
     {
+        if (far <= Leaving) return;
         if (near < Fix.Zero) near = Fix.Zero;
         if (near > maxDist || near >= best.nearDist) return;
         best = new RaycastInformation { nearDist = near, nearPos = origin + dir * near, pp = pp, layer = layer };

@@ -312,11 +312,28 @@ namespace UnityEngine
         public int order { get; }
     }
 
+    public enum LogType { Error, Assert, Warning, Log, Exception }
+
+    public static class Application
+    {
+        public delegate void LogCallback(string condition, string stackTrace, LogType type);
+
+        /// <summary>Raised for every message the engine logs, errors and scripts' exceptions among them.</summary>
+        public static event LogCallback logMessageReceived;
+
+        internal static void Log(string message, string stackTrace, LogType type)
+        {
+            Console.WriteLine(type == LogType.Log ? message : type + ": " + message);
+            logMessageReceived?.Invoke(message, stackTrace, type);
+        }
+    }
+
     public static class Debug
     {
-        public static void Log(object message) => Console.WriteLine(message);
-        public static void LogWarning(object message) => Console.WriteLine("Warning: " + message);
-        public static void LogError(object message) => Console.WriteLine("Error: " + message);
+        public static void Log(object message) => Application.Log(message?.ToString(), "", LogType.Log);
+        public static void LogWarning(object message) => Application.Log(message?.ToString(), "", LogType.Warning);
+        public static void LogError(object message) => Application.Log(message?.ToString(), "", LogType.Error);
+        public static void LogException(Exception e) => Application.Log(e.GetType().Name + ": " + e.Message, e.StackTrace, LogType.Exception);
     }
 
     /// <summary>
@@ -363,7 +380,7 @@ namespace UnityEngine
             }
             if (m == null) return;
             try { m.Invoke(c, null); }
-            catch (TargetInvocationException e) { Debug.LogError(type.Name + "." + message + ": " + e.InnerException); }
+            catch (TargetInvocationException e) { Debug.LogException(e.InnerException); }
         }
 
         /// <summary>Runs one frame of deltaTime seconds: Start, Update, LateUpdate, then the destroys that are due.</summary>
