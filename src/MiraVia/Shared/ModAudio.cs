@@ -30,7 +30,7 @@ namespace MiraVia.Shared
             }
         }
 
-        /// <summary>Reads PCM (8, 16, 24 or 32 bit) or 32-bit float RIFF wave data.</summary>
+        /// <summary>Reads 16-bit PCM or 32-bit float RIFF wave data.</summary>
         private static AudioClip ReadWav(string name, byte[] data)
         {
             if (data.Length < 12 || BitConverter.ToInt32(data, 0) != 0x46464952 || BitConverter.ToInt32(data, 8) != 0x45564157)
@@ -49,17 +49,13 @@ namespace MiraVia.Shared
                 }
                 else if (id == 0x61746164) // "data"
                 {
-                    if (channels <= 0 || bits <= 0) throw new InvalidDataException("fmt parcasi yok");
+                    if (channels <= 0 || !(format == 1 && bits == 16 || format == 3 && bits == 32)) throw new InvalidDataException("desteklenmeyen bicim");
                     int step = bits / 8, count = Math.Min(size, data.Length - pos) / step;
                     var samples = new float[count];
                     for (int i = 0; i < count; i++)
                     {
                         int at = pos + i * step;
-                        samples[i] = format == 3 ? BitConverter.ToSingle(data, at)
-                            : bits == 8 ? (data[at] - 128) / 128f
-                            : bits == 16 ? BitConverter.ToInt16(data, at) / 32768f
-                            : bits == 24 ? ((data[at] << 8 | data[at + 1] << 16 | data[at + 2] << 24) >> 8) / 8388608f
-                            : BitConverter.ToInt32(data, at) / 2147483648f;
+                        samples[i] = format == 3 ? BitConverter.ToSingle(data, at) : BitConverter.ToInt16(data, at) / 32768f;
                     }
                     AudioClip clip = AudioClip.Create(name, count / channels, channels, rate, false);
                     clip.SetData(samples, 0);
