@@ -34,6 +34,29 @@ namespace MiraVia.Tests
             Assert.InRange((float)charge.Power, 0.35f, 0.42f);
         }
 
+        // J1: the charge holds still while time is stopped, unless the player is protected from the stop.
+        [Fact]
+        public void ChargeHoldsWhileTimeIsStopped()
+        {
+            Run(@"space
+                platform 0 -2 8 1
+                player 1 -6 0 Cancerous_Beam
+                at 0.1 1 press 0 1 0
+                time 0.6");
+            ChargeState charge = UnityEngine.Object.FindObjectsOfType<ChargeState>().Single();
+            Fix before = charge.Time;
+            GameTime.timeStopped = true;
+            try
+            {
+                Steps(30);
+                Assert.Equal(before, charge.Time);
+                P(1).isProtectedFromTimeStop = true;
+                Steps(30);
+                Assert.Equal(before + GameTime.FixedTimeStep * (Fix)30, charge.Time);
+            }
+            finally { GameTime.timeStopped = false; }
+        }
+
         // J2: letting go fires a bolt whose speed, width and bounces follow the charge.
         [Fact]
         public void ReleaseFiresABoltOfTheChargedPower()

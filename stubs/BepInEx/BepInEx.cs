@@ -47,20 +47,12 @@ namespace BepInEx.Logging
         public ManualLogSource(string sourceName) { SourceName = sourceName; }
         public string SourceName { get; }
 
-        /// <summary>Raised with each line as it is written, for a host that keeps the log.</summary>
-        public static event Action<string> LogWritten;
-
         public void LogInfo(object data) => Write("Info", data);
         public void LogDebug(object data) => Write("Debug", data);
         public void LogWarning(object data) => Write("Warning", data);
         public void LogError(object data) => Write("Error", data);
 
-        private void Write(string level, object data)
-        {
-            string line = $"[{level,-7}:{SourceName}] {data}";
-            Console.WriteLine(line);
-            LogWritten?.Invoke(line);
-        }
+        private void Write(string level, object data) => Console.WriteLine($"[{level,-7}:{SourceName}] {data}");
     }
 }
 

@@ -69,6 +69,5 @@ namespace UnityEngine
 
         public void Stop() => startedAt = -1f;
 
-        public void PlayOneShot(AudioClip oneShot, float volumeScale = 1f) => played.Add((oneShot, volume * volumeScale, pitch));
     }
 }

@@ -292,10 +292,7 @@ namespace UnityEngine
         public bool isActiveAndEnabled => enabledValue && owner != null && owner.activeInHierarchy;
     }
 
-    public class MonoBehaviour : Behaviour
-    {
-        public static void print(object message) => Debug.Log(message);
-    }
+    public class MonoBehaviour : Behaviour { }
 
     /// <summary>Adding a component with this adds the required one first, if the object lacks it.</summary>
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]

@@ -40,7 +40,7 @@ namespace UnityEngine
 
     public class Texture2D : Texture
     {
-        private readonly Color32[] pixels;
+        private Color32[] pixels;
 
         public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, false) { }
         public Texture2D(int width, int height, TextureFormat format, bool mipChain) : this(width, height, format, mipChain, false) { }
@@ -51,23 +51,50 @@ namespace UnityEngine
             pixels = new Color32[width * height];
         }
 
-        public int width { get; }
-        public int height { get; }
+        public int width { get; private set; }
+        public int height { get; private set; }
         public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
         public TextureWrapMode wrapMode { get; set; }
         public bool isReadable => true;
 
         public void SetPixels(Color[] colors) { for (int i = 0; i < pixels.Length; i++) pixels[i] = colors[i]; }
         public void SetPixels32(Color32[] colors) => Array.Copy(colors, pixels, pixels.Length);
-        public void SetPixel(int x, int y, Color c) => pixels[y * width + x] = c;
         public Color GetPixel(int x, int y) => pixels[Mathf.Clamp(y, 0, height - 1) * width + Mathf.Clamp(x, 0, width - 1)];
         public Color32[] GetPixels32() => (Color32[])pixels.Clone();
 
         /// <summary>Copies from the active render texture, which has this texture's size.</summary>
         public void ReadPixels(Rect source, int destX, int destY, bool recalculateMipMaps)
             => Array.Copy(RenderTexture.active.pixels, pixels, pixels.Length);
+        /// <summary>Takes the size and pixels of a decoded image; PNG rows run top down, a texture's bottom up.</summary>
+        internal void Load(int w, int h, byte[] rgba)
+        {
+            width = w; height = h;
+            pixels = new Color32[w * h];
+            for (int y = 0; y < h; y++)
+                for (int x = 0; x < w; x++)
+                {
+                    int i = ((h - 1 - y) * w + x) * 4;
+                    pixels[y * w + x] = new Color32(rgba[i], rgba[i + 1], rgba[i + 2], rgba[i + 3]);
+                }
+        }
+
         public void Apply() { }
         public void Apply(bool updateMipmaps) { }
+    }
+
+    public static class ImageConversion
+    {
+        /// <summary>Decodes a PNG or JPG into the texture, which takes the image's size; the decoding is StbImageSharp's.</summary>
+        public static bool LoadImage(this Texture2D tex, byte[] data)
+        {
+            try
+            {
+                StbImageSharp.ImageResult img = StbImageSharp.ImageResult.FromMemory(data, StbImageSharp.ColorComponents.RedGreenBlueAlpha);
+                tex.Load(img.Width, img.Height, img.Data);
+                return true;
+            }
+            catch (Exception) { return false; }
+        }
     }
 
     public class Sprite : Object
@@ -155,7 +182,6 @@ namespace UnityEngine
         public Color GetColor(int id) => colors.TryGetValue(id, out Color c) ? c : default;
         public void SetFloat(int id, float f) => floats[id] = f;
         public void SetVector(int id, Vector4 v) => vectors[id] = v;
-        public float GetFloat(int id) => floats.TryGetValue(id, out float f) ? f : 0f;
     }
 
     public class Renderer : Component
@@ -165,7 +191,6 @@ namespace UnityEngine
         public bool enabled { get; set; } = true;
         public int sortingLayerID { get; set; }
         public int sortingOrder { get; set; }
-        public string sortingLayerName { get => SortingLayer.IDToName(sortingLayerID); set => sortingLayerID = SortingLayer.NameToID(value); }
 
         public Material sharedMaterial { get => shared; set { shared = value; ownMaterial = false; } }
 
@@ -184,13 +209,13 @@ namespace UnityEngine
 
         protected Bounds WorldBounds(Bounds local)
         {
-            Vector3 min = new Vector3(float.MaxValue, float.MaxValue), max = new Vector3(float.MinValue, float.MinValue);
+            Vector2 min = new Vector2(float.MaxValue, float.MaxValue), max = new Vector2(float.MinValue, float.MinValue);
             for (int i = 0; i < 4; i++)
             {
                 var corner = new Vector3(i % 2 == 0 ? local.min.x : local.max.x, i < 2 ? local.min.y : local.max.y, 0f);
                 Vector3 w = transform.TransformPoint(corner);
-                min = new Vector3(Mathf.Min(min.x, w.x), Mathf.Min(min.y, w.y));
-                max = new Vector3(Mathf.Max(max.x, w.x), Mathf.Max(max.y, w.y));
+                min = Vector2.Min(min, w);
+                max = Vector2.Max(max, w);
             }
             return new Bounds((min + max) * 0.5f, max - min);
         }
@@ -242,8 +267,6 @@ namespace UnityEngine
         public int numCapVertices { get; set; }
         public int numCornerVertices { get; set; }
         public float widthMultiplier { get; set; } = 1f;
-        public float startWidth { get; set; } = 1f;
-        public float endWidth { get; set; } = 1f;
         public AnimationCurve widthCurve { get; set; }
         public Color startColor { get; set; } = Color.white;
         public Color endColor { get; set; } = Color.white;
@@ -257,7 +280,6 @@ namespace UnityEngine
         }
 
         public void SetPosition(int index, Vector3 p) => points[index] = p;
-        public Vector3 GetPosition(int index) => points[index];
         public void SetPositions(Vector3[] positions) => Array.Copy(positions, points, Math.Min(points.Length, positions.Length));
     }
 

@@ -1,5 +1,4 @@
 using System.IO;
-using StbImageSharp;
 using UnityEngine;
 
 namespace MiraVia.Core
@@ -13,22 +12,8 @@ namespace MiraVia.Core
         public static Sprite LoadOrPlaceholder(string file, Color placeholder, Sprite reference)
         {
             string path = Path.Combine(Path.GetDirectoryName(typeof(IconLoader).Assembly.Location), file);
-            Texture2D tex;
-            if (File.Exists(path))
-            {
-                ImageResult img = ImageResult.FromMemory(File.ReadAllBytes(path), ColorComponents.RedGreenBlueAlpha);
-                tex = new Texture2D(img.Width, img.Height, TextureFormat.RGBA32, false);
-                var px = new Color32[img.Width * img.Height];
-                // PNG rows run top down; a texture's rows run bottom up.
-                for (int y = 0; y < img.Height; y++)
-                    for (int x = 0; x < img.Width; x++)
-                    {
-                        int i = ((img.Height - 1 - y) * img.Width + x) * 4;
-                        px[y * img.Width + x] = new Color32(img.Data[i], img.Data[i + 1], img.Data[i + 2], img.Data[i + 3]);
-                    }
-                tex.SetPixels32(px);
-            }
-            else
+            var tex = new Texture2D(2, 2, TextureFormat.RGBA32, false);
+            if (!File.Exists(path) || !tex.LoadImage(File.ReadAllBytes(path)))
             {
                 int w = reference != null ? (int)reference.rect.width : 64, h = reference != null ? (int)reference.rect.height : 64;
                 tex = new Texture2D(w, h, TextureFormat.RGBA32, false);
