@@ -51,6 +51,15 @@ public class Explosion : SimBehaviour
         }
     }
 
+    /// <summary>An item goes off: a blast of its size where it is, credited to its owner, and the item is gone.</summary>
+    internal static void Blow(Component item, Explosion prefab)
+    {
+        FixTransform ft = item.GetComponent<FixTransform>();
+        if (ft.IsDestroyed) return;
+        Spawn(prefab, ft.position, item.GetComponent<IPhysicsCollider>().Scale, item.GetComponent<Item>().OwnerId);
+        Updater.DestroyFix(item.gameObject);
+    }
+
     /// <summary>A blast from this prefab at a point, credited to a player.</summary>
     internal static void Spawn(Explosion prefab, Vec2 at, Fix scale, int owner)
     {
@@ -81,13 +90,7 @@ public class GrenadeExplode : MonoBehaviour
     public Explosion explosion;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void Detonate()
-    {
-        FixTransform ft = GetComponent<FixTransform>();
-        if (ft.IsDestroyed) return;
-        Explosion.Spawn(explosion, ft.position, GetComponent<IPhysicsCollider>().Scale, GetComponent<Item>().OwnerId);
-        Updater.DestroyFix(gameObject);
-    }
+    public void Detonate() => Explosion.Blow(this, explosion);
 }
 
 public class SmokeGrenadeExplode2 : MonoBehaviour
@@ -149,13 +152,7 @@ public class Mine : SimBehaviour
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void Detonate()
-    {
-        FixTransform ft = GetComponent<FixTransform>();
-        if (ft.IsDestroyed) return;
-        Explosion.Spawn(explosion, ft.position, GetComponent<IPhysicsCollider>().Scale, GetComponent<Item>().OwnerId);
-        Updater.DestroyFix(gameObject);
-    }
+    public void Detonate() => Explosion.Blow(this, explosion);
 }
 
 /// <summary>Flies along its heading and blows up on whatever it meets.</summary>
