@@ -70,17 +70,7 @@ public static class Program
     };
 }
 
-/// <summary>
-/// A level file, a command a line ('#' starts a comment):
-///   water Y | space                          the level's water height, or a space level
-///   platform X Y HALFW HALFH [RADIUS]
-///   player ID X Y ABILITY...                 abilities by name: Cancerous Beam is written Cancerous_Beam
-///   item KIND X Y [OWNER [VX VY]]            grenade smokegrenade smoke mine missile arrow spike rocket
-///                                            blackhole whitehole boulder
-///   tesla X1 Y1 X2 Y2 OWNER
-///   at T ID press SLOT [AX AY] | release SLOT | stick X Y | jump
-///   time SECONDS                             how long the level runs
-/// </summary>
+/// <summary>A level file: its commands are listed in README.md.</summary>
 public sealed class Level
 {
     private readonly List<string[]> setup = new List<string[]>();
