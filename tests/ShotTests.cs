@@ -75,22 +75,28 @@ namespace MiraVia.Tests
             Assert.Equal(3, b.MaxBounces);
             Assert.False(b.Full);
             Assert.True(b.Dir.y > X(0.99), "fired where the stick aimed");
+            Assert.False(ChargeAura.Any, "the aura went with the shot");
+            // Nothing is in its way: it dies once it has flown its whole travel.
+            Steps(60 * 5);
+            Assert.True(b.Dead && b.Travel > CancerTuning.MaxTravel);
+            Assert.Equal(0, CancerBolts.Count);
         }
 
         // J2: water bounces a bolt up, a full bolt splits on the bounce, a wall absorbs what reaches it.
         [Fact]
         public void WaterBouncesAndSplitsAFullBoltAndWallsAbsorbIt()
         {
-            int water = CancerBolts.DebugWaterBounces, splits = CancerBolts.DebugSplits;
+            int water = CancerBolts.DebugWaterBounces, splits = CancerBolts.DebugSplits, family = -1;
             Run(@"water -6
                 platform -10 -2 4 1
                 platform 16 0 1 8
                 player 1 -6.5 0 Cancerous_Beam
                 at 0.1 1 press 0 1 -0.3
                 at 3.3 1 release 0
-                time 4");
+                time 4", t => { if (family < 0 && CancerBolts.DebugNewest != null) family = CancerBolts.DebugNewest.Family; });
             Assert.True(CancerBolts.DebugWaterBounces > water);
             Assert.True(CancerBolts.DebugSplits > splits);
+            Assert.Equal(1 + CancerBolts.DebugSplits - splits, CancerBolts.FamilyCount(family));
             Assert.Equal(0, CancerBolts.Count);
             Assert.True(SickPlatforms.Count >= 1, "the wall the bolts reached turned sick");
         }
@@ -116,11 +122,19 @@ namespace MiraVia.Tests
         public void HitPlayerGrowsAndDiesCreditedToTheShooter()
         {
             Level level = Level.Load(File.ReadAllLines(Path.Combine(Root(), "example", "levels", "beam.txt")));
-            Fix grown = Fix.Zero;
-            level.Play(t => { if (Radiation.Find(2) != null) grown = P(2).Scale; });
+            Fix grown = Fix.Zero, slowest = Fix.One;
+            int spasms = Radiation.DebugSpasms;
+            level.Play(t =>
+            {
+                if (Radiation.Find(2) == null) return;
+                grown = P(2).Scale;
+                slowest = Fix.Min(slowest, Radiation.SpeedFactor(2));
+            });
             Assert.False(P(2).IsAlive);
             Assert.Equal(1, P(2).KilledBy);
             Assert.True(grown > X(1.3), $"grew to {grown}");
+            Assert.True(Radiation.DebugSpasms > spasms, "the case threw spasms");
+            Assert.True(slowest < X(0.5), $"slowed to {slowest} near the end");
         }
 
         // J3: a second hit shortens the case and moves the kill to the last shooter.
