@@ -32,9 +32,12 @@ namespace MiraVia.Tests
             Assert.Equal(1, RadZones.CountOf(RadZones.Kind.Stain));
             Assert.Equal(1, RadZones.CountOf(RadZones.Kind.Cloud));
             // What falls on the crater goes down its tunnel, through the platform.
-            GameObject mine = Match.Spawn("Mine", new Vec2(ToxicTunnels.DebugNewest.Entry.x, (Fix)1), -1, Vec2.zero);
+            Fix x = ToxicTunnels.DebugNewest.Entry.x;
+            GameObject mine = Match.Spawn("Mine", new Vec2(x, (Fix)1), -1, Vec2.zero);
+            GameObject missile = Match.Spawn("Missile", new Vec2(x, (Fix)3), -1, new Vec2(Fix.Zero, (Fix)(-8)));
             Steps(90);
             Assert.True(mine.GetComponent<FixTransform>().position.y < (Fix)(-3.2), "the mine fell through the crater");
+            Assert.True(missile.GetComponent<FixTransform>().position.y < (Fix)(-3.2), "the missile flew through it");
         }
 
         [Fact]
