@@ -58,7 +58,7 @@ public static class Program
         ["nuke reactors"] = () => CancerItems.DebugNukes,
         ["radioactive teslas"] = () => CancerItems.DebugTeslas,
         ["ball lightnings"] = () => BallLightnings.DebugOrbs,
-        ["drilling arrows"] = () => ToxicTunnels.DebugCarves,
+        ["arrows drilled through"] = () => ToxicTunnels.DebugDrilled,
         ["tentacle grabbers"] = () => SpikeTentacles.Count,
         ["rocket spinners"] = () => RocketSpinners.DebugSpinners,
         ["comets"] = () => CometBoulders.DebugComets,

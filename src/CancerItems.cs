@@ -494,7 +494,6 @@ namespace MiraVia.Abilities.CancerBeam
             if (__instance == null || landedRef(__instance)) return true;
             // A drill that takes over the collision skips the original OnCollide completely.
             if (PiercingArrows.TryDrillOnCollide(__instance, collision)) return false;
-            if (!Radiation.Any) return true;
             RadioactiveMark m = __instance.GetComponent<RadioactiveMark>();
             // The mark is saved in state only for arrows that have not landed yet; Postfix acts
             // only if this collision made the arrow land.

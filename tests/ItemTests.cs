@@ -98,15 +98,17 @@ namespace MiraVia.Tests
             Assert.True(PlayerLocks.DebugStuns > stuns);
         }
 
-        // The arrow falls through the bolt's ring, drills the platform and sticks in the thick block below.
+        // The arrow falls through the bolt's ring, drills the ledge and sticks in the thick block
+        // below, where it leaves a stain though nobody is infected.
         [Fact]
         public void FlyingArrowDrillsThroughPlatformsAndStains()
         {
-            int drilled = ToxicTunnels.DebugDrilled, stains = CancerItems.DebugArrowStains;
-            Run(Shot("item arrow -2 9.3 1\n platform -1 -12 3 8\n player 2 6 0 Grow", 2.5f).Replace("water -6", "water -25"));
-            Assert.Equal(drilled + 1, ToxicTunnels.DebugDrilled);
-            Assert.Equal(stains + 1, CancerItems.DebugArrowStains);
-            Assert.Equal(1, RadZones.CountOf(RadZones.Kind.Stain));
+            Run(Shot("item arrow -2 9.3 1\n platform -1 -12 3 8", 2.5f).Replace("water -6", "water -25"));
+            Assert.False(Radiation.Any);
+            Vec2 arrow = Object.FindObjectsOfType<Arrow>().Single().GetComponent<FixTransform>().position;
+            Assert.True(arrow.y < X(-3.4), $"the arrow is below the ledge's bottom: {arrow}");
+            RadZones.Zone stain = RadZones.All.Single(z => z.Kind == RadZones.Kind.Stain);
+            Assert.True(Vec2.Magnitude(stain.Center - arrow) < (Fix)2, $"the stain is where the arrow stuck: {stain.Center}");
         }
 
         [Fact]

@@ -327,6 +327,8 @@ public class SlimeController : SimBehaviour, IPlayerIdHolder
         if (!gameObject.activeSelf)
         {
             body.position = a.GetComponent<FixTransform>().position;
+            body.selfImposedVelocity = Vec2.zero;
+            playerPhysics.UnGround(false, false);
             gameObject.SetActive(true);
         }
         a.gameObject.SetActive(false);

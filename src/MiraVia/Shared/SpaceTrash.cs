@@ -18,7 +18,6 @@ namespace MiraVia.Shared
             public Fix Left;
         }
 
-        private static readonly Fix MeltdownTime = (Fix)3;
         private static readonly List<Store> meltdowns = new List<Store>();
 
         /// <summary>Where a meltdown ended, and who is credited with it.</summary>
@@ -32,7 +31,6 @@ namespace MiraVia.Shared
         {
             Store s = meltdowns.Find(m => m.Platform == platform);
             if (s != null) s.Owner = owner;
-            else meltdowns.Add(new Store { Platform = platform, Owner = owner, Left = MeltdownTime });
         }
 
         public static void Tick(Fix dt, bool timeStopped)

@@ -36,7 +36,7 @@ namespace MiraVia.Abilities.FreezeRay
             }
         }
 
-        /// <summary>Offsets the camera around where it rests, dying away within about half a second.</summary>
+        /// <summary>Offsets the camera around where it rests, dying away at 2 a second (a shake of 1 lasts half a second).</summary>
         private sealed class Shake : MonoBehaviour
         {
             public float Amount;
