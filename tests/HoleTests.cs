@@ -23,11 +23,11 @@ namespace MiraVia.Tests
             int started = Supernovas.DebugStarted, exploded = Supernovas.DebugExploded;
             Fix peak = Fix.Zero;
             bool visuals = false;
-            Load(Space + @"
+            Run(Space + @"
                 item blackhole 0 4 2
                 at 0.1 1 press 0 1 0.5
                 at 0.6 1 release 0
-                time 1").Play();
+                time 1");
             MiraVia.Shared.PlayerKill.SlimeOf(P(3)).GetPlayerCollision().IsInvulnerable = true;
             Vec2 shielded = P(3).Position;
             for (int i = 0; i < 60 * 11; i++)

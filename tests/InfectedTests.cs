@@ -1,4 +1,5 @@
 using System.Linq;
+using BoplFixedMath;
 using MiraVia.Abilities.CancerBeam;
 using UnityEngine;
 using Xunit;
@@ -32,27 +33,45 @@ namespace MiraVia.Tests
             Assert.Equal(2, RadZones.All.First(z => z.Kind == RadZones.Kind.Smoke).Owner);
         }
 
+        /// <summary>
+        /// Plays the level and follows the comet until it strikes: it flies straight, with no
+        /// gravity bending it, and speeds up; the cloud it leaves is where it struck. Returns the cloud.
+        /// </summary>
+        private static RadZones.Zone Comet(string level)
+        {
+            Vec2 first = default, last = default, at = default;
+            int steps = 0;
+            Run(level, t =>
+            {
+                Boulder comet = Object.FindObjectsOfType<Boulder>().SingleOrDefault(b => b.GetComponent<CometLook>() != null);
+                if (comet == null || RadZones.CountOf(RadZones.Kind.Cloud) > 0) return;
+                // Its speed is read as it sets off and a tenth of a second later, still in flight.
+                if (steps == 0) first = comet.hitbox.velocity;
+                if (steps++ == 6) last = comet.hitbox.velocity;
+                at = comet.hitbox.position;
+            });
+            Fix bend = Vec2.Dot(Vec2.NormalizedSafe(first), Vec2.NormalizedSafe(new Vec2(-last.y, last.x)));
+            Assert.True(Fix.Abs(bend) < X(0.02), $"flew at {first}, then at {last}");
+            Assert.True(Vec2.Magnitude(last) > Vec2.Magnitude(first) + (Fix)2, $"flew at {first}, then at {last}");
+            RadZones.Zone cloud = RadZones.All.Single(z => z.Kind == RadZones.Kind.Cloud);
+            Assert.True(Vec2.Magnitude(cloud.Center - at) < Fix.One, $"the cloud is at {cloud.Center}, the comet struck at {at}");
+            return cloud;
+        }
+
         // J7: an infected player's macho throw makes a comet that thrusts, and leaves a cloud where it hits.
         [Fact]
         public void InfectedMachoThrowMakesAComet()
         {
-            int comets = CometBoulders.DebugComets, launches = CometBoulders.DebugLaunches, impacts = CometBoulders.DebugImpacts;
-            Run(Infected("Macho", "platform 2 3 0.5 4\n at 1.2 2 press 0 -1 -0.2\n at 1.3 2 release 0", 2f));
-            Assert.Equal(comets + 1, CometBoulders.DebugComets);
-            Assert.Equal(launches + 1, CometBoulders.DebugLaunches);
-            Assert.True(CometBoulders.DebugImpacts > impacts);
-            Assert.Equal(2, RadZones.All.Single(z => z.Kind == RadZones.Kind.Cloud).Owner);
+            RadZones.Zone cloud = Comet(Infected("Macho", "platform 2 3 0.5 4\n at 1.2 2 press 0 -1 -0.2\n at 1.3 2 release 0", 2f));
+            Assert.Equal(2, cloud.Owner);
         }
 
         // J7: a bolt on a flying boulder makes it a comet too, credited to the shooter.
         [Fact]
         public void BoltOnABoulderMakesAComet()
         {
-            int comets = CometBoulders.DebugComets, launches = CometBoulders.DebugLaunches;
-            Run(Infected("Grow", "item boulder 0 2 -1 0 18", 1f).Replace("press 0 -1 0", "press 0 -1 0.625"));
-            Assert.Equal(comets + 1, CometBoulders.DebugComets);
-            Assert.Equal(launches + 1, CometBoulders.DebugLaunches);
-            Assert.Single(Object.FindObjectsOfType<CometLook>());
+            RadZones.Zone cloud = Comet(Infected("Grow", "item boulder 2.6 2 -1 -3 18", 1.6f).Replace("press 0 -1 0", "press 0 -1 0.625"));
+            Assert.Equal(1, cloud.Owner);
         }
     }
 }

@@ -76,14 +76,20 @@ namespace MiraVia.Tests
             Assert.Equal(2, RadZones.CountOf(RadZones.Kind.Leak));
         }
 
+        // The reactor's blast shocks player 2 away from where the missile went off.
         [Fact]
         public void MissileBecomesANukeReactor()
         {
-            int nukes = CancerItems.DebugNukes, blasts = CancerItems.DebugBlasts, pushes = RadSpecials.DebugShockPushes;
-            Run(Shot("item missile 0 1.5 1 0 -1\n player 2 6 0 Grow", 2.5f));
+            int nukes = CancerItems.DebugNukes, blasts = CancerItems.DebugBlasts;
+            Vec2 blast = default;
+            Run(Shot("item missile 0 1.5 1 0 -1\n player 2 6 0 Grow", 2.5f), t =>
+            {
+                Missile m = Object.FindObjectsOfType<Missile>().SingleOrDefault();
+                if (m != null) blast = m.GetComponent<FixTransform>().position;
+            });
             Assert.Equal(nukes + 1, CancerItems.DebugNukes);
             Assert.Equal(blasts + 1, CancerItems.DebugBlasts);
-            Assert.True(RadSpecials.DebugShockPushes > pushes);
+            Assert.True(P(2).Position.x - blast.x > (Fix)9, $"pushed from 6 to {P(2).Position.x}, the blast at {blast}");
             Assert.True(RadSpecials.DebugDrops > 0, "toxic rain falls");
         }
 
@@ -111,13 +117,19 @@ namespace MiraVia.Tests
             Assert.True(Vec2.Magnitude(stain.Center - arrow) < (Fix)2, $"the stain is where the arrow stuck: {stain.Center}");
         }
 
+        // A tentacle lifts player 2 off the ground and holds it, then throws it far away.
         [Fact]
         public void SpikeGrowsTentaclesThatGrabAndThrow()
         {
-            int grabs = SpikeTentacles.DebugGrabs, throws = SpikeTentacles.DebugPlayerThrows + SpikeTentacles.DebugLashes;
-            Run(Shot("item spike 0 -0.2 1\n player 2 3 0 Grow", 4.5f));
-            Assert.True(SpikeTentacles.DebugGrabs > grabs);
-            Assert.True(SpikeTentacles.DebugPlayerThrows + SpikeTentacles.DebugLashes > throws);
+            Fix lifted = Fix.MinValue, flown = Fix.Zero, letGo = (Fix)(-1);
+            Vec2 released = default;
+            Run(Shot("item spike 0 -0.2 1\n player 2 3 0 Grow", 4.5f), t =>
+            {
+                if (SpikeTentacles.Held(2)) { lifted = Fix.Max(lifted, P(2).Position.y); released = P(2).Position; letGo = (Fix)t; }
+                else if (letGo >= Fix.Zero && (Fix)t < letGo + X(0.5)) flown = Fix.Max(flown, Vec2.Magnitude(P(2).Position - released));
+            });
+            Assert.True(lifted > (Fix)2, $"held up to {lifted}");
+            Assert.True(flown > (Fix)4, $"thrown {flown} in half a second");
         }
 
         [Fact]

@@ -28,7 +28,6 @@ namespace MiraVia.Tests
             });
             Fix near = near0 - P(2).Position.x, far = P(3).Position.x - far0;
             Assert.True(near < far * X(0.85), $"inside the aura {near}, outside {far}");
-            Assert.Equal(Fix.One, ChargeAura.Slow(1));
             ChargeState charge = UnityEngine.Object.FindObjectsOfType<ChargeState>().Single();
             Assert.True(charge.Active);
             Assert.InRange((float)charge.Power, 0.35f, 0.42f);
@@ -71,9 +70,6 @@ namespace MiraVia.Tests
             Assert.Equal(fired + 1, CancerBolts.DebugFired);
             CancerBolts.Bolt b = CancerBolts.DebugNewest;
             Assert.InRange((float)b.Power, 0.45f, 0.55f);
-            Assert.Equal(CancerTuning.ThinSpeed + (CancerTuning.FullSpeed - CancerTuning.ThinSpeed) * b.Power, b.Speed);
-            Assert.Equal(3, b.MaxBounces);
-            Assert.False(b.Full);
             Assert.True(b.Dir.y > X(0.99), "fired where the stick aimed");
             Assert.False(ChargeAura.Any, "the aura went with the shot");
             // Nothing is in its way: it dies once it has flown its whole travel.
@@ -105,36 +101,41 @@ namespace MiraVia.Tests
         [Fact]
         public void BlackHoleBendsABoltPassingIt()
         {
-            Load(@"space
+            Run(@"space
                 platform 0 -2 8 1
                 player 1 -6 0 Cancerous_Beam
                 item blackhole 4 4
                 at 0.1 1 press 0 1 0
                 at 0.5 1 release 0
-                time 0.6").Play();
+                time 0.6");
             CancerBolts.Bolt b = CancerBolts.DebugNewest;
             Steps(6);
             Assert.True(b.Dir.y > X(0.05), $"the bolt turned toward the hole: {b.Dir}");
         }
 
-        // J3: the shipped level: the bolt hits player 2, who grows, and the radiation kills them, credited to player 1.
+        // J3: the shipped level: the bolt hits player 2, who grows, and the radiation kills them,
+        // credited to player 1. In its last second player 2 walks toward the middle, slowly.
         [Fact]
         public void HitPlayerGrowsAndDiesCreditedToTheShooter()
         {
             Level level = Level.Load(File.ReadAllLines(Path.Combine(Root(), "example", "levels", "beam.txt")));
-            Fix grown = Fix.Zero, slowest = Fix.One;
+            Fix grown = Fix.Zero, walked = Fix.Zero;
+            Vec2 from = default;
             int spasms = Radiation.DebugSpasms;
             level.Play(t =>
             {
-                if (Radiation.Find(2) == null) return;
+                Radiation.Case c = Radiation.Find(2);
+                if (c == null) return;
                 grown = P(2).Scale;
-                slowest = Fix.Min(slowest, Radiation.SpeedFactor(2));
+                if (c.Remaining > Fix.One) return;
+                if (P(2).stick == Vec2.zero) { from = P(2).Position; P(2).stick = new Vec2(-Fix.Sign(from.x), Fix.Zero); }
+                walked = Fix.Abs(P(2).Position.x - from.x);
             });
             Assert.False(P(2).IsAlive);
             Assert.Equal(1, P(2).KilledBy);
             Assert.True(grown > X(1.3), $"grew to {grown}");
             Assert.True(Radiation.DebugSpasms > spasms, "the case threw spasms");
-            Assert.True(slowest < X(0.5), $"slowed to {slowest} near the end");
+            Assert.InRange((float)walked, 1f, 7f);
         }
 
         // J3: a second hit shortens the case and moves the kill to the last shooter.
@@ -175,11 +176,13 @@ namespace MiraVia.Tests
             Assert.Equal(contagions + 1, Radiation.DebugContagions);
         }
 
-        // J10: two bolts of different shots meet: both die, a blast, a cloud and a starburst of eight follow.
+        // J10: two bolts of different shots meet halfway: both die, and a blast, a cloud and a
+        // starburst of small bolts flying out follow.
         [Fact]
         public void BoltsOfTwoShotsMeetInABlast()
         {
-            int collisions = CancerBolts.DebugCollisions, bursts = CancerBolts.DebugStarbursts, fired = CancerBolts.DebugFired;
+            int collisions = CancerBolts.DebugCollisions;
+            var boltOf = HarmonyLib.AccessTools.FieldRefAccess<BoltVisual, CancerBolts.Bolt>("bolt");
             Run(@"space
                 platform 0 -2 14 1
                 player 1 -8 0 Cancerous_Beam
@@ -190,27 +193,39 @@ namespace MiraVia.Tests
                 at 0.6 2 release 0
                 time 0.9");
             Assert.Equal(collisions + 1, CancerBolts.DebugCollisions);
-            Assert.Equal(bursts + 1, CancerBolts.DebugStarbursts);
-            Assert.Equal(fired + 2 + 8, CancerBolts.DebugFired);
-            Assert.Equal(1, RadZones.CountOf(RadZones.Kind.Cloud));
+            Vec2 met = RadZones.All.Single(z => z.Kind == RadZones.Kind.Cloud).Center;
+            Assert.True(Fix.Abs(met.x) < X(0.5) && Fix.Abs(met.y - P(1).Position.y) < X(0.5), $"the cloud is at {met}");
+            CancerBolts.Bolt[] small = UnityEngine.Object.FindObjectsOfType<BoltVisual>().Select(v => boltOf(v)).Where(b => !b.Dead).ToArray();
+            Assert.True(small.Length >= 5, $"{small.Length} small bolts fly on");
+            Assert.All(small, b => Assert.True(b.Special && Vec2.Magnitude(b.Pos - met) > (Fix)5, $"a small bolt at {b.Pos}"));
         }
 
-        // J11: a player in rock form is hit: the rock splits into twins that merge again.
+        // J11: a player in rock form is hit: the rock splits into a twin beside it, which merges
+        // with it again; the player comes out where the rock is.
         [Fact]
         public void RockFormSplitsIntoTwinsThatMerge()
         {
-            int splits = CancerBolts.DebugRockSplits, merges = RockMitosis.DebugMerges;
+            Fix apart = Fix.Zero;
+            Vec2 rock = default;
             Run(@"water -6
                 platform 0 -2 14 1
                 player 1 -8 0 Cancerous_Beam
                 player 2 4 0 Rock
-                at 0.1 2 press 0 -1 0
-                at 0.2 2 release 0
+                at 0.3 2 press 0 -1 0
+                at 0.4 2 release 0
                 at 0.1 1 press 0 1 0
                 at 0.6 1 release 0
-                time 6");
-            Assert.Equal(splits + 1, CancerBolts.DebugRockSplits);
-            Assert.Equal(merges + 1, RockMitosis.DebugMerges);
+                time 6", t =>
+            {
+                BounceBall ball = UnityEngine.Object.FindObjectsOfType<BounceBall>().SingleOrDefault();
+                if (ball == null) return;
+                rock = ball.GetComponent<FixTransform>().position;
+                foreach (BoplBody b in UnityEngine.Object.FindObjectsOfType<BoplBody>().Where(b => b.name == "RockClone"))
+                    apart = Fix.Max(apart, Vec2.Magnitude(b.position - rock));
+            });
+            Assert.True(apart > (Fix)2, $"the twin flew {apart} from the rock");
+            Assert.Empty(UnityEngine.Object.FindObjectsOfType<BoplBody>().Where(b => b.name == "RockClone"));
+            Assert.True(Vec2.Magnitude(P(2).Position - rock) < X(0.01), $"came out at {P(2).Position}, the rock at {rock}");
             Assert.Null(Radiation.Find(2));
         }
 

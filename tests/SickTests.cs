@@ -37,22 +37,29 @@ namespace MiraVia.Tests
         }
 
         // A shot platform turns sick: riders are slowed and exposed, its events run, and it heals.
+        // Player 3 walks on the sick platform while player 4 walks on the healthy one below; the
+        // first event only fades the platform, so that nothing else holds player 3 back.
         [Fact]
         public void ShotPlatformTurnsSickAndHeals()
         {
             string before = null;
-            bool slowed = false, exposed = false;
+            bool exposed = false;
+            Fix sick = Fix.Zero, healthy = Fix.Zero;
             int started = SickEvents.DebugStarted.Sum();
-            Run(Level + "\n time 1.5", t =>
+            SickEvents.DebugForceNext = (int)SickEvents.Kind.Invisible;
+            Run(Level + "\n at 1 3 stick 1 0\n at 1 4 stick -1 0\n time 1.5", t =>
             {
                 before ??= Shape(Sick());
-                slowed |= SickPlatforms.Slow(2) == CancerTuning.SickSlow;
                 exposed |= Exposure.Of(3) > 0f;
+                if (t < 0.99f) { sick = P(3).Position.x; healthy = P(4).Position.x; }
             });
+            sick = P(3).Position.x - sick;
+            healthy = healthy - P(4).Position.x;
             Assert.True(SickPlatforms.IsSick(Sick()));
             Assert.NotNull(Sick().GetComponentInChildren<SickPlatformLook>());
             Assert.Single(Object.FindObjectsOfType<SickFace>());
-            Assert.True(slowed && exposed);
+            Assert.True(sick < healthy * X(0.7), $"on the sick platform {sick}, on the healthy one {healthy}");
+            Assert.True(exposed);
             Assert.True(SickEvents.DebugStarted.Sum() > started);
             SickEvents.DebugNoEvents = true;
             try { Steps(60 * 20); }
@@ -63,25 +70,88 @@ namespace MiraVia.Tests
 
         public static IEnumerable<object[]> Kinds() => Enumerable.Range(0, SickEvents.KindCount).Select(k => new object[] { k });
 
-        // Each of the thirty events runs with its effect, and puts the platform back when it ends.
+        /// <summary>The sick platform and its players as an event begins.</summary>
+        private sealed class Start
+        {
+            public Vec2 Pos, Player3;
+            public Fix Rot, Scale, Height;
+            public readonly float[] Exposure = new float[5];
+        }
+
+        /// <summary>Whether the event's own effect shows at this step of it (at its time T), against how things stood as it began.</summary>
+        private static bool Shows(SickEvents.Kind kind, StickyRoundedRectangle p, Start s, Fix T, float t)
+        {
+            BoplBody body = p.GetComponent<BoplBody>();
+            Vec2 moved = body.position - s.Pos;
+            SlimeController three = MiraVia.Shared.PlayerKill.SlimeOf(P(3)), two = MiraVia.Shared.PlayerKill.SlimeOf(P(2));
+            bool pushed = three != null && Vec2.Magnitude(three.body.selfImposedVelocity) > (Fix)8;
+            bool jumpHeld = t > 1.95f && t < 2f && P(2).Position.y < Fix.Zero;
+            bool exposureJumps = new[] { 2, 3, 4 }.Any(id => Exposure.Of(id) - s.Exposure[id] > 0.3f);
+            Boulder[] chunks = Object.FindObjectsOfType<SickChunkMark>().Select(c => c.GetComponent<Boulder>()).ToArray();
+            switch (kind)
+            {
+                case SickEvents.Kind.Tentacles: return new[] { 2, 3, 4 }.Any(id => SpikeTentacles.Held(id) && P(id).Position.y > Fix.One);
+                case SickEvents.Kind.Hiccup: return p.rr.Scale < s.Scale * X(0.7);
+                case SickEvents.Kind.Clone: return chunks.Any(c => c.hitbox.enabled && Vec2.Magnitude(c.hitbox.position - body.position) > (Fix)10);
+                case SickEvents.Kind.Eye: return exposureJumps;
+                case SickEvents.Kind.Mouth: return P(3).Position.y < s.Pos.y + Fix.Half;
+                case SickEvents.Kind.Sneeze: return pushed;
+                case SickEvents.Kind.Vomit: return Fix.Abs(P(3).Position.x - s.Player3.x) > Fix.One;
+                case SickEvents.Kind.Flip: return Fix.Abs(body.rotation - s.Rot) > (Fix)2;
+                case SickEvents.Kind.Heartbeat: return pushed && p.rr.Scale > s.Scale * X(1.05);
+                case SickEvents.Kind.Sweat: return Exposure.Of(4) > 0.05f;
+                case SickEvents.Kind.Legs: return Fix.Abs(moved.x) > (Fix)3;
+                case SickEvents.Kind.Wings: return moved.y > (Fix)3;
+                case SickEvents.Kind.Sleep: return pushed && T > (Fix)3.5;
+                case SickEvents.Kind.Burst: return !p.rr.enabled && chunks.Count(c => c.hitbox.enabled) == 4;
+                case SickEvents.Kind.Melt: return p.rr.Scale < s.Scale * X(0.8) && moved.y < -Fix.One;
+                case SickEvents.Kind.Spikes: return pushed;
+                case SickEvents.Kind.Magnet: return two != null && Vec2.Dot(two.body.externalVelocity, Vec2.NormalizedSafe(body.position - P(2).Position)) > (Fix)2;
+                case SickEvents.Kind.Cough: return pushed;
+                case SickEvents.Kind.Spin: return Fix.Abs(body.rotation - s.Rot) > Fix.One;
+                case SickEvents.Kind.Balloon: return p.rr.Scale > s.Scale * X(1.4);
+                case SickEvents.Kind.Morph: return p.rr.CalcExtents().y > s.Height * (Fix)2;
+                case SickEvents.Kind.Eggs: return exposureJumps;
+                case SickEvents.Kind.Teleport: return Vec2.Magnitude(moved) > (Fix)4;
+                case SickEvents.Kind.Invisible: return p.GetComponent<SpriteRenderer>().color.a < 0.2f;
+                case SickEvents.Kind.Ghost: return !p.rr.enabled && p.GetComponent<SpriteRenderer>().color.a < 0.5f;
+                // Player 3 walks from the event's start: half a second on, it has hardly moved.
+                case SickEvents.Kind.Sticky: return T > X(0.5) && T < X(0.52) && Fix.Abs(P(3).Position.x - s.Player3.x) < X(1.5);
+                case SickEvents.Kind.Jump: return pushed && moved.y > Fix.One;
+                case SickEvents.Kind.Quake: return jumpHeld;
+                case SickEvents.Kind.Scream: return jumpHeld;
+                case SickEvents.Kind.Roots: return chunks.Any(c => c.hitbox.enabled && c.hitbox.position.x < (Fix)(-8));
+            }
+            return false;
+        }
+
+        // Each of the thirty events runs with its own effect on the platform or its players, and
+        // puts the platform back when it ends.
         [Theory]
         [MemberData(nameof(Kinds))]
         public void EachSickEventRunsAndPutsThePlatformBack(int index)
         {
             var kind = (SickEvents.Kind)index;
-            int effects = SickEvents.DebugEffect[(int)kind];
             string before = null, after = null;
-            bool seen = false;
+            bool effect = false;
+            Start start = null;
             SickEvents.DebugForceNext = (int)kind;
             Run(Level + "\n time 11", t =>
             {
                 before ??= Shape(Sick());
-                bool running = SickEvents.All.Any(e => e.Kind == kind);
-                if (running) seen = true;
-                else if (seen && after == null) after = Shape(Sick());
+                SickEvents.Ev e = SickEvents.All.FirstOrDefault(x => x.Kind == kind);
+                if (e != null && start == null)
+                {
+                    BoplBody body = e.P.GetComponent<BoplBody>();
+                    start = new Start { Pos = body.position, Rot = body.rotation, Scale = e.P.rr.Scale, Height = e.P.rr.CalcExtents().y, Player3 = P(3).Position };
+                    if (kind == SickEvents.Kind.Sticky) P(3).stick = new Vec2(Fix.One, Fix.Zero);
+                }
+                if (e != null) effect |= Shows(kind, e.P, start, e.T, t);
+                else if (start != null && after == null) after = Shape(Sick());
+                if (start != null) for (int id = 2; id <= 4; id++) start.Exposure[id] = Exposure.Of(id);
             });
-            Assert.True(seen, "the event started");
-            Assert.True(SickEvents.DebugEffect[(int)kind] > effects, "the event did what it does");
+            Assert.NotNull(start);
+            Assert.True(effect, "the event did what it does");
             Assert.Equal(before, after);
         }
 

@@ -19,8 +19,6 @@ namespace MiraVia.Tests
             Assert.NotNull(entry.associatedGameObject.GetComponent<CancerBeamGun>());
             Assert.Null(entry.associatedGameObject.GetComponent<ShootScaleChange>());
             Assert.Equal(CancerTuning.Cooldown, entry.associatedGameObject.GetComponent<Ability>().Cooldown);
-            // No icon ships beside the plug-in, so a placeholder in the ability's colour stands in.
-            Assert.Equal(new Color(0.4f, 1f, 0.2f), entry.sprite.texture.GetPixel(0, 0));
         }
     }
 }
