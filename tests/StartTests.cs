@@ -1,7 +1,6 @@
 using System.Linq;
 using BoplFixedMath;
 using MiraVia.Abilities.CancerBeam;
-using UnityEngine;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
