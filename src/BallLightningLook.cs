@@ -18,6 +18,7 @@ namespace MiraVia.Abilities.CancerBeam
         private Vector2 pos, a, b, last;
         private float t;
         private AudioSource crackle;
+        private float crackleVolume;
 
         /// <summary>
         /// Looked up by name each time it is read.
@@ -45,6 +46,7 @@ namespace MiraVia.Abilities.CancerBeam
                 b.arcs[i] = lr;
             }
             b.crackle = CancerSounds.StartCrackle();
+            if (b.crackle != null) b.crackleVolume = b.crackle.volume;
             return b;
         }
 
@@ -135,7 +137,7 @@ namespace MiraVia.Abilities.CancerBeam
                 fade = 1f - Mathf.Clamp01(end / 0.3f);
                 // The crackling goes with the light — it must not keep buzzing
                 // after the orb has gone out.
-                if (crackle != null) crackle.volume *= fade;
+                if (crackle != null) crackle.volume = crackleVolume * fade;
                 if (end >= 0.3f) { Destroy(gameObject); return; }
             }
 

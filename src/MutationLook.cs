@@ -1146,6 +1146,12 @@ namespace MiraVia.Abilities.CancerBeam
                 Object.Destroy(hud);
             }
 
+            // The sign's own material instance does not go with hud.
+            if (signMat != null)
+            {
+                Object.Destroy(signMat);
+            }
+
             // formGlow is a child of this object and is destroyed with it.
             Object.Destroy(gameObject);
         }

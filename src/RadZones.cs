@@ -16,7 +16,7 @@ internal static class RadZones
     {
         public Kind Kind;
         public Vec2 Center;
-        public Fix Radius, Life, MaxLife;
+        public Fix Radius, BaseRadius, Life, MaxLife;
         public bool Endless;
         /// <summary>Who dumped it.</summary>
         public int Owner;
@@ -94,10 +94,10 @@ internal static class RadZones
     public static Zone Follow(Kind kind, FixTransform target, Fix radius, Fix life, int owner,
         DPhysicsCircle circle = null, Fix circleScale = default)
     {
-        var z = new Zone { Kind = kind, Center = target.position, Radius = radius, Life = life,
+        var z = new Zone { Kind = kind, Center = target.position, Radius = radius, BaseRadius = radius, Life = life,
             Endless = life <= Fix.Zero, Owner = owner, Follow = target, FollowCircle = circle, CircleScale = circleScale };
         // With a circle the radius comes from it, and the radius argument is overwritten.
-        if (circle != null) z.Radius = circle.radius * circleScale;
+        if (circle != null) z.Radius = z.BaseRadius = circle.radius * circleScale;
         return Add(z);
     }
 
@@ -146,8 +146,9 @@ internal static class RadZones
                 { z.Dead = true; continue; }
                 z.Center = z.Follow.position;
                 // The radius is taken fresh each tick before growth is applied, so the spread
-                // never builds up from one tick to the next.
-                if (z.FollowCircle != null && !z.FollowCircle.IsDestroyed) z.Radius = z.FollowCircle.radius * z.CircleScale;
+                // never builds up from one tick to the next; with no live circle the last base is kept.
+                if (z.FollowCircle != null && !z.FollowCircle.IsDestroyed) z.BaseRadius = z.FollowCircle.radius * z.CircleScale;
+                z.Radius = z.BaseRadius;
                 // Smoke grows with age up to a cap: radius times 1 plus the smaller of
                 // SmokeSpreadMax and Age times SmokeSpreadRate.
                 if (z.Kind == Kind.Smoke) z.Radius *= Fix.One + Fix.Min(CancerTuning.SmokeSpreadMax, z.Age * CancerTuning.SmokeSpreadRate);

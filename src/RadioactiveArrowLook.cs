@@ -89,8 +89,8 @@ namespace MiraVia.Abilities.CancerBeam
             fletch = Part("Fletch", RadArrowArt.Fletch, original.sortingOrder);
             body = Part("Body", RadArrowArt.Body, original.sortingOrder);
             fletch.color = player;
-            // The original is only hidden, never destroyed; OnDestroy enables it again so the
-            // plain arrow comes back when the look goes.
+            // The original is only hidden, never destroyed; OnDestroy enables it again and removes
+            // the parts, so the plain arrow comes back when the look goes.
             original.enabled = false;
             Built++;
         }
@@ -169,6 +169,7 @@ namespace MiraVia.Abilities.CancerBeam
         private void OnDestroy()
         {
             if (original != null) original.enabled = true;
+            if (holder != null) Destroy(holder.gameObject);
         }
     }
 }

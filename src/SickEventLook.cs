@@ -642,10 +642,10 @@ namespace MiraVia.Abilities.CancerBeam
 
         private void DrawRoots(float T, float fade)
         {
-            // Strips must exist before the early return so the common hide pass at the end of
-            // LateUpdate has something to hide.
+            // Strips must exist before the early return, which hides them, since the common hide
+            // pass at the end of LateUpdate skips Roots.
             EnsureStrips(3);
-            if (e.Other == null) return;
+            if (e.Other == null) { foreach (var s in strips) s.Hide(); return; }
             var a = (Vector2)e.RootA;
             var b = (Vector2)e.RootB;
             // The roots grow over 0.8 s starting at 0.3 s and shrink over the last 0.6 s of Dur.

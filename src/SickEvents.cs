@@ -1077,6 +1077,8 @@ namespace MiraVia.Abilities.CancerBeam
                 // Undoes a flip that was still applied at the end, which is possible when the
                 // event was ended early.
                 if (e.Av != null && e.Kind == Kind.Flip && e.Step == 1) { e.Av.homeRotation = e.Av.homeRotation - Fix.Pi; e.Step = 2; }
+                // A spin ended early still holds home at its spun angle.
+                if (e.Av != null && e.Kind == Kind.Spin && e.Step < 2) e.Av.homeRotation = e.BaseRot;
                 if (e.Av != null && e.BaseMu >= Fix.Zero) e.Av.rotationMu = e.BaseMu;
             }
             foreach (var c in e.Chunks) KillChunk(c);

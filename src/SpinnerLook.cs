@@ -23,7 +23,7 @@ namespace MiraVia.Abilities.CancerBeam
         private SpriteRenderer engineRen;
         private Color engineColor;
         private AudioSource whirr;
-        private float t;
+        private float t, turn;
         private float sparkTimer;
         private float end = -1f;
 
@@ -87,6 +87,7 @@ namespace MiraVia.Abilities.CancerBeam
         {
             float dt = Time.deltaTime;
             t += dt;
+            turn += dt * 900f * Spin;
 
             float fade = 1f;
             if (end >= 0f)
@@ -156,7 +157,7 @@ namespace MiraVia.Abilities.CancerBeam
                 blurs[i].transform.position = ePt;
                 // At Spin 1 the blur turns 900 degrees per second. The three blurs are offset by
                 // 120 degrees.
-                blurs[i].transform.rotation = Quaternion.Euler(0, 0, t * 900f * Spin + i * 120f);
+                blurs[i].transform.rotation = Quaternion.Euler(0, 0, turn + i * 120f);
                 blurs[i].transform.localScale = new Vector3(d, d * (0.95f - 0.05f * i), 1f);
                 blurs[i].color = new Color(0.8f, 1f, 0.7f, 0.25f * Spin * fade);
             }

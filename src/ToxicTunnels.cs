@@ -162,9 +162,10 @@ namespace MiraVia.Abilities.CancerBeam
             return Vec2.SqrMagnitude(p - (a + ab * t));
         }
 
-        /// <summary>First live tunnel (on <paramref name="platform"/>, or on any platform when null)
-        /// whose corridor passes within its radius of <paramref name="p"/>. Null when none.</summary>
-        internal static Tunnel ThroughHoleAt(StickyRoundedRectangle platform, Vec2 p)
+        /// <summary>First live tunnel (on <paramref name="platform"/>, or on any platform when null, and
+        /// through the <paramref name="wall"/> collider when given) whose corridor passes within its
+        /// radius of <paramref name="p"/>. Null when none.</summary>
+        internal static Tunnel ThroughHoleAt(StickyRoundedRectangle platform, Vec2 p, RoundedRect? wall = null)
         {
             // Cheap gate so the collision patches skip the scan when no live tunnel exists.
             if (!AnyThrough) return null;
@@ -173,6 +174,7 @@ namespace MiraVia.Abilities.CancerBeam
                 Tunnel t = tunnels[i];
                 if (!t.Alive) continue;
                 if (platform != null && t.Platform != platform) continue;
+                if (wall.HasValue) { Frame(t.Platform, out Vec2 c, out _); if (c != wall.Value.box.center) continue; }
                 // A drill that has not advanced yet opens no passage.
                 if (t.Drilled <= Fix.Zero) continue;
                 Vec2 d = t.Dir;
@@ -515,7 +517,7 @@ namespace MiraVia.Abilities.CancerBeam
             if (!__result || !ToxicTunnels.AnyThrough || !Layers(b1.layer, r2.layer)) return;
             // Only the box centre is tested, so a box larger than the hole passes once its centre
             // is inside.
-            if (ToxicTunnels.ThroughHoleAt(null, b1.center) != null)
+            if (ToxicTunnels.ThroughHoleAt(null, b1.center, r2) != null)
             {
                 // Clearing the result makes the game treat this pair as not touching.
                 __result = false;
@@ -535,7 +537,7 @@ namespace MiraVia.Abilities.CancerBeam
             if (!__result || !ToxicTunnels.AnyThrough || !Patch_Collision_BoxToxicHole.Layers(c.layer, rb.layer)) return;
             // Only the circle's centre is tested, so a circle wider than the hole still passes
             // once its centre is inside.
-            if (ToxicTunnels.ThroughHoleAt(null, c.center) != null)
+            if (ToxicTunnels.ThroughHoleAt(null, c.center, rb) != null)
             {
                 __result = false;
                 ToxicTunnels.DebugPasses++;

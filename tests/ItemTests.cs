@@ -54,6 +54,13 @@ namespace MiraVia.Tests
             Assert.Equal(RadioactiveMark.Kind.Smoke, MarkOn("Smoke").What);
             Assert.True(Exposure.Of(2) > 0f);
             Assert.True(inSmoke < outside * (Fix)0.7, $"in the smoke {inSmoke}, outside {outside}");
+            // Once its circle is gone, the smoke keeps its size and only spreads with age.
+            RadZones.Zone zone = RadZones.All.Single(z => z.Kind == RadZones.Kind.Smoke);
+            Object.Destroy(zone.FollowCircle);
+            Steps(2);
+            Fix radius = zone.Radius;
+            Steps(60);
+            Assert.True(zone.Radius < radius * X(1.2), $"{radius} grew to {zone.Radius}");
         }
 
         [Fact]

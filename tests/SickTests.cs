@@ -155,6 +155,21 @@ namespace MiraVia.Tests
             Assert.Equal(before, after);
         }
 
+        // A spin cut short gives the platform back its home rotation.
+        [Fact]
+        public void SpinCutShortPutsThePlatformBack()
+        {
+            string before = null, after = null;
+            SickEvents.DebugForceNext = (int)SickEvents.Kind.Spin;
+            Run(Level + "\n time 4", t =>
+            {
+                before ??= Shape(Sick());
+                SickEvents.Ev e = SickEvents.All.FirstOrDefault(x => x.Kind == SickEvents.Kind.Spin);
+                if (e != null && after == null && e.T > Fix.One) { SickEvents.EndFor(e.P); after = Shape(Sick()); }
+            });
+            Assert.Equal(before, after);
+        }
+
         // The vomit event slides the riders along the platform; the quake keeps them from jumping.
         [Fact]
         public void VomitSlidesRidersAndQuakeStopsTheirJumps()

@@ -46,6 +46,7 @@ namespace MiraVia.Abilities.FreezeRay
         private void Update()
         {
             float dt = Time.deltaTime;
+            float startY = transform.position.y;
             life += dt;
 
             if (life >= HangTime)
@@ -120,7 +121,7 @@ namespace MiraVia.Abilities.FreezeRay
 
             // Lands only while falling through SplashY, so a piece thrown up from below it is not
             // caught on the way up.
-            if (!float.IsNaN(SplashY) && transform.position.y <= SplashY && Velocity.y < 0f)
+            if (!float.IsNaN(SplashY) && startY > SplashY && transform.position.y <= SplashY && Velocity.y < 0f)
             {
                 if (OnLand != null)
                 {
