@@ -17,7 +17,7 @@ namespace MiraVia.Tests
             player 3 8 0 Grow
             time 0.1";
 
-        // J12: inside a zone a player gathers exposure and is infected at the threshold; outside it fades.
+        // Inside a zone a player gathers exposure and is infected at the threshold; outside it fades.
         [Fact]
         public void ZonesExposeUntilInfectedAndExposureFades()
         {
@@ -34,7 +34,7 @@ namespace MiraVia.Tests
             Assert.Null(Radiation.Find(3));
         }
 
-        // J13: a stunned player skips its own step and stays pinned, shown by the stun look, until the stun ends.
+        // A stunned player skips its own step and stays pinned, shown by the stun look, until the stun ends.
         [Fact]
         public void StunPinsAPlayerUntilItEnds()
         {
@@ -50,7 +50,7 @@ namespace MiraVia.Tests
             Assert.Empty(Object.FindObjectsOfType<StunLook>());
         }
 
-        // J13: a hidden hold pins the player where it is held and hides its body until it is let go.
+        // A hidden hold pins the player where it is held and hides its body until it is let go.
         [Fact]
         public void HiddenHoldHidesThePlayer()
         {
@@ -66,7 +66,7 @@ namespace MiraVia.Tests
             Assert.True(body.enabled);
         }
 
-        // J14: loading a level clears every effect of the last one.
+        // Loading a level clears every effect of the last one.
         [Fact]
         public void LevelLoadClearsEveryEffect()
         {

@@ -15,7 +15,7 @@ namespace MiraVia.Tests
             player 2 8 0 Grow
             player 3 14 0 Grow";
 
-        // J8: a black hole that swallows a bolt swells, implodes and explodes: it kills whom it
+        // A black hole that swallows a bolt swells, implodes and explodes: it kills whom it
         // can reach, pushes a shielded player away, and leaves a nebula.
         [Fact]
         public void SwallowedBoltMakesASupernova()
@@ -48,7 +48,7 @@ namespace MiraVia.Tests
             Assert.Equal(1, RadZones.CountOf(RadZones.Kind.Nebula));
         }
 
-        // J8: a black hole that an infected player owns turns supernova by itself.
+        // A black hole that an infected player owns turns supernova by itself.
         [Fact]
         public void InfectedPlayersBlackHoleGoesSupernova()
         {
@@ -63,7 +63,7 @@ namespace MiraVia.Tests
             Assert.Equal(2, Object.FindObjectsOfType<BlackHole>().Single().GetComponent<RadioactiveMark>().Owner);
         }
 
-        // J9: a white hole that a bolt reaches wakes, and its tentacles grab.
+        // A white hole that a bolt reaches wakes, and its tentacles grab.
         [Fact]
         public void WhiteHoleWakesWithTentaclesThatGrab()
         {

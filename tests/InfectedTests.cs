@@ -19,7 +19,7 @@ namespace MiraVia.Tests
             {timeline}
             time {time.ToString(System.Globalization.CultureInfo.InvariantCulture)}";
 
-        // J6: an infected player's own items turn radioactive by themselves, and their smoke is toxic.
+        // An infected player's own items turn radioactive by themselves, and their smoke is toxic.
         [Fact]
         public void InfectedPlayersItemsTurnRadioactive()
         {
@@ -51,14 +51,14 @@ namespace MiraVia.Tests
                 at = comet.hitbox.position;
             });
             Fix bend = Vec2.Dot(Vec2.NormalizedSafe(first), Vec2.NormalizedSafe(new Vec2(-last.y, last.x)));
-            Assert.True(Fix.Abs(bend) < X(0.02), $"flew at {first}, then at {last}");
+            Assert.True(Fix.Abs(bend) < FixOf(0.02), $"flew at {first}, then at {last}");
             Assert.True(Vec2.Magnitude(last) > Vec2.Magnitude(first) + (Fix)2, $"flew at {first}, then at {last}");
             RadZones.Zone cloud = RadZones.All.Single(z => z.Kind == RadZones.Kind.Cloud);
             Assert.True(Vec2.Magnitude(cloud.Center - at) < Fix.One, $"the cloud is at {cloud.Center}, the comet struck at {at}");
             return cloud;
         }
 
-        // J7: an infected player's macho throw makes a comet that thrusts, and leaves a cloud where it hits.
+        // An infected player's macho throw makes a comet that thrusts, and leaves a cloud where it hits.
         [Fact]
         public void InfectedMachoThrowMakesAComet()
         {
@@ -66,7 +66,7 @@ namespace MiraVia.Tests
             Assert.Equal(2, cloud.Owner);
         }
 
-        // J7: a bolt on a flying boulder makes it a comet too, credited to the shooter.
+        // A bolt on a flying boulder makes it a comet too, credited to the shooter.
         [Fact]
         public void BoltOnABoulderMakesAComet()
         {

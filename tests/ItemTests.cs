@@ -7,7 +7,7 @@ using static MiraVia.Tests.Play;
 
 namespace MiraVia.Tests
 {
-    /// <summary>J5: what the bolt or its ring touches turns radioactive, each item in its own way.</summary>
+    /// <summary>What the bolt or its ring touches turns radioactive, each item in its own way.</summary>
     public class ItemTests
     {
         /// <summary>Player 1 fires a half-charged bolt along the platform at 0.6 s; the items stand in its way.</summary>
@@ -60,7 +60,7 @@ namespace MiraVia.Tests
             Steps(2);
             Fix radius = zone.Radius;
             Steps(60);
-            Assert.True(zone.Radius < radius * X(1.2), $"{radius} grew to {zone.Radius}");
+            Assert.True(zone.Radius < radius * FixOf(1.2), $"{radius} grew to {zone.Radius}");
         }
 
         [Fact]
@@ -119,7 +119,7 @@ namespace MiraVia.Tests
             Run(Shot("item arrow -2 9.3 1\n platform -1 -12 3 8", 2.5f).Replace("water -6", "water -25"));
             Assert.False(Radiation.Any);
             Vec2 arrow = Object.FindObjectsOfType<Arrow>().Single().GetComponent<FixTransform>().position;
-            Assert.True(arrow.y < X(-3.4), $"the arrow is below the ledge's bottom: {arrow}");
+            Assert.True(arrow.y < FixOf(-3.4), $"the arrow is below the ledge's bottom: {arrow}");
             RadZones.Zone stain = RadZones.All.Single(z => z.Kind == RadZones.Kind.Stain);
             Assert.True(Vec2.Magnitude(stain.Center - arrow) < (Fix)2, $"the stain is where the arrow stuck: {stain.Center}");
         }
@@ -133,7 +133,7 @@ namespace MiraVia.Tests
             Run(Shot("item spike 0 -0.2 1\n player 2 3 0 Grow", 4.5f), t =>
             {
                 if (SpikeTentacles.Held(2)) { lifted = Fix.Max(lifted, P(2).Position.y); released = P(2).Position; letGo = (Fix)t; }
-                else if (letGo >= Fix.Zero && (Fix)t < letGo + X(0.5)) flown = Fix.Max(flown, Vec2.Magnitude(P(2).Position - released));
+                else if (letGo >= Fix.Zero && (Fix)t < letGo + FixOf(0.5)) flown = Fix.Max(flown, Vec2.Magnitude(P(2).Position - released));
             });
             Assert.True(lifted > (Fix)2, $"held up to {lifted}");
             Assert.True(flown > (Fix)4, $"thrown {flown} in half a second");

@@ -30,6 +30,6 @@ namespace MiraVia.Tests
 
         public static void Steps(int n) { for (int i = 0; i < n; i++) Match.Step(); }
 
-        public static Fix X(double v) => (Fix)v;
+        public static Fix FixOf(double v) => (Fix)v;
     }
 }

@@ -9,7 +9,7 @@ using static MiraVia.Tests.Play;
 
 namespace MiraVia.Tests
 {
-    /// <summary>The mod's shared parts, as the jobs use them.</summary>
+    /// <summary>The mod's shared parts, as the ability uses them.</summary>
     public class SharedTests
     {
         // A player hidden in rock form when the radiation runs out still dies, credited to the shooter.

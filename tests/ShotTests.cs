@@ -9,7 +9,7 @@ namespace MiraVia.Tests
 {
     public class ShotTests
     {
-        // J1: while the button is held the charge runs (3 s to full) and slows other players inside the aura.
+        // While the button is held the charge runs (3 s to full) and slows other players inside the aura.
         [Fact]
         public void ChargingSlowsOthersInsideTheAura()
         {
@@ -27,13 +27,13 @@ namespace MiraVia.Tests
                 if (t > 0.49f && t < 0.51f) { near0 = P(2).Position.x; far0 = P(3).Position.x; }
             });
             Fix near = near0 - P(2).Position.x, far = P(3).Position.x - far0;
-            Assert.True(near < far * X(0.85), $"inside the aura {near}, outside {far}");
+            Assert.True(near < far * FixOf(0.85), $"inside the aura {near}, outside {far}");
             ChargeState charge = UnityEngine.Object.FindObjectsOfType<ChargeState>().Single();
             Assert.True(charge.Active);
             Assert.InRange((float)charge.Power, 0.35f, 0.42f);
         }
 
-        // J1: the charge holds still while time is stopped, unless the player is protected from the stop.
+        // The charge holds still while time is stopped, unless the player is protected from the stop.
         [Fact]
         public void ChargeHoldsWhileTimeIsStopped()
         {
@@ -56,7 +56,7 @@ namespace MiraVia.Tests
             finally { GameTime.timeStopped = false; }
         }
 
-        // J2: letting go fires a bolt whose speed, width and bounces follow the charge.
+        // Letting go fires a bolt whose speed, width and bounces follow the charge.
         [Fact]
         public void ReleaseFiresABoltOfTheChargedPower()
         {
@@ -70,7 +70,7 @@ namespace MiraVia.Tests
             Assert.Equal(fired + 1, CancerBolts.DebugFired);
             CancerBolts.Bolt b = CancerBolts.DebugNewest;
             Assert.InRange((float)b.Power, 0.45f, 0.55f);
-            Assert.True(b.Dir.y > X(0.99), "fired where the stick aimed");
+            Assert.True(b.Dir.y > FixOf(0.99), "fired where the stick aimed");
             Assert.False(ChargeAura.Any, "the aura went with the shot");
             // Nothing is in its way: it dies once it has flown its whole travel.
             Steps(60 * 5);
@@ -78,7 +78,7 @@ namespace MiraVia.Tests
             Assert.Equal(0, CancerBolts.Count);
         }
 
-        // J2: water bounces a bolt up, a full bolt splits on the bounce, a wall absorbs what reaches it.
+        // Water bounces a bolt up, a full bolt splits on the bounce, a wall absorbs what reaches it.
         [Fact]
         public void WaterBouncesAndSplitsAFullBoltAndWallsAbsorbIt()
         {
@@ -97,7 +97,7 @@ namespace MiraVia.Tests
             Assert.True(SickPlatforms.Count >= 1, "the wall the bolts reached turned sick");
         }
 
-        // J2: a black hole bends the path of a bolt that passes it.
+        // A black hole bends the path of a bolt that passes it.
         [Fact]
         public void BlackHoleBendsABoltPassingIt()
         {
@@ -110,10 +110,10 @@ namespace MiraVia.Tests
                 time 0.6");
             CancerBolts.Bolt b = CancerBolts.DebugNewest;
             Steps(6);
-            Assert.True(b.Dir.y > X(0.05), $"the bolt turned toward the hole: {b.Dir}");
+            Assert.True(b.Dir.y > FixOf(0.05), $"the bolt turned toward the hole: {b.Dir}");
         }
 
-        // J3: the shipped level: the bolt hits player 2, who grows, and the radiation kills them,
+        // The shipped level: the bolt hits player 2, who grows, and the radiation kills them,
         // credited to player 1. In its last second player 2 walks toward the middle, slowly.
         [Fact]
         public void HitPlayerGrowsAndDiesCreditedToTheShooter()
@@ -133,12 +133,12 @@ namespace MiraVia.Tests
             });
             Assert.False(P(2).IsAlive);
             Assert.Equal(1, P(2).KilledBy);
-            Assert.True(grown > X(1.3), $"grew to {grown}");
+            Assert.True(grown > FixOf(1.3), $"grew to {grown}");
             Assert.True(Radiation.DebugSpasms > spasms, "the case threw spasms");
             Assert.InRange((float)walked, 1f, 7f);
         }
 
-        // J3: a second hit shortens the case and moves the kill to the last shooter.
+        // A second hit shortens the case and moves the kill to the last shooter.
         [Fact]
         public void SecondHitShortensTheCase()
         {
@@ -156,10 +156,10 @@ namespace MiraVia.Tests
             Radiation.Case c = Radiation.Find(2);
             Assert.Equal(2, c.Hits);
             Assert.Equal(3, c.Killer);
-            Assert.True(c.Remaining < CancerTuning.InfectTime - CancerTuning.ReHitPenalty - X(2));
+            Assert.True(c.Remaining < CancerTuning.InfectTime - CancerTuning.ReHitPenalty - FixOf(2));
         }
 
-        // J3: a sick player infects a player who stays near.
+        // A sick player infects a player who stays near.
         [Fact]
         public void SickPlayerInfectsThoseWhoStayNear()
         {
@@ -176,7 +176,7 @@ namespace MiraVia.Tests
             Assert.Equal(contagions + 1, Radiation.DebugContagions);
         }
 
-        // J10: two bolts of different shots meet halfway: both die, and a blast, a cloud and a
+        // Two bolts of different shots meet halfway: both die, and a blast, a cloud and a
         // starburst of small bolts flying out follow.
         [Fact]
         public void BoltsOfTwoShotsMeetInABlast()
@@ -194,13 +194,13 @@ namespace MiraVia.Tests
                 time 0.9");
             Assert.Equal(collisions + 1, CancerBolts.DebugCollisions);
             Vec2 met = RadZones.All.Single(z => z.Kind == RadZones.Kind.Cloud).Center;
-            Assert.True(Fix.Abs(met.x) < X(0.5) && Fix.Abs(met.y - P(1).Position.y) < X(0.5), $"the cloud is at {met}");
+            Assert.True(Fix.Abs(met.x) < FixOf(0.5) && Fix.Abs(met.y - P(1).Position.y) < FixOf(0.5), $"the cloud is at {met}");
             CancerBolts.Bolt[] small = UnityEngine.Object.FindObjectsOfType<BoltVisual>().Select(v => boltOf(v)).Where(b => !b.Dead).ToArray();
             Assert.True(small.Length >= 5, $"{small.Length} small bolts fly on");
             Assert.All(small, b => Assert.True(b.Special && Vec2.Magnitude(b.Pos - met) > (Fix)5, $"a small bolt at {b.Pos}"));
         }
 
-        // J11: a player in rock form is hit: the rock splits into a twin beside it, which merges
+        // A player in rock form is hit: the rock splits into a twin beside it, which merges
         // with it again; the player comes out where the rock is.
         [Fact]
         public void RockFormSplitsIntoTwinsThatMerge()
@@ -225,7 +225,7 @@ namespace MiraVia.Tests
             });
             Assert.True(apart > (Fix)2, $"the twin flew {apart} from the rock");
             Assert.Empty(UnityEngine.Object.FindObjectsOfType<BoplBody>().Where(b => b.name == "RockClone"));
-            Assert.True(Vec2.Magnitude(P(2).Position - rock) < X(0.01), $"came out at {P(2).Position}, the rock at {rock}");
+            Assert.True(Vec2.Magnitude(P(2).Position - rock) < FixOf(0.01), $"came out at {P(2).Position}, the rock at {rock}");
             Assert.Null(Radiation.Find(2));
         }
 

@@ -9,7 +9,7 @@ using static MiraVia.Tests.Play;
 namespace MiraVia.Tests
 {
     /// <summary>
-    /// J4: player 1 shoots the side of the wide platform that players 2 and 3 stand on; player 4
+    /// Player 1 shoots the side of the wide platform that players 2 and 3 stand on; player 4
     /// stands on a platform below it, and player 2 jumps once the first event has begun.
     /// </summary>
     public class SickTests
@@ -58,7 +58,7 @@ namespace MiraVia.Tests
             Assert.True(SickPlatforms.IsSick(Sick()));
             Assert.NotNull(Sick().GetComponentInChildren<SickPlatformLook>());
             Assert.Single(Object.FindObjectsOfType<SickFace>());
-            Assert.True(sick < healthy * X(0.7), $"on the sick platform {sick}, on the healthy one {healthy}");
+            Assert.True(sick < healthy * FixOf(0.7), $"on the sick platform {sick}, on the healthy one {healthy}");
             Assert.True(exposed);
             Assert.True(SickEvents.DebugStarted.Sum() > started);
             SickEvents.DebugNoEvents = true;
@@ -91,32 +91,32 @@ namespace MiraVia.Tests
             switch (kind)
             {
                 case SickEvents.Kind.Tentacles: return new[] { 2, 3, 4 }.Any(id => SpikeTentacles.Held(id) && P(id).Position.y > Fix.One);
-                case SickEvents.Kind.Hiccup: return p.rr.Scale < s.Scale * X(0.7);
+                case SickEvents.Kind.Hiccup: return p.rr.Scale < s.Scale * FixOf(0.7);
                 case SickEvents.Kind.Clone: return chunks.Any(c => c.hitbox.enabled && Vec2.Magnitude(c.hitbox.position - body.position) > (Fix)10);
                 case SickEvents.Kind.Eye: return exposureJumps;
                 case SickEvents.Kind.Mouth: return P(3).Position.y < s.Pos.y + Fix.Half;
                 case SickEvents.Kind.Sneeze: return pushed;
                 case SickEvents.Kind.Vomit: return Fix.Abs(P(3).Position.x - s.Player3.x) > Fix.One;
                 case SickEvents.Kind.Flip: return Fix.Abs(body.rotation - s.Rot) > (Fix)2;
-                case SickEvents.Kind.Heartbeat: return pushed && p.rr.Scale > s.Scale * X(1.05);
+                case SickEvents.Kind.Heartbeat: return pushed && p.rr.Scale > s.Scale * FixOf(1.05);
                 case SickEvents.Kind.Sweat: return Exposure.Of(4) > 0.05f;
                 case SickEvents.Kind.Legs: return Fix.Abs(moved.x) > (Fix)3;
                 case SickEvents.Kind.Wings: return moved.y > (Fix)3;
                 case SickEvents.Kind.Sleep: return pushed && T > (Fix)3.5;
                 case SickEvents.Kind.Burst: return !p.rr.enabled && chunks.Count(c => c.hitbox.enabled) == 4;
-                case SickEvents.Kind.Melt: return p.rr.Scale < s.Scale * X(0.8) && moved.y < -Fix.One;
+                case SickEvents.Kind.Melt: return p.rr.Scale < s.Scale * FixOf(0.8) && moved.y < -Fix.One;
                 case SickEvents.Kind.Spikes: return pushed;
                 case SickEvents.Kind.Magnet: return two != null && Vec2.Dot(two.body.externalVelocity, Vec2.NormalizedSafe(body.position - P(2).Position)) > (Fix)2;
                 case SickEvents.Kind.Cough: return pushed;
                 case SickEvents.Kind.Spin: return Fix.Abs(body.rotation - s.Rot) > Fix.One;
-                case SickEvents.Kind.Balloon: return p.rr.Scale > s.Scale * X(1.4);
+                case SickEvents.Kind.Balloon: return p.rr.Scale > s.Scale * FixOf(1.4);
                 case SickEvents.Kind.Morph: return p.rr.CalcExtents().y > s.Height * (Fix)2;
                 case SickEvents.Kind.Eggs: return exposureJumps;
                 case SickEvents.Kind.Teleport: return Vec2.Magnitude(moved) > (Fix)4;
                 case SickEvents.Kind.Invisible: return p.GetComponent<SpriteRenderer>().color.a < 0.2f;
                 case SickEvents.Kind.Ghost: return !p.rr.enabled && p.GetComponent<SpriteRenderer>().color.a < 0.5f;
                 // Player 3 walks from the event's start: half a second on, it has hardly moved.
-                case SickEvents.Kind.Sticky: return T > X(0.5) && T < X(0.52) && Fix.Abs(P(3).Position.x - s.Player3.x) < X(1.5);
+                case SickEvents.Kind.Sticky: return T > FixOf(0.5) && T < FixOf(0.52) && Fix.Abs(P(3).Position.x - s.Player3.x) < FixOf(1.5);
                 case SickEvents.Kind.Jump: return pushed && moved.y > Fix.One;
                 case SickEvents.Kind.Quake: return jumpHeld;
                 case SickEvents.Kind.Scream: return jumpHeld;

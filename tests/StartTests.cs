@@ -9,7 +9,7 @@ namespace MiraVia.Tests
 {
     public class StartTests
     {
-        // J0: the plug-in loads into the game and the ability is there to pick.
+        // The plug-in loads into the game and the ability is there to pick.
         [Fact]
         public void PluginPutsCancerousBeamIntoTheAbilityList()
         {
