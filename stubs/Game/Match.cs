@@ -107,8 +107,7 @@ public static class Match
         rr.SetExtents(extents);
         rr.radius = radius;
         go.AddComponent<StickyRoundedRectangle>().rr = rr;
-        SpriteRenderer sr = go.GetComponent<SpriteRenderer>();
-        sr.drawMode = SpriteDrawMode.Sliced;
+        go.GetComponent<SpriteRenderer>().drawMode = SpriteDrawMode.Sliced;
         go.GetComponent<StickyRoundedRectangle>().UpdateBounds();
     }
 

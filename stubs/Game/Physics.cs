@@ -505,7 +505,6 @@ public static class Raycast
         Fix near = Fix.MaxValue, far = Fix.MinValue;
         void Take(bool h, Fix n, Fix f) { if (!h) return; hit = true; near = Fix.Min(near, n); far = Fix.Max(far, f); }
         Box b = rr.box;
-        Fix hx = Vec2.Magnitude(b.right), hy = Vec2.Magnitude(b.up);
         Take(Geo.RayBox(origin, dir, b, rr.radius, Fix.Zero, out Fix n1, out Fix f1), n1, f1);
         Take(Geo.RayBox(origin, dir, b, Fix.Zero, rr.radius, out Fix n2, out Fix f2), n2, f2);
         foreach (Vec2 corner in new[] { b.right + b.up, b.right - b.up, -b.right + b.up, -b.right - b.up })

@@ -278,7 +278,7 @@ public class SlimeController : SimBehaviour, IPlayerIdHolder
         {
             for (int i = 0; i < 3 && activeSlot < 0; i++)
                 if (p.AbilityButtonIsDown(i) && !wasDown[i] && cooldowns[i] <= Fix.Zero && i < abilities.Count && abilities[i] != null)
-                    EnterAbility(i, p);
+                    EnterAbility(i);
             if (activeSlot < 0)
             {
                 if (playerPhysics.IsGrounded()) playerPhysics.Move(ref input);
@@ -305,7 +305,7 @@ public class SlimeController : SimBehaviour, IPlayerIdHolder
             GetPlayerCollision().killPlayer(Constants.ENVIRONMENTAL_PLAYER_ID, true, false, CauseOfDeath.UNKNOWN);
     }
 
-    private void EnterAbility(int slot, Player p)
+    private void EnterAbility(int slot)
     {
         AbilityMonoBehaviour a = abilities[slot];
         activeSlot = slot;

@@ -129,8 +129,8 @@ namespace UnityEngine
 
         public T GetComponentInChildren<T>(bool includeInactive)
         {
-            T[] all = GetComponentsInChildren<T>(includeInactive);
-            return all.Length > 0 ? all[0] : default;
+            T[] found = GetComponentsInChildren<T>(includeInactive);
+            return found.Length > 0 ? found[0] : default;
         }
 
         public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
@@ -211,7 +211,7 @@ namespace UnityEngine
             }
             Transform t = copy.transform;
             t.children = new List<Transform>();
-            t.parent0 = parent;
+            t.parentValue = parent;
             parent?.children.Add(t);
             foreach (Transform child in transform.children) child.gameObject.CloneInto(t, map);
             return copy;
@@ -222,7 +222,7 @@ namespace UnityEngine
             for (Type type = c.GetType(); type != null && type != typeof(Object); type = type.BaseType)
                 foreach (FieldInfo f in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                 {
-                    if (f.FieldType.IsValueType || f.Name == nameof(Transform.parent0)) continue;
+                    if (f.FieldType.IsValueType || f.Name == nameof(Transform.parentValue)) continue;
                     if (f.GetValue(c) is Object v && map.TryGetValue(v, out Object to)) f.SetValue(c, to);
                 }
         }

@@ -5,21 +5,21 @@ namespace UnityEngine
 {
     public class Transform : Component
     {
-        internal Transform parent0;
+        internal Transform parentValue;
         internal List<Transform> children = new List<Transform>();
         public Vector3 localPosition { get; set; }
         public Quaternion localRotation { get; set; } = Quaternion.identity;
         public Vector3 localScale { get; set; } = Vector3.one;
 
-        public Transform parent { get => parent0; set => SetParent(value, true); }
+        public Transform parent { get => parentValue; set => SetParent(value, true); }
 
         public void SetParent(Transform p) => SetParent(p, true);
 
         public void SetParent(Transform p, bool worldPositionStays)
         {
             Vector3 pos = position; Quaternion rot = rotation; Vector3 scale = lossyScale;
-            parent0?.children.Remove(this);
-            parent0 = p;
+            parentValue?.children.Remove(this);
+            parentValue = p;
             p?.children.Add(this);
             if (!worldPositionStays) return;
             position = pos; rotation = rot;
@@ -31,14 +31,14 @@ namespace UnityEngine
 
         public Vector3 position
         {
-            get => parent0 is null ? localPosition : parent0.TransformPoint(localPosition);
-            set => localPosition = parent0 is null ? value : parent0.InverseTransformPoint(value);
+            get => parentValue is null ? localPosition : parentValue.TransformPoint(localPosition);
+            set => localPosition = parentValue is null ? value : parentValue.InverseTransformPoint(value);
         }
 
         public Quaternion rotation
         {
-            get => parent0 is null ? localRotation : parent0.rotation * localRotation;
-            set => localRotation = parent0 is null ? value : Quaternion.Inverse(parent0.rotation) * value;
+            get => parentValue is null ? localRotation : parentValue.rotation * localRotation;
+            set => localRotation = parentValue is null ? value : Quaternion.Inverse(parentValue.rotation) * value;
         }
 
         public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
@@ -48,7 +48,7 @@ namespace UnityEngine
             get
             {
                 Vector3 s = localScale;
-                return parent0 is null ? s : Vector3.Scale(parent0.lossyScale, s);
+                return parentValue is null ? s : Vector3.Scale(parentValue.lossyScale, s);
             }
         }
 
@@ -58,12 +58,12 @@ namespace UnityEngine
         public Vector3 TransformPoint(Vector3 p)
         {
             Vector3 local = localPosition + localRotation * Vector3.Scale(localScale, p);
-            return parent0 is null ? local : parent0.TransformPoint(local);
+            return parentValue is null ? local : parentValue.TransformPoint(local);
         }
 
         public Vector3 InverseTransformPoint(Vector3 p)
         {
-            Vector3 inParent = parent0 is null ? p : parent0.InverseTransformPoint(p);
+            Vector3 inParent = parentValue is null ? p : parentValue.InverseTransformPoint(p);
             Vector3 v = Quaternion.Inverse(localRotation) * (inParent - localPosition);
             return new Vector3(Div(v.x, localScale.x), Div(v.y, localScale.y), Div(v.z, localScale.z));
         }
