@@ -121,7 +121,7 @@ namespace MiraVia.Abilities.CancerBeam
                 Speed = CancerTuning.ThinSpeed + (CancerTuning.FullSpeed - CancerTuning.ThinSpeed) * power,
                 HitRadius = full ? CancerTuning.HitRadius
                     : CancerTuning.ThinHitRadius + (CancerTuning.HitRadius - CancerTuning.ThinHitRadius) * power * (Fix)0.6,
-                MaxBounces = full ? 6 : 3
+                MaxBounces = full ? CancerTuning.MaxBounces : CancerTuning.ThinBounces
             };
             // Kept unboosted so IceBoost can scale the radius from it.
             b.BaseHitRadius = b.HitRadius;
@@ -198,7 +198,7 @@ namespace MiraVia.Abilities.CancerBeam
                     DebugCollisions++;
                     CancerItems.Explode(mid, CancerTuning.CollideScale, a.Owner);
                     RadZones.Cloud(mid, CancerTuning.CollideCloudRadius, CancerTuning.CollideCloudLife, a.Owner);
-                    Starburst(mid, 8, a.Owner, CancerRandom.Range(Fix.Zero, Fix.PiTimes2));
+                    Starburst(mid, CancerTuning.StarburstBolts, a.Owner, CancerRandom.Range(Fix.Zero, Fix.PiTimes2));
                     RadioactiveLook.Burst((Vector2)mid, (float)CancerTuning.CollideCloudRadius, RadioactiveLook.Style.Collide);
                     // Bolt a is dead now, so nothing more is checked for it. Each bolt takes part
                     // in at most one collision per tick, and the new starburst waits in spawned
@@ -490,8 +490,8 @@ namespace MiraVia.Abilities.CancerBeam
             // current position.
             Fix at = Fix.Clamp(Vec2.Dot(c - from, dir), Fix.Zero, len);
             Vec2 onShaft = from + dir * at;
-            Fix throug = reach + radius;
-            if (Vec2.SqrMagnitude(c - onShaft) > throug * throug) return;
+            Fix touchDist = reach + radius;
+            if (Vec2.SqrMagnitude(c - onShaft) > touchDist * touchDist) return;
             GameObject go = Usable(ft, b);
             // Frozen things are left out before Touched is updated, so they are tested again every
             // tick.
@@ -542,7 +542,7 @@ namespace MiraVia.Abilities.CancerBeam
             // A split needs a full bolt, a generation under 3 and a family with fewer than 8 bolts
             // made so far. A starburst of 8 fills its family at birth, so its shots never split.
             // Parent and child both step up a generation, which limits any line to three splits.
-            if (b.Full && b.Generation < 3 && FamilyCount(b.Family) < 8)
+            if (b.Full && b.Generation < CancerTuning.MaxGeneration && FamilyCount(b.Family) < CancerTuning.MaxFamily)
             {
                 Vec2 inDir = b.Dir;
                 // Rotating by the unit vector at -SplitAngle and +SplitAngle turns parent and
@@ -641,8 +641,7 @@ namespace MiraVia.Abilities.CancerBeam
         private static bool Hit(Bolt b, RaycastInformation hit, ref Fix dist)
         {
             if (b.Pierce) return Pierce(b, hit, ref dist); // a piercing bolt goes straight through
-            PhysicsParent pp = hit.pp;
-            FixTransform ft = pp.fixTrans;
+            FixTransform ft = hit.pp.fixTrans;
             if (ft == null || ft.IsDestroyed) { Move(b, (Fix)0.05); return true; }
 
             if (hit.layer == GameLayers.Player || ft.gameObject.layer == GameLayers.Player)

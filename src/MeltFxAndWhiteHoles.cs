@@ -225,13 +225,12 @@ internal sealed class WhiteFlashVisual : MonoBehaviour
 
     private void LateUpdate()
     {
-        float dt = Time.deltaTime;
-        t += dt;
-        // Every part of the flash is driven by this single clock: life runs 0 to 1 over 1.1
+        t += Time.deltaTime;
+        // Every part of the flash is driven by this single clock: progress runs 0 to 1 over 1.1
         // seconds, so fade goes from 1 to 0 and everything is transparent by the time the object
         // is destroyed below.
-        float life = Mathf.Clamp01(t / 1.1f);
-        float fade = 1f - life;
+        float progress = Mathf.Clamp01(t / 1.1f);
+        float fade = 1f - progress;
 
         // Grows quickly over the first 0.2 seconds, easing out.
         float grow = 1f - Mathf.Pow(1f - Mathf.Clamp01(t / 0.2f), 3f);
@@ -243,7 +242,7 @@ internal sealed class WhiteFlashVisual : MonoBehaviour
         for (int i = 0; i < Rays; i++)
         {
             float angle = i * 360f / Rays + t * 40f;
-            float len = rayLen[i] * grow * (1f + 0.3f * life);
+            float len = rayLen[i] * grow * (1f + 0.3f * progress);
             Vector2 dir = new Vector2(Mathf.Cos(angle * Mathf.Deg2Rad), Mathf.Sin(angle * Mathf.Deg2Rad));
             // The ray sprite is centred on its pivot, so it is moved half its length out along its
             // direction so that it starts at the centre of the flash.
@@ -259,7 +258,7 @@ internal sealed class WhiteFlashVisual : MonoBehaviour
 
         // The star bars reach 30 units at full growth and shrink to 60 percent of that by the end,
         // while the rays grow by 30 percent.
-        float size = 30f * grow * (1f - 0.4f * life);
+        float size = 30f * grow * (1f - 0.4f * progress);
         star1.transform.rotation = Quaternion.Euler(0f, 0f, 45f + t * 20f);
         star1.transform.localScale = new Vector3(size / unit, 0.6f / unit, 1f);
         star2.transform.rotation = Quaternion.Euler(0f, 0f, -45f + t * 20f);

@@ -231,12 +231,12 @@ namespace MiraVia.Abilities.CancerBeam
                     for (int i = 0; i < n; i++)
                     {
                         Arm a = g.Arms[i];
-                        Fix n2 = i - mid;
-                        a.Root = baseAt + sideward * n2 * (Fix)0.35;
+                        Fix offset = i - mid;
+                        a.Root = baseAt + sideward * offset * (Fix)0.35;
                         a.Out = headUp;
-                        // Fans each idle direction by rotating headUp by n2*0.6 radians; the
+                        // Fans each idle direction by rotating headUp by offset*0.6 radians; the
                         // middle arm points straight out.
-                        a.IdleDir = Vec2.ComplexMul(headUp, new Vec2(n2 * (Fix)0.6));
+                        a.IdleDir = Vec2.ComplexMul(headUp, new Vec2(offset * (Fix)0.6));
                     }
                     break;
 
@@ -247,10 +247,10 @@ namespace MiraVia.Abilities.CancerBeam
                         Arm a = g.Arms[i];
                         // Spreads the arms evenly around the hole: with 4 arms the angles are 0,
                         // π/2, π and 3π/2.
-                        Vec2 angle = new Vec2(Fix.PiTimes2 * i / n);
-                        a.Root = center + angle * r * (Fix)0.85;
-                        a.Out = angle;
-                        a.IdleDir = angle;
+                        Vec2 dir = new Vec2(Fix.PiTimes2 * i / n);
+                        a.Root = center + dir * r * (Fix)0.85;
+                        a.Out = dir;
+                        a.IdleDir = dir;
                     }
                     break;
 
@@ -261,12 +261,12 @@ namespace MiraVia.Abilities.CancerBeam
                     for (int i = 0; i < n; i++)
                     {
                         Arm a = g.Arms[i];
-                        Fix n2 = i - mid;
+                        Fix offset = i - mid;
                         // Roots sit slightly below the surface (0.15 along the inverse normal), so
                         // the tentacles seem to come out of the platform.
-                        a.Root = p + tangent * n2 * (Fix)0.55 - normal * (Fix)0.15;
+                        a.Root = p + tangent * offset * (Fix)0.55 - normal * (Fix)0.15;
                         a.Out = normal;
-                        a.IdleDir = Vec2.ComplexMul(normal, new Vec2(n2 * (Fix)0.45));
+                        a.IdleDir = Vec2.ComplexMul(normal, new Vec2(offset * (Fix)0.45));
                     }
                     break;
             }
@@ -331,14 +331,14 @@ namespace MiraVia.Abilities.CancerBeam
 
                 // Stays true only if every arm is in Rest, so a retiring grabber is removed only
                 // after all arms have finished and retracted.
-                bool busy = true;
+                bool allResting = true;
                 foreach (Arm a in g.Arms)
                 {
                     a.T += dt;
                     TickArm(g, a, dt);
-                    if (a.State != State.Rest) busy = false;
+                    if (a.State != State.Rest) allResting = false;
                 }
-                if (g.Retiring && busy)
+                if (g.Retiring && allResting)
                 {
                     g.Visual?.Remove();
                     grabbers.RemoveAt(gi);

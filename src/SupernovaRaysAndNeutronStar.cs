@@ -26,12 +26,12 @@ namespace MiraVia.Abilities.CancerBeam
             go.transform.position = at;
             SupernovaRays s = go.AddComponent<SupernovaRays>();
             int layer = SortingLayer.NameToID("explosion");
-            Sprite dot = IceArt.Glow;
+            Sprite glow = IceArt.Glow;
             for (int i = 0; i < Count; i++)
             {
                 var r = new GameObject("Ray").AddComponent<SpriteRenderer>();
                 r.transform.SetParent(go.transform, false);
-                r.sprite = dot;
+                r.sprite = glow;
                 r.sharedMaterial = IceArt.DefaultSpriteMaterial;
                 r.sortingLayerID = layer;
                 r.sortingOrder = 35;
@@ -52,7 +52,7 @@ namespace MiraVia.Abilities.CancerBeam
             float burst = 1f - Mathf.Pow(1f - Mathf.Clamp01(t / 0.35f), 3f);
             // The glow sprite's world width is used to turn a desired world size into a scale
             // factor, so a length of 50 becomes a scale of 50 divided by that width.
-            float worldPerPixel = IceArt.Glow.bounds.size.x;
+            float glowWidth = IceArt.Glow.bounds.size.x;
             for (int i = 0; i < Count; i++)
             {
                 // The whole burst turns at 12 degrees per second, and the position and rotation
@@ -65,8 +65,8 @@ namespace MiraVia.Abilities.CancerBeam
                 rays[i].transform.localPosition = dir * L * 0.5f;
                 rays[i].transform.rotation = Quaternion.Euler(0f, 0f, angle[i] + t * 12f);
                 rays[i].transform.localScale = new Vector3(
-                    L / worldPerPixel,
-                    (1.2f + 1.5f * (i % 3)) * (1f - p * 0.5f) / worldPerPixel, 1f);
+                    L / glowWidth,
+                    (1.2f + 1.5f * (i % 3)) * (1f - p * 0.5f) / glowWidth, 1f);
                 Color c = i % 3 == 0 ? new Color(1f, 1f, 1f, 1f)
                     : i % 3 == 1 ? new Color(0.5f, 1f, 0.5f, 1f)
                     : new Color(0.4f, 0.9f, 1f, 1f);
@@ -127,10 +127,10 @@ namespace MiraVia.Abilities.CancerBeam
             // seconds never reaches full opacity.
             float a = Mathf.Clamp01(t / 0.5f) * Mathf.Clamp01((life - t) / 3f);
             float pulse = 0.5f + 0.5f * Mathf.Sin(t * 9f);
-            float worldPerPixel = IceArt.Glow.bounds.size.x;
+            float glowWidth = IceArt.Glow.bounds.size.x;
             core.transform.localScale = Vector3.one * (0.9f + 0.3f * pulse);
             core.color = new Color(0.9f, 1f, 1f, a);
-            glow.transform.localScale = Vector3.one * (5f + 1.5f * pulse) / worldPerPixel;
+            glow.transform.localScale = Vector3.one * (5f + 1.5f * pulse) / glowWidth;
             glow.color = new Color(0.4f, 1f, 0.9f, 0.5f * a);
             float spin = t * 140f;
             SpriteRenderer[] beams = { beam1, beam2 };
@@ -144,7 +144,7 @@ namespace MiraVia.Abilities.CancerBeam
                 // centre of the star, matching its eight unit length.
                 b.transform.localPosition =
                     Quaternion.Euler(0f, 0f, armAngle) * new Vector3(4f, 0f, 0f);
-                b.transform.localScale = new Vector3(8f / worldPerPixel, 0.7f / worldPerPixel, 1f);
+                b.transform.localScale = new Vector3(8f / glowWidth, 0.7f / glowWidth, 1f);
                 b.color = new Color(0.6f, 1f, 0.9f, 0.35f * a);
             }
             if (t >= life) Destroy(gameObject);

@@ -14,7 +14,7 @@ namespace MiraVia.Abilities.CancerBeam
     {
         private readonly Mesh outline, body;
         private readonly MeshRenderer outlineRen, bodyRen;
-        private const float Outline = 0.09f;   // rim width the outline adds on each side of the body
+        private const float OutlineWidth = 0.09f;   // rim width the outline adds on each side of the body
 
         public int Layer { get; }
         public int Order { get; }
@@ -50,7 +50,7 @@ namespace MiraVia.Abilities.CancerBeam
         public void Hide() { outlineRen.enabled = false; bodyRen.enabled = false; }
 
         /// <summary>Ranged build: draws only <c>pos[from..to]</c> with <c>width[i]</c> metres across at
-        /// each point. Two ribbons, back to front: a dark outline <see cref="Outline"/> wider than the
+        /// each point. Two ribbons, back to front: a dark outline <see cref="OutlineWidth"/> wider than the
         /// body on each side, ending in a pointed cap when the range reaches the path's last point; then
         /// the body, three rows per point (top edge, a line just off the centre, belly edge) coloured by
         /// the palette's lerps along the whole path. A range of fewer than two points hides the strip.</summary>
@@ -71,7 +71,7 @@ namespace MiraVia.Abilities.CancerBeam
             for (int i = from; i <= to; i++)
             {
                 Vector2 nrm = Normal(pos, i);
-                float half = width[i] * 0.5f + Outline;
+                float half = width[i] * 0.5f + OutlineWidth;
                 v.Add(pos[i] + nrm * half);
                 v.Add(pos[i] - nrm * half);
                 c.Add(rim); c.Add(rim);
@@ -127,7 +127,7 @@ namespace MiraVia.Abilities.CancerBeam
         }
 
         /// <summary>Picks the pale or the tentacle palette for the ranged build.</summary>
-        public void Build(Vector2[] pos, float[] width, int from, int to, bool pale, int cap)
+        public void Build(Vector2[] pos, float[] width, int from, int to, bool pale)
         {
             Build(pos, width, from, to, pale ? StripPalette.Pale : StripPalette.Tentacle);
         }

@@ -552,20 +552,20 @@ namespace MiraVia.Abilities.CancerBeam
 
                 // The back strip covers the bezier part and the front strip covers the coil. The
                 // coil point wrapStart belongs to both, so the two strips meet.
-                back.Build(pos, width, 0, holding ? wrapStart : N - 1, pale, holding ? -1 : 0);
+                back.Build(pos, width, 0, holding ? wrapStart : N - 1, pale);
                 if (holding)
-                    front.Build(pos, width, wrapStart, N - 1, pale, 1);
+                    front.Build(pos, width, wrapStart, N - 1, pale);
                 else
                     front.Hide();
 
-                int s2 = 0;
+                int suckerIndex = 0;
                 // Points 4, 6, …, 24 give exactly 11 suckers, matching the array length. Any left
                 // over after the loop are disabled.
-                for (int i = 4; i < 25 && s2 < suckers.Length; i += 2, s2++)
+                for (int i = 4; i < 25 && suckerIndex < suckers.Length; i += 2, suckerIndex++)
                 {
                     Vector2 along = (pos[Mathf.Min(N - 1, i + 1)] - pos[Mathf.Max(0, i - 1)]).normalized;
                     Vector2 normal = new Vector2(-along.y, along.x);
-                    SpriteRenderer sucker = suckers[s2];
+                    SpriteRenderer sucker = suckers[suckerIndex];
                     // Suckers on the coil move to the front strip's layer so they stay visible
                     // over the prey. The +2 keeps them above their own strip.
                     bool inFront = holding && i >= wrapStart;
@@ -578,8 +578,8 @@ namespace MiraVia.Abilities.CancerBeam
                     sucker.color = new Color(1f, 1f, 1f, 0.95f);
                     sucker.enabled = true;
                 }
-                for (; s2 < suckers.Length; s2++)
-                    suckers[s2].enabled = false;
+                for (; suckerIndex < suckers.Length; suckerIndex++)
+                    suckers[suckerIndex].enabled = false;
 
                 float alpha = 0.35f + 0.2f * Mathf.Sin(t * 6f + phase) + 0.25f * Mathf.Min(1f, kick);
                 // The scale is divided by the sprite's own width, so the glow spans about
