@@ -31,13 +31,13 @@ namespace MiraVia.Abilities.CancerBeam
         private int lastCount;
         private int lastStep;
         private int lastVictim = -1;
-        private Vector2 lastHome;
+        private Vector2 lastPos;
         private readonly List<Vector2> dropPos = new List<Vector2>();
         private Vector2 cloneFrom;
         private static Font font;
 
         internal static int Live;
-        internal static readonly int[] DebugShown = new int[30];
+        internal static readonly int[] DebugShown = new int[SickEvents.KindCount];
 
         private static int Fx { get { return SortingLayer.NameToID("explosion"); } }
 
@@ -49,7 +49,7 @@ namespace MiraVia.Abilities.CancerBeam
             l.Setup();
             Live++;
             // The array is indexed by the kind's numeric value, so every Kind value must stay
-            // below 30.
+            // below SickEvents.KindCount.
             DebugShown[(int)e.Kind]++;
             return l;
         }
@@ -76,7 +76,7 @@ namespace MiraVia.Abilities.CancerBeam
             plook = e.P.GetComponentInChildren<SickPlatformLook>();
             // Seed the previous position so the first frame's leg speed and teleport flash measure
             // from where the platform actually is, not from the origin.
-            lastHome = e.P.transform.position;
+            lastPos = e.P.transform.position;
             // Begin runs only after the renderers, sort values and face look are known, because
             // some cases read them (Sleep sets plook.Asleep).
             Begin();
@@ -454,8 +454,8 @@ namespace MiraVia.Abilities.CancerBeam
             // Each cough bursts 0.8 s after the previous one, the first at 0.3 s. For example,
             // Count 1 → 0.3 s and Count 3 → 1.9 s. The burst face holds for 0.3 s after that.
             float burstAt = 0.3f + 0.8f * Mathf.Max(0, e.Count - 1);
-            float dt = T - burstAt;
-            bool burst = e.Count > 0 && dt >= 0f && dt < 0.3f;
+            float sinceBurst = T - burstAt;
+            bool burst = e.Count > 0 && sinceBurst >= 0f && sinceBurst < 0.3f;
             Face(burst ? 0.15f : 0.7f, burst ? 1f : 0.2f, Vector2.zero, burst, -1f);
             // A new cough is detected by Count changing since the last frame, so the sound and
             // puff fire once per cough.
@@ -574,9 +574,9 @@ namespace MiraVia.Abilities.CancerBeam
             // flash when the swap happens (step transitions 0→1→2→3…), in at the old spot, out at the new
             if (e.Step != lastStep && e.Step >= 1)
             {
-                // lastHome is the platform position from the end of the previous frame, so the two
+                // lastPos is the platform position from the end of the previous frame, so the two
                 // spots are the new and the old location.
-                foreach (var spot in new[] { Center, lastHome })
+                foreach (var spot in new[] { Center, lastPos })
                 {
                     for (int i = 0; i < 3; i++)
                     {
@@ -941,7 +941,7 @@ namespace MiraVia.Abilities.CancerBeam
                 foreach (var s in strips) s.Hide();
             // Recorded after drawing, so next frame's legs speed and teleport flash see this
             // frame's position.
-            lastHome = e.P.transform.position;
+            lastPos = e.P.transform.position;
         }
 
         // the copy shakes loose and runs off
@@ -1190,10 +1190,10 @@ namespace MiraVia.Abilities.CancerBeam
         {
             EnsureStrips(4);
             var surface = Normal();
-            var t = new Vector2(surface.y, -surface.x);
+            var tanDir = new Vector2(surface.y, -surface.x);
             // Speed is the platform's displacement per second divided by 3, capped at 1. For
             // example, moving 1.5 units/s gives 0.5.
-            float speed = Mathf.Clamp01(((Vector2)e.P.transform.position - lastHome).magnitude / Mathf.Max(0.001f, Time.deltaTime) / 3f);
+            float speed = Mathf.Clamp01(((Vector2)e.P.transform.position - lastPos).magnitude / Mathf.Max(0.001f, Time.deltaTime) / 3f);
             float visible = Mathf.Clamp01(T / 0.4f) * Mathf.Clamp01(((float)e.Dur - T) / 0.4f);
             for (int li = 0; li < 4; li++)
             {
@@ -1202,9 +1202,9 @@ namespace MiraVia.Abilities.CancerBeam
                 var anchor = Bottom(x) + surface * 0.15f;
                 // they kick back and forth out from under the body
                 float k = T * 9f + li % 2 * Mathf.PI;
-                var foot = anchor - surface * (2.3f * visible) + t * Mathf.Sin(k) * 0.7f * speed
+                var foot = anchor - surface * (2.3f * visible) + tanDir * Mathf.Sin(k) * 0.7f * speed
                     + surface * Mathf.Max(0f, Mathf.Cos(k)) * 0.5f * speed;
-                var knee = Vector2.Lerp(anchor, foot, 0.5f) + t * (x < 0 ? -0.5f : 0.5f) * visible;
+                var knee = Vector2.Lerp(anchor, foot, 0.5f) + tanDir * (x < 0 ? -0.5f : 0.5f) * visible;
                 for (int i = 0; i < 8; i++)
                 {
                     float f = i / 7f;
@@ -1212,12 +1212,12 @@ namespace MiraVia.Abilities.CancerBeam
                     widths[i] = Mathf.Lerp(0.55f, 0.3f, f) * visible + 0.02f;
                 }
                 // The extra point just past the end gives a wide blunt foot.
-                pts[8] = pts[7] + t * 0.02f;
+                pts[8] = pts[7] + tanDir * 0.02f;
                 widths[8] = 0.42f * visible;
                 strips[li].Build(Copy(9), CopyW(9), 0, 8, StripPalette.Flesh);
             }
             if (speed > 0.3f) { timer -= Time.deltaTime; if (timer <= 0f) { timer = 0.17f; CancerSounds.Step(); } }
-            Face(1f, 0.25f, t * (float)e.Sign * 0.8f);
+            Face(1f, 0.25f, tanDir * (float)e.Sign * 0.8f);
         }
 
         private void DrawWings(float T, float fade)
@@ -1263,7 +1263,7 @@ namespace MiraVia.Abilities.CancerBeam
                 timer -= dt;
                 if (timer <= 0f) { timer = 0.8f; timer2 = 0f; }
                 timer2 += dt;
-                const float winddownLoop = 2.4f;
+                const float zLoop = 2.4f;
                 const float zRest = 0.25f;
                 const float sway = 0.8f;
                 const float wobble = 0.2f;
@@ -1274,13 +1274,13 @@ namespace MiraVia.Abilities.CancerBeam
                 {
                     // Three Zs are offset 0.8 s apart within a 2.4 s loop. Each one rises 1.3
                     // units/s, grows and fades as it ages.
-                    float age = Mathf.Repeat(T + i * 0.8f, winddownLoop);
+                    float age = Mathf.Repeat(T + i * 0.8f, zLoop);
                     var at = Top(zRest) + new Vector2(age * sway + Mathf.Sin(age * 3f) * wobble, age * rise + 0.8f);
                     Label("Z", at, 0.9f + age * grow, new Color(0.85f, 1f, 0.75f, Mathf.Clamp01(fadeTime - age * 0.6f) * fade));
                 }
                 // This is true on the one frame each 2.4 s loop wraps, so there is one snore per
                 // loop.
-                if (Mathf.Repeat(T, 2.4f) < dt) CancerSounds.Snore();
+                if (Mathf.Repeat(T, zLoop) < dt) CancerSounds.Snore();
             }
             else
             {

@@ -360,16 +360,16 @@ namespace MiraVia.Abilities.CancerBeam
 
         private static void Run(Ev e, Fix dt)
         {
-            var p = e.T;
+            var t = e.T;
             switch (e.Kind)
             {
                 case Kind.Hiccup:
                 {
                     // A squash and rebound. Scale is 1 at t=0, 0.62 at 0.12 s, 1.12 at 0.35 s, and
                     // settles back to 1.0 at 0.65 s, just before the 0.7 s duration ends.
-                    Fix k = p < (Fix)0.12 ? Fix.One - (Fix)0.38 * p / (Fix)0.12
-                          : p < (Fix)0.35 ? (Fix)0.62 + (Fix)0.5 * (p - (Fix)0.12) / (Fix)0.23
-                          : (Fix)1.12 - (Fix)0.12 * Fix.Clamp01((p - (Fix)0.35) / (Fix)0.3);
+                    Fix k = t < (Fix)0.12 ? Fix.One - (Fix)0.38 * t / (Fix)0.12
+                          : t < (Fix)0.35 ? (Fix)0.62 + (Fix)0.5 * (t - (Fix)0.12) / (Fix)0.23
+                          : (Fix)1.12 - (Fix)0.12 * Fix.Clamp01((t - (Fix)0.35) / (Fix)0.3);
                     SetScale(e, k);
                     if (e.Step == 0) { e.Step = 1; DebugEffect[(int)e.Kind]++; }
                     break;
@@ -382,7 +382,7 @@ namespace MiraVia.Abilities.CancerBeam
                 case Kind.Eye:
                     // Fires at 0.6, 1.85, 3.1 and 4.35 s, at most four shots. Count still advances
                     // when no target is within 20 units, so a missed shot is not retried.
-                    if (p >= (Fix)0.6 + (Fix)1.25 * (Fix)e.Count && e.Count < 4)
+                    if (t >= (Fix)0.6 + (Fix)1.25 * (Fix)e.Count && e.Count < 4)
                     {
                         e.Count++;
                         var at = Top(e.P);
@@ -401,7 +401,7 @@ namespace MiraVia.Abilities.CancerBeam
                     break;
 
                 case Kind.Sneeze:
-                    if (p >= (Fix)0.85 && e.Step == 0)
+                    if (t >= (Fix)0.85 && e.Step == 0)
                     {
                         e.Step = 1;
                         var at = Top(e.P);
@@ -424,7 +424,7 @@ namespace MiraVia.Abilities.CancerBeam
                     break;
 
                 case Kind.Vomit:
-                    if (p >= (Fix)0.6)
+                    if (t >= (Fix)0.6)
                         foreach (var (pl, _) in Riders(e.P))
                         {
                             slide.Add(pl.Id); slideDir[pl.Id] = e.Sign;
@@ -438,21 +438,21 @@ namespace MiraVia.Abilities.CancerBeam
                     // restoring BaseRot. Step 1 means the flip is still applied, and End relies on
                     // that to undo it.
                     if (e.Step == 0) { e.Step = 1; e.Av.homeRotation = e.Av.homeRotation + Fix.Pi; DebugEffect[(int)e.Kind]++; }
-                    else if (e.Step == 1 && p >= (Fix)4.2) { e.Step = 2; e.Av.homeRotation = e.Av.homeRotation - Fix.Pi; }
+                    else if (e.Step == 1 && t >= (Fix)4.2) { e.Step = 2; e.Av.homeRotation = e.Av.homeRotation - Fix.Pi; }
                     break;
 
                 case Kind.Heartbeat:
                 {
                     // Beats at 0.4, 1.4 and 2.4 s.
                     Fix at = (Fix)0.4 + (Fix)e.Count;
-                    if (e.Count < 3 && p >= at)
+                    if (e.Count < 3 && t >= at)
                     {
                         e.Count++;
                         foreach (var (pl, s) in Riders(e.P)) { Push(s, e.P.currentNormal(s.body.position) * (Fix)22); DebugEffect[(int)e.Kind]++; }
                     }
                     // Time since the latest beat. Scale jumps to 1.12 and shrinks linearly back to
                     // 1.0 over 0.3 s (r=0.3 gives 1.12 - 0.12 = 1.0). Between beats it stays at 1.
-                    Fix r = p - ((Fix)0.4 + (Fix)(e.Count - 1));
+                    Fix r = t - ((Fix)0.4 + (Fix)(e.Count - 1));
                     SetScale(e, e.Count > 0 && r >= Fix.Zero && r < (Fix)0.3 ? (Fix)1.12 - (Fix)0.4 * r : Fix.One);
                     break;
                 }
@@ -461,7 +461,7 @@ namespace MiraVia.Abilities.CancerBeam
                     // Offset.x is reused as a time accumulator here, giving one drop per 0.12 s.
                     // Spawning stops one second before the end so late drops can still fall and
                     // land.
-                    if (p < e.Dur - Fix.One)
+                    if (t < e.Dur - Fix.One)
                     {
                         e.Offset = e.Offset + new Vec2(dt, Fix.Zero);
                         while (e.Offset.x >= (Fix)0.12)
@@ -479,23 +479,23 @@ namespace MiraVia.Abilities.CancerBeam
                     // Eases out over 2.6 s, holds until 3.4 s, then eases back over 2.6 s, so it
                     // is home again at 6.0 s, inside the 6.2 s duration. The peak offset is 6
                     // units along the platform's right.
-                    Fix ramp = p < (Fix)2.6 ? Ease(p / (Fix)2.6) : p < (Fix)3.4 ? Fix.One : Fix.One - Ease((p - (Fix)3.4) / (Fix)2.6);
+                    Fix ramp = t < (Fix)2.6 ? Ease(t / (Fix)2.6) : t < (Fix)3.4 ? Fix.One : Fix.One - Ease((t - (Fix)3.4) / (Fix)2.6);
                     MoveHome(e, e.P.rr.right * e.Sign * (Fix)6 * ramp);
-                    if (e.Step == 0 && p > (Fix)0.5) { e.Step = 1; DebugEffect[(int)e.Kind]++; }
+                    if (e.Step == 0 && t > (Fix)0.5) { e.Step = 1; DebugEffect[(int)e.Kind]++; }
                     break;
                 }
 
                 case Kind.Wings:
                 {
                     // Rises 7 units over 1.4 s, holds until 3.6 s and comes down by 5.0 s.
-                    Fix ramp = p < (Fix)1.4 ? Ease(p / (Fix)1.4) : p < (Fix)3.6 ? Fix.One : Fix.One - Ease((p - (Fix)3.6) / (Fix)1.4);
+                    Fix ramp = t < (Fix)1.4 ? Ease(t / (Fix)1.4) : t < (Fix)3.6 ? Fix.One : Fix.One - Ease((t - (Fix)3.6) / (Fix)1.4);
                     MoveHome(e, Vec2.up * (Fix)7 * ramp);
-                    if (e.Step == 0 && p > (Fix)0.5) { e.Step = 1; DebugEffect[(int)e.Kind]++; }
+                    if (e.Step == 0 && t > (Fix)0.5) { e.Step = 1; DebugEffect[(int)e.Kind]++; }
                     break;
                 }
 
                 case Kind.Sleep:
-                    if (p >= (Fix)3.6 && e.Step == 0)
+                    if (t >= (Fix)3.6 && e.Step == 0)
                     {
                         e.Step = 1;
                         e.P.GetComponent<ShakablePlatform>()?.AddShake((Fix)0.4, (Fix)0.3, 5, null, null);
@@ -512,18 +512,18 @@ namespace MiraVia.Abilities.CancerBeam
                 {
                     // At full sink the platform is 70% of its size and its home is 2.5 units
                     // lower. Both ease back by 5.0 s.
-                    Fix sink = p < (Fix)1.2 ? Ease(p / (Fix)1.2) : p < (Fix)3.6 ? Fix.One : Fix.One - Ease((p - (Fix)3.6) / (Fix)1.4);
+                    Fix sink = t < (Fix)1.2 ? Ease(t / (Fix)1.2) : t < (Fix)3.6 ? Fix.One : Fix.One - Ease((t - (Fix)3.6) / (Fix)1.4);
                     SetScale(e, Fix.One - (Fix)0.3 * sink);
                     MoveHome(e, -Vec2.up * (Fix)2.5 * sink);
-                    if (e.Step == 0 && p > (Fix)0.5) { e.Step = 1; DebugEffect[(int)e.Kind]++; }
+                    if (e.Step == 0 && t > (Fix)0.5) { e.Step = 1; DebugEffect[(int)e.Kind]++; }
                     break;
                 }
 
                 case Kind.Spikes:
                     TickCooldowns(e, dt);
-                    // Each player can be hit once per 0.8 s cooldown, and only while p is between
+                    // Each player can be hit once per 0.8 s cooldown, and only while t is between
                     // 0.3 and 2.8 s.
-                    if (p >= (Fix)0.3 && p <= (Fix)2.8)
+                    if (t >= (Fix)0.3 && t <= (Fix)2.8)
                         foreach (var (pl, s) in Players())
                         {
                             if (e.Done.Contains(pl.Id)) continue;
@@ -544,12 +544,12 @@ namespace MiraVia.Abilities.CancerBeam
                     break;
 
                 case Kind.Magnet:
-                    if (p >= (Fix)0.3 && p <= (Fix)3.3) Magnet(e, dt);
+                    if (t >= (Fix)0.3 && t <= (Fix)3.3) Magnet(e, dt);
                     break;
 
                 case Kind.Cough:
                     // Two coughs, at 0.3 and 1.1 s.
-                    if (e.Count < 2 && p >= (Fix)0.3 + (Fix)0.8 * (Fix)e.Count)
+                    if (e.Count < 2 && t >= (Fix)0.3 + (Fix)0.8 * (Fix)e.Count)
                     {
                         e.Count++;
                         var at = Top(e.P);
@@ -569,7 +569,7 @@ namespace MiraVia.Abilities.CancerBeam
 
                 case Kind.Spin:
                     if (e.Body == null) break;
-                    if (p < (Fix)2.2)
+                    if (t < (Fix)2.2)
                     {
                         // rotationMu is zeroed so the AnimateVelocity stops pulling toward home.
                         // Home is also kept equal to the current rotation, so the spin neither
@@ -577,7 +577,7 @@ namespace MiraVia.Abilities.CancerBeam
                         if (e.Av != null && e.BaseMu < Fix.Zero) { e.BaseMu = e.Av.rotationMu; e.Av.rotationMu = Fix.Zero; }
                         e.Body.angularVelocity = e.Sign * (Fix)10;
                         if (e.Av != null) e.Av.homeRotation = e.Body.rotation;
-                        if (p >= (Fix)1.2 && e.Step == 0)
+                        if (t >= (Fix)1.2 && e.Step == 0)
                         {
                             e.Step = 1;
                             foreach (var (pl, s) in Riders(e.P))
@@ -602,12 +602,12 @@ namespace MiraVia.Abilities.CancerBeam
                 {
                     // Grows to 1.55x by 1.4 s, holds, then deflates linearly to 1.0 between 2.6
                     // and 3.2 s. The kick at 2.6 s happens as it starts to deflate.
-                    Fix k = p < (Fix)1.4 ? Fix.One + (Fix)0.55 * Ease(p / (Fix)1.4)
-                          : p < (Fix)2.6 ? (Fix)1.55
-                          : p < (Fix)3.2 ? (Fix)1.55 - (Fix)0.55 * (p - (Fix)2.6) / (Fix)0.6
+                    Fix k = t < (Fix)1.4 ? Fix.One + (Fix)0.55 * Ease(t / (Fix)1.4)
+                          : t < (Fix)2.6 ? (Fix)1.55
+                          : t < (Fix)3.2 ? (Fix)1.55 - (Fix)0.55 * (t - (Fix)2.6) / (Fix)0.6
                           : Fix.One;
                     SetScale(e, k);
-                    if (p >= (Fix)2.6 && e.Step == 0 && e.Body != null)
+                    if (t >= (Fix)2.6 && e.Step == 0 && e.Body != null)
                     {
                         e.Step = 1;
                         e.Body.angularVelocity = e.Body.angularVelocity + e.Sign * (Fix)7;
@@ -619,14 +619,14 @@ namespace MiraVia.Abilities.CancerBeam
 
                 case Kind.Morph:
                 {
-                    Fix grow = p < (Fix)0.6 ? Ease(p / (Fix)0.6) : p < (Fix)3.9 ? Fix.One : Fix.One - Ease((p - (Fix)3.9) / (Fix)0.6);
+                    Fix grow = t < (Fix)0.6 ? Ease(t / (Fix)0.6) : t < (Fix)3.9 ? Fix.One : Fix.One - Ease((t - (Fix)3.9) / (Fix)0.6);
                     // At full growth the straight part is 45% as wide and 2.2x as tall, plus 1.2
                     // radii of height. For base extents (2, 0.5) and radius 0.5, that gives (0.9,
                     // 1.7).
                     var ext = new Vec2(e.BaseExtents.x * (Fix.One - (Fix)0.55 * grow), e.BaseExtents.y * (Fix.One + (Fix)1.2 * grow) + e.BaseRadius * (Fix)1.2 * grow);
                     e.P.rr.SetExtents(ext);
                     e.P.UpdateBounds();
-                    if (e.Step == 0 && p > (Fix)0.3) { e.Step = 1; DebugEffect[(int)e.Kind]++; }
+                    if (e.Step == 0 && t > (Fix)0.3) { e.Step = 1; DebugEffect[(int)e.Kind]++; }
                     break;
                 }
 
@@ -643,7 +643,7 @@ namespace MiraVia.Abilities.CancerBeam
                     break;
 
                 case Kind.Ghost:
-                    if (p >= (Fix)0.4 && e.Step == 0)
+                    if (t >= (Fix)0.4 && e.Step == 0)
                     {
                         e.Step = 1;
                         // Riders are ungrounded before the collider goes off, so none stay
@@ -659,7 +659,7 @@ namespace MiraVia.Abilities.CancerBeam
                     break;
 
                 case Kind.Jump:
-                    if (p >= (Fix)0.25 && e.Step == 0)
+                    if (t >= (Fix)0.25 && e.Step == 0)
                     {
                         e.Step = 1;
                         if (e.Body != null) e.Body.velocity = e.Body.velocity + Vec2.up * (Fix)24;
@@ -673,7 +673,7 @@ namespace MiraVia.Abilities.CancerBeam
                     break;
 
                 case Kind.Scream:
-                    if (p >= (Fix)0.4 && e.Step == 0)
+                    if (t >= (Fix)0.4 && e.Step == 0)
                     {
                         e.Step = 1;
                         var at = e.P.rr.position;
@@ -691,7 +691,7 @@ namespace MiraVia.Abilities.CancerBeam
 
         private static void Clone(Ev e)
         {
-            var p = e.T;
+            var t = e.T;
             var right = e.P.rr.right;
             var extents = e.P.rr.CalcExtents();
             var radius = e.P.rr.radius;
@@ -714,16 +714,16 @@ namespace MiraVia.Abilities.CancerBeam
             }
             if (e.Chunks.Count == 0) return;
             var ghost = e.Chunks[0];
-            Fix ease = p < (Fix)0.45 ? Ease(p / (Fix)0.45) : p < (Fix)3.9 ? Fix.One : Fix.One - Ease((p - (Fix)3.9) / (Fix)0.5);
-            if (p >= (Fix)0.45 && p < (Fix)3.9 && !ghost.Solid) SetSolid(ghost, true);
-            if (p >= (Fix)3.9 && ghost.Solid) SetSolid(ghost, false);
+            Fix ease = t < (Fix)0.45 ? Ease(t / (Fix)0.45) : t < (Fix)3.9 ? Fix.One : Fix.One - Ease((t - (Fix)3.9) / (Fix)0.5);
+            if (t >= (Fix)0.45 && t < (Fix)3.9 && !ghost.Solid) SetSolid(ghost, true);
+            if (t >= (Fix)3.9 && ghost.Solid) SetSolid(ghost, false);
             Place(ghost, center + (beside - center) * ease, e.P.rr.rotation);
-            if (p >= (Fix)4.4) { e.Ended = true; }
+            if (t >= (Fix)4.4) { e.Ended = true; }
         }
 
         private static void Mouth(Ev e, Fix dt)
         {
-            var p = e.T;
+            var t = e.T;
             var at = Top(e.P);
             if (e.Victim >= 0)
             {
@@ -734,7 +734,7 @@ namespace MiraVia.Abilities.CancerBeam
                 if (who == null || !who.IsAlive || e.VictimSlime == null || e.VictimSlime.IsDestroyed) { e.Victim = -1; return; }
                 // The victim is held inside the mouth until the swallow time passes, or until 0.2
                 // s before the end. This guarantees the release below happens before End.
-                if (e.VictimT < CancerTuning.SickSwallowTime && p < e.Dur - (Fix)0.2)
+                if (e.VictimT < CancerTuning.SickSwallowTime && t < e.Dur - (Fix)0.2)
                 {
                     PlayerLocks.Hold(e.Victim, e.VictimSlime, at - Normal(e.P) * (Fix)0.6, true);
                     HiddenLook.Ensure();
@@ -751,7 +751,7 @@ namespace MiraVia.Abilities.CancerBeam
                     DebugEffect[(int)e.Kind]++;
                 }
             }
-            else if (p >= (Fix)0.5 && p <= (Fix)3.5)
+            else if (t >= (Fix)0.5 && t <= (Fix)3.5)
                 foreach (var (pl, s) in Players())
                 {
                     // Done is never cleared for this symptom, so each player is swallowed at most
@@ -772,7 +772,7 @@ namespace MiraVia.Abilities.CancerBeam
 
         private static void Burst(Ev e)
         {
-            var p = e.T;
+            var t = e.T;
             var center = e.P.rr.position;
             var right = e.P.rr.right;
             var up = e.P.rr.up;
@@ -791,7 +791,7 @@ namespace MiraVia.Abilities.CancerBeam
                 }
                 DebugEffect[(int)e.Kind]++;
             }
-            Fix ease = p < (Fix)0.35 ? Ease(p / (Fix)0.35) : p < (Fix)3.5 ? Fix.One : Fix.One - Ease((p - (Fix)3.5) / (Fix)0.6);
+            Fix ease = t < (Fix)0.35 ? Ease(t / (Fix)0.35) : t < (Fix)3.5 ? Fix.One : Fix.One - Ease((t - (Fix)3.5) / (Fix)0.6);
             for (int i = 0; i < e.Chunks.Count; i++)
             {
                 // Chunk i goes to the corners in the order upper-left, upper-right, lower-left,
@@ -800,12 +800,12 @@ namespace MiraVia.Abilities.CancerBeam
                 var sy = i < 2 ? Fix.One : -Fix.One;
                 var spot = center + right * sx * (radius * (Fix)0.9 + (Fix)0.8) + up * sy * (Fix)1.6;
                 var c = e.Chunks[i];
-                if (p >= (Fix)3.5 && c.Solid) SetSolid(c, false);
+                if (t >= (Fix)3.5 && c.Solid) SetSolid(c, false);
                 Place(c, center + (spot - center) * ease, Fix.Zero);
             }
             // The chunks are removed and the collider turned back on at 4.1 s, before the 4.5 s
             // duration ends. End also turns the collider back on in case this step never ran.
-            if (p >= (Fix)4.1 && e.Step == 1)
+            if (t >= (Fix)4.1 && e.Step == 1)
             {
                 e.Step = 2;
                 foreach (var c in e.Chunks) KillChunk(c);
@@ -851,8 +851,8 @@ namespace MiraVia.Abilities.CancerBeam
 
         private static void Eggs(Ev e, Fix dt)
         {
-            var p = e.T;
-            if (e.Step == 0 && p >= (Fix)0.3)
+            var t = e.T;
+            if (e.Step == 0 && t >= (Fix)0.3)
             {
                 e.Step = 1;
                 for (int i = 0; i < 2; i++)
@@ -863,7 +863,7 @@ namespace MiraVia.Abilities.CancerBeam
             }
             // The eggs hatch together at 2.3 s. The first hop comes after 0.2 s, then one every
             // 0.55 s.
-            if (e.Step == 1 && p >= (Fix)2.3) { e.Step = 2; foreach (var d in e.Drops) { d.Egg = false; d.Critter = true; d.Timer = (Fix)0.2; } DebugEffect[(int)e.Kind]++; }
+            if (e.Step == 1 && t >= (Fix)2.3) { e.Step = 2; foreach (var d in e.Drops) { d.Egg = false; d.Critter = true; d.Timer = (Fix)0.2; } DebugEffect[(int)e.Kind]++; }
             if (e.Step < 2) return;
             foreach (var d in e.Drops)
             {
@@ -876,7 +876,7 @@ namespace MiraVia.Abilities.CancerBeam
                     // A critter hops toward the nearest other player within 25 units. With no
                     // target it hops in the event's direction, and it hops higher when the target
                     // is more than 1.5 units above it.
-                    var fx = nearest != null ? (Fix)Fix.Sign(nearest.Position.x - d.Pos.x) : e.Sign;
+                    var fx = nearest != null ? Fix.Sign(nearest.Position.x - d.Pos.x) : e.Sign;
                     var fy = nearest != null && nearest.Position.y > d.Pos.y + (Fix)1.5 ? (Fix)13 : (Fix)9;
                     d.Vel = new Vec2(fx * (Fix)7, fy);
                 }
@@ -943,8 +943,8 @@ namespace MiraVia.Abilities.CancerBeam
 
         private static void Teleport(Ev e)
         {
-            var p = e.T;
-            if (e.Step == 0 && p >= (Fix)0.3)
+            var t = e.T;
+            if (e.Step == 0 && t >= (Fix)0.3)
             {
                 e.Step = 1;
                 var extents = e.P.rr.CalcExtents();
@@ -957,9 +957,9 @@ namespace MiraVia.Abilities.CancerBeam
                 for (int k = 0; k < spots.Length; k++)
                 {
                     var off = spots[(start + k) % spots.Length];
-                    if (!Clear(e.P, e.P.rr.position + off, w, h)) continue;
+                    if (!IsClear(e.P, e.P.rr.position + off, w, h)) continue;
                     e.Offset = off;
-                    Jump(e, off);
+                    ShiftBy(e, off);
                     DebugEffect[(int)e.Kind]++;
                     break;
                 }
@@ -969,10 +969,10 @@ namespace MiraVia.Abilities.CancerBeam
             }
             // Offset is zeroed after the jump back, so End does not apply the return a second
             // time.
-            if (e.Step == 1 && p >= (Fix)4.4) { e.Step = 2; Jump(e, -e.Offset); e.Offset = Vec2.zero; }
+            if (e.Step == 1 && t >= (Fix)4.4) { e.Step = 2; ShiftBy(e, -e.Offset); e.Offset = Vec2.zero; }
         }
 
-        private static void Jump(Ev e, Vec2 off)
+        private static void ShiftBy(Ev e, Vec2 off)
         {
             // Velocity is zeroed so the body does not carry momentum into the new spot.
             if (e.Body != null) { e.Body.position = e.Body.position + off; e.Body.velocity = Vec2.zero; }
@@ -982,7 +982,7 @@ namespace MiraVia.Abilities.CancerBeam
             if (e.Av != null && e.Av.HomeIsMovable) e.Av.HomePosition = e.Av.HomePosition + off;
         }
 
-        private static bool Clear(StickyRoundedRectangle self, Vec2 c, Fix w, Fix h)
+        private static bool IsClear(StickyRoundedRectangle self, Vec2 c, Fix w, Fix h)
         {
             var ents = DetPhysics.Get();
             // Samples a 3x3 grid over the platform's extent at the target. The spot fails if any
@@ -1000,7 +1000,7 @@ namespace MiraVia.Abilities.CancerBeam
 
         private static void Roots(Ev e)
         {
-            var p = e.T;
+            var t = e.T;
             if (e.Step == 0)
             {
                 e.Step = 1;
@@ -1027,7 +1027,7 @@ namespace MiraVia.Abilities.CancerBeam
                 return;
             }
             if (e.Other == null || e.Other.IsDestroyed) { e.Ended = true; return; }
-            if (e.Step == 1 && p >= (Fix)1.1)
+            if (e.Step == 1 && t >= (Fix)1.1)
             {
                 e.Step = 2;
                 var d = e.RootB - e.RootA;
@@ -1042,7 +1042,7 @@ namespace MiraVia.Abilities.CancerBeam
                 var c = e.Chunks[0];
                 // It stops being solid 0.6 s before the end, so riders are dropped off before it
                 // is destroyed.
-                if (p >= e.Dur - (Fix)0.6 && c.Solid) SetSolid(c, false);
+                if (t >= e.Dur - (Fix)0.6 && c.Solid) SetSolid(c, false);
                 Place(c, c.Pos, c.Rot);
             }
         }
@@ -1070,7 +1070,7 @@ namespace MiraVia.Abilities.CancerBeam
                         e.P.rr.enabled = true;
                         break;
                     case Kind.Teleport:
-                        if (e.Offset != Vec2.zero) Jump(e, -e.Offset);
+                        if (e.Offset != Vec2.zero) ShiftBy(e, -e.Offset);
                         break;
                 }
                 if (e.HomeShift != Vec2.zero) MoveHome(e, Vec2.zero);

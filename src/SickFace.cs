@@ -14,10 +14,10 @@ namespace MiraVia.Abilities.CancerBeam
         private SickPlatformLook look;
         private int layer;
         /// <summary>
-        /// The mask spans F to F+3; glow, core and ring use F+1 to F+3, so all three sort inside
-        /// it.
+        /// The mask spans baseOrder to baseOrder+3; glow, core and ring use baseOrder+1 to
+        /// baseOrder+3, so all three sort inside it.
         /// </summary>
-        private int F;            // base sort order of the glow's pieces
+        private int baseOrder;    // base sort order of the glow's pieces
         private bool masked;      // the platform is a simple sprite: the glow draws inside its mask
 
         private SpriteMask mask;
@@ -28,7 +28,7 @@ namespace MiraVia.Abilities.CancerBeam
 
         private float heal = -1f; // how long it has been healing; <0 while it's infected
         private float excite;     // its excitement, settling
-        private float tExcite;
+        private float targetExcite;
         private float exprTime = -10f;  // when it last got an expression
         private float hide;             // how much of it's hidden
         private float hideTime = -10f;
@@ -42,7 +42,7 @@ namespace MiraVia.Abilities.CancerBeam
             var f = head.AddComponent<SickFace>();
             f.look = look; f.platform = platform; f.ren = ren;
             // Six orders above hi keeps the glow's pieces in front of the platform's own sorting.
-            f.layer = layer; f.F = hi + 6;
+            f.layer = layer; f.baseOrder = hi + 6;
             // The mask lives under the platform's look, so it moves with it.
             f.Setup(look.transform);
             return f;
@@ -65,16 +65,16 @@ namespace MiraVia.Abilities.CancerBeam
                 // Covers the glow, core and ring sort orders.
                 mask.frontSortingLayerID = layer;
                 mask.backSortingLayerID = layer;
-                mask.backSortingOrder = F;
-                mask.frontSortingOrder = F + 3;
+                mask.backSortingOrder = baseOrder;
+                mask.frontSortingOrder = baseOrder + 3;
                 // Flipped the same way as the platform's sprite.
                 m.transform.localScale = new Vector3(
                     ren.flipX ? -1f : 1f, ren.flipY ? -1f : 1f, 1f);
             }
 
-            glow = Make("Glow", F + 1);
-            core = Make("Core", F + 2);
-            ring = Make("Pulse", F + 3);
+            glow = Make("Glow", baseOrder + 1);
+            core = Make("Core", baseOrder + 2);
+            ring = Make("Pulse", baseOrder + 3);
             ring.sprite = CancerArt.BoldRing;
         }
 
@@ -99,7 +99,7 @@ namespace MiraVia.Abilities.CancerBeam
         {
             // Strongest of three cues: wide gives 1, a fully open mouth 0.8, mood plus or minus 1
             // gives 0.5.
-            tExcite = Mathf.Clamp01(Mathf.Max(
+            targetExcite = Mathf.Clamp01(Mathf.Max(
                 wide ? 1f : 0f, mouthOpen * 0.8f, Mathf.Abs(moodValue) * 0.5f));
             exprTime = Time.time;
         }
@@ -154,7 +154,7 @@ namespace MiraVia.Abilities.CancerBeam
             }
             // The target holds only for 0.15 s after each Express, so excitement fades unless it
             // keeps being refreshed.
-            excite = Mathf.MoveTowards(excite, Time.time - exprTime < 0.15f ? tExcite : 0f, dt * 1.5f);
+            excite = Mathf.MoveTowards(excite, Time.time - exprTime < 0.15f ? targetExcite : 0f, dt * 1.5f);
             hide = Mathf.MoveTowards(hide, Time.time - hideTime < 0.15f ? 1f : 0f, dt / 0.25f);
 
             float breath = look.BreathLevel;

@@ -179,16 +179,16 @@ internal sealed class SickPlatformLook : MonoBehaviour
         var px = new Color32[tw * th];
         float hw = w * 0.5f, hh = h * 0.5f;
         // The corner radius is capped at half the shorter side.
-        float rr = Mathf.Min(r, Mathf.Min(hw, hh));
+        float corner = Mathf.Min(r, Mathf.Min(hw, hh));
         for (int y = 0; y < th; y++)
             for (int x = 0; x < tw; x++)
             {
                 float dx = (x + 0.5f - tw * 0.5f) / ppu;
                 float dy = (y + 0.5f - th * 0.5f) / ppu;
-                float qx = Mathf.Abs(dx) - (hw - rr), qy = Mathf.Abs(dy) - (hh - rr);
+                float qx = Mathf.Abs(dx) - (hw - corner), qy = Mathf.Abs(dy) - (hh - corner);
                 // Signed distance to the rounded rectangle: negative inside, zero on the edge.
                 float d = new Vector2(Mathf.Max(qx, 0f), Mathf.Max(qy, 0f)).magnitude
-                    + Mathf.Min(Mathf.Max(qx, qy), 0f) - rr;
+                    + Mathf.Min(Mathf.Max(qx, qy), 0f) - corner;
                 // Gives about one pixel of soft edge. For example, d = 0 gives alpha 0.5, and one
                 // pixel inside gives 1.
                 float alpha = Mathf.Clamp01(0.5f - d * ppu);
@@ -308,11 +308,11 @@ internal sealed class SickPlatformLook : MonoBehaviour
         if (!scaled || ps != applied) baseScale = ps;
         // Nefes alınca şişiyor, kalp darbesinde bir kez daha kasılıyor;
         // kasılma yatayda daralıp dikeyde uzuyor.
-        float e = 1f + ((b - 0.35f) * 0.10f + Beat * 0.075f) * fade;
+        float swell = 1f + ((b - 0.35f) * 0.10f + Beat * 0.075f) * fade;
         float con = Convulse * 0.08f * Mathf.Sin(t * 27f) * fade;
         applied = new Vector3(
-            baseScale.x * (1f + (e - 1f) * 0.6f) * Morph.x * (1f - con),
-            baseScale.y * e * Morph.y * (1f + con * 1.4f),
+            baseScale.x * (1f + (swell - 1f) * 0.6f) * Morph.x * (1f - con),
+            baseScale.y * swell * Morph.y * (1f + con * 1.4f),
             baseScale.z);
         platform.transform.localScale = applied;
         scaled = true;

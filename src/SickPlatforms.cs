@@ -78,50 +78,50 @@ namespace MiraVia.Abilities.CancerBeam
             onSick.Clear();
             if (list.Count == 0) return;
 
-            bool dead = GameTime.IsTimeStopped();
+            bool timeStopped = GameTime.IsTimeStopped();
 
             // Walks backwards so RemoveAt doesn't skip the entry that slides into the freed slot.
             for (int i = list.Count - 1; i >= 0; i--)
             {
-                var face = list[i];
-                var p = face.Platform;
+                var sick = list[i];
+                var p = sick.Platform;
 
                 // A destroyed or inactive platform is dropped at once, whatever life it had left.
                 if (p == null || p.IsDestroyed || !p.gameObject.activeInHierarchy)
                 {
                     EndFor(p);
-                    face.Look?.Heal();
+                    sick.Look?.Heal();
                     list.RemoveAt(i);
                     continue;
                 }
 
                 // Nothing counts down while time is stopped.
-                if (!dead)
+                if (!timeStopped)
                 {
-                    face.Life -= dt;
-                    face.NextEvent -= dt;
+                    sick.Life -= dt;
+                    sick.NextEvent -= dt;
                 }
 
-                if (face.Life <= Fix.Zero)
+                if (sick.Life <= Fix.Zero)
                 {
                     EndFor(p);
-                    face.Look?.Heal();
+                    sick.Look?.Heal();
                     list.RemoveAt(i);
                     continue;
                 }
 
                 // Events wait while time is stopped, while the platform is busy with one, or while
                 // debug events are off.
-                if (dead || face.NextEvent > Fix.Zero || Busy(p) || DebugNoEvents)
+                if (timeStopped || sick.NextEvent > Fix.Zero || Busy(p) || DebugNoEvents)
                     continue;
 
-                Fix len = StartRandom(face);
+                Fix len = StartRandom(sick);
                 // The next countdown starts only after this event's length has run out.
-                face.NextEvent = len + CancerRandom.Range(
+                sick.NextEvent = len + CancerRandom.Range(
                     CancerTuning.SickEventGapMin, CancerTuning.SickEventGapMax);
                 // Life is stretched so the platform outlives its event by at least half a second;
                 // an event never gets cut off by expiry.
-                face.Life = Fix.Max(face.Life, len + Fix.Half);
+                sick.Life = Fix.Max(sick.Life, len + Fix.Half);
             }
 
             foreach (var q in PlayerHandler.Get().PlayerList())
@@ -133,15 +133,15 @@ namespace MiraVia.Abilities.CancerBeam
                     continue;
 
                 var ground = sc.playerPhysics.getAttachedGround();
-                var face = ground != null ? Find(ground) : null;
-                if (face == null) continue;
+                var sick = ground != null ? Find(ground) : null;
+                if (sick == null) continue;
 
                 // Counted as on a sick platform even when it's sleeping, so the slowdown applies
                 // without exposure.
                 onSick.Add(q.Id);
                 // A sleeping platform doesn't expose whoever is on it.
                 if (!Sleeping(ground))
-                    Exposure.Expose(q.Id, face.Owner, CancerTuning.SickExposureRate,
+                    Exposure.Expose(q.Id, sick.Owner, CancerTuning.SickExposureRate,
                         Exposure.Source.Sick);
             }
         }
