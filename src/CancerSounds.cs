@@ -469,7 +469,7 @@ namespace MiraVia.Abilities.CancerBeam
             float[] s = new float[n];
             // Each phase has its own filter state, so the exhale does not inherit the inhale's
             // filter memory.
-            Filt low = new Filt(), breath = new Filt();
+            Filt low = new Filt(), exhale = new Filt();
             float phase = 0f;
             for (int i = 0; i < n; i++)
             {
@@ -493,7 +493,7 @@ namespace MiraVia.Abilities.CancerBeam
                     float k = (t - 1.4f) / 1.4f;
                     float env = Mathf.Sin(k * Mathf.PI) * (1f - 0.3f * k);
                     phase += 2f * Mathf.PI * (62f + 10f * Mathf.Sin(t * 9f)) / 44100f;
-                    float air = breath.Low(raw, 0.06f);
+                    float air = exhale.Low(raw, 0.06f);
                     // About 0.08% of samples get a crackle spike, around 49 across the 1.4 s
                     // exhale.
                     float crackle = r.NextDouble() < 0.0008 ? 1.5f : 0f;
@@ -879,7 +879,7 @@ namespace MiraVia.Abilities.CancerBeam
             public float Saw(float freq) { ph += freq / 44100f; return (ph - Mathf.Floor(ph)) * 2f - 1f; }
         }
 
-        private static bool extra2;
+        private static bool extra2Loaded;
         private static AudioClip zap, crackle, hiccup, sneeze, cough, thump, scream, snore,
             boing, gulp, spit, shing, whirr, crackEgg, squeak, step, flap, teleport,
             ghost, retch, inflate, pfft, quake;
@@ -887,9 +887,9 @@ namespace MiraVia.Abilities.CancerBeam
 
         private static void LoadExtra2()
         {
-            if (extra2) { return; }
+            if (extra2Loaded) { return; }
             // Set before building, so a failure part way through is never retried.
-            extra2 = true;
+            extra2Loaded = true;
             Osc o1 = new Osc();
             zap = Synth("Cancer_Zap", 0.35f, 41, (t, k, noise) =>
             {
@@ -925,9 +925,9 @@ namespace MiraVia.Abilities.CancerBeam
                     float phase = t < 0.35f ? t / 0.35f : (t - 0.4f) / 0.45f;
                     // A 50 ms silence gap between the two inhale phases, 0.35 s to 0.4 s.
                     if (t >= 0.35f && t < 0.4f) { return 0f; }
-                    float bony = f4.Low(noise, 0.15f) * 1.6f;
-                    float ds2 = o4.Sin(220f + 120f * phase + (t > 0.4f ? 60f : 0f)) * 0.3f;
-                    return (bony + ds2) * Mathf.Sin(Mathf.Clamp01(phase) * Mathf.PI) * 0.8f;
+                    float air = f4.Low(noise, 0.15f) * 1.6f;
+                    float tone = o4.Sin(220f + 120f * phase + (t > 0.4f ? 60f : 0f)) * 0.3f;
+                    return (air + tone) * Mathf.Sin(Mathf.Clamp01(phase) * Mathf.PI) * 0.8f;
                 }
                 float tf = t - 0.85f;
                 return (noise * 0.9f * Mathf.Exp(-tf * 6f) + o4.Sin(180f - tf * 120f) * 0.4f * Mathf.Exp(-tf * 9f))

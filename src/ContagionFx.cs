@@ -53,9 +53,9 @@ namespace MiraVia.Abilities.CancerBeam
             // Ring chance rises from 25% at zero exposure to 60% at full.
             if (VisualRandom.Range(0f, 1f) < 0.25f + 0.35f * prog)
             {
-                var link = Debris.Spawn(CancerArt.Ring, to, Mathf.Lerp(2.8f, 1.6f, prog),
+                var ring = Debris.Spawn(CancerArt.Ring, to, Mathf.Lerp(2.8f, 1.6f, prog),
                     new Color(0.55f, 1f, 0.30f, 0.35f + 0.45f * prog), layer, 30);
-                link.Growth = -1.6f; link.MaxLife = 0.35f; link.FadeIn = 0.10f;
+                ring.Growth = -1.6f; ring.MaxLife = 0.35f; ring.FadeIn = 0.10f;
             }
             if (VisualRandom.Range(0f, 1f) < 0.05f) CancerSounds.Bubble(0.25f + 0.35f * prog);
         }

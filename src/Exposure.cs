@@ -18,9 +18,9 @@ namespace MiraVia.Abilities.CancerBeam
 
         public static readonly Fix Need = (Fix)3;
         /// <summary>
-        /// Decays at 1.5 per second when not exposed, so a full Need of 3 fades in 2 s.
+        /// Decays at 1.5 per second when not exposed, so a full Need fades in 2 s.
         /// </summary>
-        private static readonly Fix Decay = (Fix)3 / (Fix)2;
+        private static readonly Fix Decay = Need / (Fix)2;
 
         private sealed class Rec
         {

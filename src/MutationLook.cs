@@ -361,10 +361,10 @@ namespace MiraVia.Abilities.CancerBeam
                     if (signMat != null && signMat.HasProperty(CenterId))
                     {
                         // Circular fill around the icon's own centre within its texture.
-                        Vector2 c = icon.textureRect.center;
+                        Vector2 center = icon.textureRect.center;
                         // The centre is passed as a 0..1 texture coordinate. For example, a rect
                         // centred at (96, 32) in a 128x64 texture gives (0.75, 0.5).
-                        signMat.SetVector(CenterId, new Vector4(c.x / icon.texture.width, c.y / icon.texture.height, 0f, 0f));
+                        signMat.SetVector(CenterId, new Vector4(center.x / icon.texture.width, center.y / icon.texture.height, 0f, 0f));
                     }
                 }
                 catch (System.Exception e)
@@ -765,8 +765,7 @@ namespace MiraVia.Abilities.CancerBeam
             flash = Mathf.Max(0f, flash - dt * 2.5f);
 
             float p = c.Progress;
-            double remaining = c.Remaining;
-            float rem = Mathf.Max(0f, (float)remaining);
+            float rem = Mathf.Max(0f, (float)c.Remaining);
             // Compares the raw Remaining, not the clamped copy.
             bool dying = c.Remaining < CancerTuning.DyingTime;
             // The beat runs at 5 rad/s, or 14 rad/s when dying, with values in 0..1.
@@ -862,11 +861,11 @@ namespace MiraVia.Abilities.CancerBeam
                 }
 
                 // Close to the end the beat is faster, and the lumps tremble too.
-                float beatFast = 1f + (dying ? 0.16f : 0.06f) * Mathf.Sin(t * (dying ? 22f : 4f) + tu.Phase);
+                float throb = 1f + (dying ? 0.16f : 0.06f) * Mathf.Sin(t * (dying ? 22f : 4f) + tu.Phase);
                 // While fading in, the lump swells up to 1.3x at show 0.5 and settles back to 1x
                 // at show 1.
                 float pop = show < 1f ? 1f + 0.3f * Mathf.Sin(show * Mathf.PI) : 1f;   // swells, settles
-                float sz = surface * tu.Size * (0.6f + 0.6f * p) * show * beatFast * pop;
+                float sz = surface * tu.Size * (0.6f + 0.6f * p) * show * throb * pop;
                 Vector2 trem = dying ? VisualRandom.InsideUnitCircle() * surface * 0.04f : Vector2.zero;
                 Vector2 dir = new Vector2(Mathf.Cos(tu.Angle), Mathf.Sin(tu.Angle));
                 // Only the part of the jiggle along the lump's radius stretches it. The clamp
@@ -922,9 +921,9 @@ namespace MiraVia.Abilities.CancerBeam
                 }
             }
 
-            // ph is the remaining fraction from 1 down to 0, so the ring empties as time runs out.
-            // A zero Total would give NaN here.
-            float ph = Mathf.Clamp01((float)(c.Remaining / c.Total));
+            // fill is the remaining fraction from 1 down to 0, so the ring empties as time runs out.
+            // A zero Total would divide by zero here.
+            float fill = Mathf.Clamp01((float)(c.Remaining / c.Total));
             // Ring colour goes from green to red over the second half.
             Color ringColor = Color.Lerp(new Color(0.55f, 1f, 0.25f, 1f), new Color(1f, 0.15f, 0.1f, 1f), Mathf.Clamp01((p - 0.5f) * 2f));
             // While dying, the blink is red for 40% of each quarter-second.
@@ -938,7 +937,7 @@ namespace MiraVia.Abilities.CancerBeam
 
             if (signShader)
             {
-                signMat.SetFloat(PercentId, ph);
+                signMat.SetFloat(PercentId, fill);
                 if (signMat.HasProperty(CircleId))
                 {
                     signMat.SetColor(CircleId, ringColor);

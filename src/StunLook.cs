@@ -54,8 +54,8 @@ namespace MiraVia.Abilities.CancerBeam
             }
             t += Time.deltaTime;
             // Sits higher above bigger players but never lower than for scale 1.
-            float size = 1.5f * Mathf.Max(1f, (float)player.Scale);
-            transform.position = (Vector2)player.Position + new Vector2(0f, size);
+            float lift = 1.5f * Mathf.Max(1f, (float)player.Scale);
+            transform.position = (Vector2)player.Position + new Vector2(0f, lift);
 
             float spriteWidth = IceArt.Glow.bounds.size.x;
             for (int i = 0; i < stars.Length; i++)
