@@ -61,14 +61,14 @@ internal sealed class AcidDrillFx : MonoBehaviour
             vapour.FadeStart = 0.2f;
 
             // Fizzing specks thrown up in a spray against the direction of drilling.
-            var spec = Debris.Spawn(CancerArt.Dot, exit + VisualRandom.InsideUnitCircle() * rad * 0.6f,
-                                    VisualRandom.Range(0.12f, 0.26f),
-                                    VisualRandom.Range(0f, 1f) < 0.6f ? CancerArt.Toxic : new Color(0.95f, 1f, 0.6f, 1f),
-                                    layer, 25);
-            spec.Velocity = (-d + VisualRandom.InsideUnitCircle()) * VisualRandom.Range(2f, 5f);
-            spec.Gravity = 14f;
-            spec.MaxLife = VisualRandom.Range(0.3f, 0.6f);
-            spec.PopIn = 0.1f;
+            var speck = Debris.Spawn(CancerArt.Dot, exit + VisualRandom.InsideUnitCircle() * rad * 0.6f,
+                                     VisualRandom.Range(0.12f, 0.26f),
+                                     VisualRandom.Range(0f, 1f) < 0.6f ? CancerArt.Toxic : new Color(0.95f, 1f, 0.6f, 1f),
+                                     layer, 25);
+            speck.Velocity = (-d + VisualRandom.InsideUnitCircle()) * VisualRandom.Range(2f, 5f);
+            speck.Gravity = 14f;
+            speck.MaxLife = VisualRandom.Range(0.3f, 0.6f);
+            speck.PopIn = 0.1f;
 
             // Now and then a drip of acid falling from the entry.
             if (VisualRandom.Range(0f, 1f) < 0.3f)

@@ -44,8 +44,7 @@ namespace MiraVia.Abilities.CancerBeam
             // the FlammableSmoke branch below.
             if (grenade != null || ge != null || sge != null)
             {
-                bool smoke = sge != null;
-                Mark(go, smoke ? RadioactiveMark.Kind.SmokeBomb : RadioactiveMark.Kind.DirtyBomb, owner);
+                Mark(go, sge != null ? RadioactiveMark.Kind.SmokeBomb : RadioactiveMark.Kind.DirtyBomb, owner);
                 DebugDirtyBombs++;
                 return true;
             }
@@ -88,20 +87,20 @@ namespace MiraVia.Abilities.CancerBeam
             BlackHole hole = go.GetComponent<BlackHole>();
             if (hole != null)
             {
-                FixTransform hosted = go.GetComponent<FixTransform>();
+                FixTransform ft = go.GetComponent<FixTransform>();
                 // Black holes are marked directly, without Mark, so they get no RadioactiveLook;
                 // the mark still makes later scans and touches skip them.
                 go.AddComponent<RadioactiveMark>().Set(RadioactiveMark.Kind.BlackHole, owner);
                 DebugHoles++;
                 if (WhiteHoles.IsWhite(hole))
                 {
-                    WhiteHoles.Awaken(hosted != null ? hosted.position : Vec2.zero, owner, hosted);
+                    WhiteHoles.Awaken(ft != null ? ft.position : Vec2.zero, owner, ft);
                     return true;
                 }
                 // Skips a second zone when the hole is already being followed, for example after a
                 // white hole awakening.
-                if (hosted != null && !RadZones.IsFollowing(hosted))
-                    RadZones.Follow(RadZones.Kind.BlackHole, hosted, Fix.Zero, Fix.Zero, owner,
+                if (ft != null && !RadZones.IsFollowing(ft))
+                    RadZones.Follow(RadZones.Kind.BlackHole, ft, Fix.Zero, Fix.Zero, owner,
                         hole.dCircle, CancerTuning.BlackHoleZoneScale);
                 Supernovas.Start(hole, owner);
                 return true;
@@ -310,10 +309,10 @@ namespace MiraVia.Abilities.CancerBeam
         {
             Explosion prefab = ExplosionPrefab();
             if (prefab == null) return;
-            Explosion sfx = FixTransform.InstantiateFixed(prefab, at);
-            IPhysicsCollider col = sfx.GetComponent<IPhysicsCollider>();
+            Explosion explosion = FixTransform.InstantiateFixed(prefab, at);
+            IPhysicsCollider col = explosion.GetComponent<IPhysicsCollider>();
             if (col != null) col.Scale = scale;
-            sfx.PlayerOwnerId = owner;
+            explosion.PlayerOwnerId = owner;
             DebugBlasts++;
             CancerSounds.RadBlast();
         }

@@ -35,13 +35,13 @@ namespace MiraVia.Abilities.CancerBeam
             PhysicsBodyList<RoundedRect> rects = phys.roundedRects;
             for (int i = 0; i < rects.Length; i++)
             {
-                FixTransform fx = rects.physicsParents[i].fixTrans;
+                FixTransform ft = rects.physicsParents[i].fixTrans;
                 // Destroyed or inactive platforms are skipped so the crater never lands on
                 // something already gone or hidden.
-                if (fx == null || fx.IsDestroyed ||
-                    !fx.gameObject.activeInHierarchy)
+                if (ft == null || ft.IsDestroyed ||
+                    !ft.gameObject.activeInHierarchy)
                     continue;
-                StickyRoundedRectangle s = fx.gameObject
+                StickyRoundedRectangle s = ft.gameObject
                     .GetComponent<StickyRoundedRectangle>();
                 // Boulders are excluded, and so is any platform without a rounded rect to carve.
                 if (s == null || s.IsDestroyed || s.rr == null ||
@@ -67,18 +67,18 @@ namespace MiraVia.Abilities.CancerBeam
             n = mag > (Fix)0.15 ? n / mag : -best.currentNormal(bestP);
             // Example: scale 2 gives a hole radius of 1.3 * 2 = 2.6, a stain radius of 3.9, and
             // both last PierceHoleLife seconds.
-            Fix carve = CancerTuning.CraterRadius *
+            Fix holeRadius = CancerTuning.CraterRadius *
                 Fix.Max(Fix.One, scale);
             // The carve starts 0.3 units outside the surface along the inward direction so the
             // hole opens at the surface rather than just beneath it.
-            ToxicTunnels.Tunnel stamp = ToxicTunnels.Carve(best, bestP - n * (Fix)0.3, n, carve);
-            RadZones.Stain(best, bestP, owner, carve * (Fix)1.5, CancerTuning.PierceHoleLife);
+            ToxicTunnels.Tunnel stamp = ToxicTunnels.Carve(best, bestP - n * (Fix)0.3, n, holeRadius);
+            RadZones.Stain(best, bestP, owner, holeRadius * (Fix)1.5, CancerTuning.PierceHoleLife);
             DebugCraters++;
             // The exit point sits one tunnel thickness past the entry, so the look spans the full
             // depth of the carved hole.
             CraterLook.Create(best, (UnityEngine.Vector2)bestP,
                 (UnityEngine.Vector2)(bestP + n * stamp.Thickness),
-                (UnityEngine.Vector2)n, (float)carve,
+                (UnityEngine.Vector2)n, (float)holeRadius,
                 (float)CancerTuning.PierceHoleLife);
             return true;
         }
@@ -201,8 +201,7 @@ namespace MiraVia.Abilities.CancerBeam
             // Glow-based parts divide by the glow sprite's width so their size is set in world
             // units; the rim ring is scaled directly.
             float bb = IceArt.Glow.bounds.size.x;
-            // 57.29578 converts radians to degrees for the Euler rotation.
-            float rot = UnityEngine.Mathf.Atan2(dir.y, dir.x) * 57.29578f;
+            float rot = UnityEngine.Mathf.Atan2(dir.y, dir.x) * UnityEngine.Mathf.Rad2Deg;
             rim.transform.position = entry;
             rim.transform.rotation = UnityEngine.Quaternion.Euler(0f, 0f, rot);
             // A thin, elongated scorch slit at the mouth.

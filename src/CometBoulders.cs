@@ -74,8 +74,7 @@ namespace MiraVia.Abilities.CancerBeam
         /// </summary>
         private static Comet Find(Boulder b)
         {
-            var c = default(Comet);
-            for (var i = 0; i < comets.Count; i++) { c = comets[i]; if (c.Boulder == b) return c; }
+            for (var i = 0; i < comets.Count; i++) { var c = comets[i]; if (c.Boulder == b) return c; }
             return null;
         }
 
@@ -249,14 +248,14 @@ namespace MiraVia.Abilities.CancerBeam
     {
         private static void Postfix(Boulder __instance)
         {
-            var owner = MiraVia.Abilities.CancerBeam.Patch_Macho_Comet.Thrower;
+            var owner = Patch_Macho_Comet.Thrower;
             // Only drops inside a Macho throw by a currently infected player become comets.
             if (owner < 0 || !Radiation.Any || __instance == null)
                 return;
             if (Radiation.Find(owner) == null)
                 return;
             CometBoulders.Make(__instance, owner);
-            MiraVia.Abilities.CancerBeam.Patch_Macho_Comet.Made = __instance;
+            Patch_Macho_Comet.Made = __instance;
         }
     }
 
@@ -270,8 +269,8 @@ namespace MiraVia.Abilities.CancerBeam
         private SpriteRenderer aura, flame, flameCore;  // aura + iki katmanlı roket ateşi
         private AudioSource roar;                        // itki döngü sesi
         private float t;
-        private float trail;
-        private float puff;
+        private float trailTimer;
+        private float puffTimer;
         private Vector3 last;
         public float Thrust;                  // 1 → 0 kalan itki oranı
         public Vector2 ThrustDir = Vector2.right;
@@ -422,12 +421,12 @@ namespace MiraVia.Abilities.CancerBeam
             if (power <= 0f)
                 return;
 
-            trail -= dt;
+            trailTimer -= dt;
             // Accumulator spawns one trail puff per 0.012 s regardless of frame rate, so a slow
             // frame spawns several.
-            while (trail <= 0f)
+            while (trailTimer <= 0f)
             {
-                trail += 0.012f;
+                trailTimer += 0.012f;
                 var at = c - dir * size * 0.4f + MiraVia.Abilities.FreezeRay.VisualRandom.InsideUnitCircle() * size * 0.25f;
                 var roll = MiraVia.Abilities.FreezeRay.VisualRandom.Range(0f, 1f);
                 var col = roll < 0.3f ? new Color(0.95f, 1f, 0.9f, 0.7f)
@@ -443,11 +442,11 @@ namespace MiraVia.Abilities.CancerBeam
             // iz parıltısı
             if (MiraVia.Abilities.FreezeRay.VisualRandom.Range(0f, 1f) < dt * 25f)
             {
-                var tick = MiraVia.Abilities.FreezeRay.Debris.Spawn(CancerArt.Dot, c, 0.35f,
+                var glint = MiraVia.Abilities.FreezeRay.Debris.Spawn(CancerArt.Dot, c, 0.35f,
                     new Color(0.6f, 0.9f, 1f, 0.9f), Layer, 1);
-                tick.Velocity = -dir * speed * 0.9f;
-                tick.MaxLife = 0.35f;
-                tick.Stretch = true;
+                glint.Velocity = -dir * speed * 0.9f;
+                glint.MaxLife = 0.35f;
+                glint.Stretch = true;
             }
             // kıvılcımlar
             if (MiraVia.Abilities.FreezeRay.VisualRandom.Range(0f, 1f) < dt * 30f)
@@ -497,11 +496,11 @@ namespace MiraVia.Abilities.CancerBeam
             flameCore.transform.localScale = new Vector3(len * 0.55f / unit, size * 0.35f / unit, 1f);
             flameCore.color = new Color(0.95f, 1f, 0.9f, 0.95f);
 
-            puff -= dt;
+            puffTimer -= dt;
             // Same frame-rate-independent accumulator as the trail, one puff every 0.025 s.
-            while (puff <= 0f)
+            while (puffTimer <= 0f)
             {
-                puff += 0.025f;
+                puffTimer += 0.025f;
                 var c2 = c - d * (size * 0.5f + len) + MiraVia.Abilities.FreezeRay.VisualRandom.InsideUnitCircle() * (size * 0.2f);
                 var ember = MiraVia.Abilities.FreezeRay.Debris.Spawn(MiraVia.Abilities.FreezeRay.IceArt.Glow, c2,
                     size * MiraVia.Abilities.FreezeRay.VisualRandom.Range(0.5f, 0.9f),

@@ -59,9 +59,9 @@ namespace MiraVia.Abilities.CancerBeam
             }
             l.whirr = CancerSounds.StartWhirr();
             // one clean popping ring at the engine
-            var flip = Debris.Spawn(CancerArt.BoldRing, e.transform.position, 3f, Color.white, fx, 22);
-            flip.Growth = 3f;
-            flip.MaxLife = 0.35f;
+            var ring = Debris.Spawn(CancerArt.BoldRing, e.transform.position, 3f, Color.white, fx, 22);
+            ring.Growth = 3f;
+            ring.MaxLife = 0.35f;
             return l;
         }
 
@@ -117,7 +117,7 @@ namespace MiraVia.Abilities.CancerBeam
 
             float circ = (float)srr.Circumference();
             float ePos = (float)engine.LocalPlatformPosition;
-            Vector2 ePt = srr.transform.position;
+            Vector2 ringCenter = srr.transform.position;
             float gw = IceArt.Glow.bounds.size.x;
 
             for (int i = 0; i < 3; i++)
@@ -153,8 +153,8 @@ namespace MiraVia.Abilities.CancerBeam
                 flames[i].color = new Color(0.55f, 1f, 0.35f, 0.85f * fade);
 
                 // a green blur spins around the ring's centre
-                float d = Vector2.Distance(ePt, p) * 2.1f;
-                blurs[i].transform.position = ePt;
+                float d = Vector2.Distance(ringCenter, p) * 2.1f;
+                blurs[i].transform.position = ringCenter;
                 // At Spin 1 the blur turns 900 degrees per second. The three blurs are offset by
                 // 120 degrees.
                 blurs[i].transform.rotation = Quaternion.Euler(0, 0, turn + i * 120f);
@@ -170,8 +170,8 @@ namespace MiraVia.Abilities.CancerBeam
                 sparkTimer = 0.03f;
                 float edge = VisualRandom.Range(0f, circ);
                 Vector2 p = (Vector2)srr.PositionFromLocalPlayerPos((Fix)edge, Fix.Zero);
-                Vector2 tan = p - ePt;
-                Vector2 spark = new Vector2(-tan.y, tan.x).normalized; // along the spin
+                Vector2 radial = p - ringCenter;
+                Vector2 spark = new Vector2(-radial.y, radial.x).normalized; // along the spin
                 var s = Debris.Spawn(CancerArt.Dot, p, 0.2f, CancerArt.Core,
                     SortingLayer.NameToID("explosion"), 21);
                 s.Velocity = spark * 14f * Spin;

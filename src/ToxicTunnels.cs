@@ -302,7 +302,7 @@ namespace MiraVia.Abilities.CancerBeam
         private static void ReleaseArrow(Tunnel t, bool through)
         {
             foreach (MonoBehaviour mb in t.ArrowColliders)
-                if (mb != null && mb) mb.enabled = true;
+                if (mb != null) mb.enabled = true;
             // Only a full pass-through advances the mark's generation; aborted drills leave it
             // unchanged.
             if (through && t.Mark != null) t.Mark.Generation++;
@@ -497,7 +497,7 @@ namespace MiraVia.Abilities.CancerBeam
         private static int projectile = -2;
 
         /// <summary>True for a projectile or item body against a wall.</summary>
-        internal static bool Layers(int body, int other)
+        internal static bool IsProjectileOrItemOnWall(int body, int other)
         {
             // -2 marks the layers as not yet looked up, since NameToLayer returns -1 for a missing
             // name.
@@ -514,7 +514,7 @@ namespace MiraVia.Abilities.CancerBeam
         {
             // Runs only on a real contact, so the hole test costs nothing when the boxes did not
             // touch.
-            if (!__result || !ToxicTunnels.AnyThrough || !Layers(b1.layer, r2.layer)) return;
+            if (!__result || !ToxicTunnels.AnyThrough || !IsProjectileOrItemOnWall(b1.layer, r2.layer)) return;
             // Only the box centre is tested, so a box larger than the hole passes once its centre
             // is inside.
             if (ToxicTunnels.ThroughHoleAt(null, b1.center, r2) != null)
@@ -534,7 +534,7 @@ namespace MiraVia.Abilities.CancerBeam
     {
         private static void Postfix(Circle c, RoundedRect rb, ref bool __result)
         {
-            if (!__result || !ToxicTunnels.AnyThrough || !Patch_Collision_BoxToxicHole.Layers(c.layer, rb.layer)) return;
+            if (!__result || !ToxicTunnels.AnyThrough || !Patch_Collision_BoxToxicHole.IsProjectileOrItemOnWall(c.layer, rb.layer)) return;
             // Only the circle's centre is tested, so a circle wider than the hole still passes
             // once its centre is inside.
             if (ToxicTunnels.ThroughHoleAt(null, c.center, rb) != null)
