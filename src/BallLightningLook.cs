@@ -9,11 +9,8 @@ namespace MiraVia.Abilities.CancerBeam
     internal sealed class BallLightningLook : MonoBehaviour
     {
         private SpriteRenderer core, glow, halo;
-        /// <summary>
-        /// Both arrays are sized to match Arcs; raising Arcs means raising these too.
-        /// </summary>
-        private LineRenderer[] arcs = new LineRenderer[5];
-        private float[] arcTimer = new float[5];
+        private LineRenderer[] arcs = new LineRenderer[Arcs];
+        private float[] arcTimer = new float[Arcs];
         private const int Arcs = 5;
         private Vector2 pos, a, b, last;
         private float t;
@@ -52,13 +49,13 @@ namespace MiraVia.Abilities.CancerBeam
 
         private SpriteRenderer Sprite(Sprite sprite, int order)
         {
-            var go = new GameObject("Part").AddComponent<SpriteRenderer>();
-            go.transform.SetParent(transform, false);
-            go.sprite = sprite;
-            go.sharedMaterial = IceArt.DefaultSpriteMaterial;
-            go.sortingLayerID = Layer;
-            go.sortingOrder = order;
-            return go;
+            var sr = new GameObject("Part").AddComponent<SpriteRenderer>();
+            sr.transform.SetParent(transform, false);
+            sr.sprite = sprite;
+            sr.sharedMaterial = IceArt.DefaultSpriteMaterial;
+            sr.sortingLayerID = Layer;
+            sr.sortingOrder = order;
+            return sr;
         }
 
         // The orb every frame: its position, and the two ends of the
@@ -177,8 +174,7 @@ namespace MiraVia.Abilities.CancerBeam
                     Jagged(arcs[i], pos, target, 6, 0.25f);
                 }
                 // A flickering width, fading out toward the tip.
-                float baseW = VisualRandom.Range(0.06f, 0.16f);
-                arcs[i].widthMultiplier = baseW;
+                arcs[i].widthMultiplier = VisualRandom.Range(0.06f, 0.16f);
                 Color c = i % 2 == 0
                     ? new Color(0.85f, 1f, 0.7f, 0.9f * fade)
                     : new Color(0.5f, 1f, 0.35f, 0.8f * fade);

@@ -148,8 +148,8 @@ namespace MiraVia.Abilities.CancerBeam
             float R = r0 * (1f + growth * ph * 0.55f);
             // Apparent tilt wobbles between about 0.20 and 0.48 rad. For R = 1 the minor axis is
             // then roughly 0.20 to 0.46, which gives the breathing 3D look.
-            float near = 0.34f + 0.14f * Mathf.Sin(t * 10f + phase);
-            float minor = R * Mathf.Sin(near);
+            float tilt = 0.34f + 0.14f * Mathf.Sin(t * 10f + phase);
+            float minor = R * Mathf.Sin(tilt);
             Vector2 across = new Vector2(-dir.y, dir.x);
 
             // Fully opaque for the first quarter of life, then a linear fade to 0. For example ph
@@ -170,9 +170,9 @@ namespace MiraVia.Abilities.CancerBeam
             // With across = (-dir.y, dir.x), the vector (across.y, -across.x) in SetHalf is dir
             // itself. So the half starting at 0 lies on the +dir side, which is why a positive
             // Sin(a) counts as the front.
-            Vector2 g2 = center + across * (Mathf.Cos(a) * R) + dir * (Mathf.Sin(a) * minor);
+            Vector2 glintPos = center + across * (Mathf.Cos(a) * R) + dir * (Mathf.Sin(a) * minor);
             bool front = Mathf.Sin(a) > 0f;
-            glint.transform.position = g2;
+            glint.transform.position = glintPos;
             // Dividing by the sprite width makes the scale a world size. The glint is larger when
             // on the near half.
             float gs = (front ? 0.9f : 0.5f) * k / Mathf.Max(0.001f, IceArt.Glow.bounds.size.x);

@@ -105,7 +105,7 @@ namespace MiraVia.Abilities.CancerBeam
             Vector2 pos = bolt.Pos;
             Vector2 dir = bolt.Dir;
 
-            float trailLen = 9f;
+            float trailLen = CancerTuning.TrailLength;
             // The trail shrinks to nothing over 0.18 s and the object is destroyed at 0.2 s, so
             // the last frames draw an empty trail before removal.
             if (fade >= 0f)
@@ -116,7 +116,7 @@ namespace MiraVia.Abilities.CancerBeam
             }
 
             // The trail is rebuilt every frame by walking back from the head through the bolt's
-            // bounce corners until 9 units of length are used, cutting the last segment part-way.
+            // bounce corners until TrailLength is used up, cutting the last segment part-way.
             pts.Clear();
             pts.Add(pos);
             float remaining = trailLen;
@@ -384,12 +384,12 @@ namespace MiraVia.Abilities.CancerBeam
             // The index takes only the values -1 and 1, sending one tumor left and one right.
             for (int i = -1; i <= 1; i += 2)
             {
-                Debris t = Debris.Spawn(CancerArt.Tumor, at, 1.1f, new Color(0.6f, 1f, 0.35f, 0.95f), Layer, 24);
-                t.Velocity = new Vector2(i * 4f, VisualRandom.Range(-1f, 1f));
-                t.Drag = 4f;
-                t.Growth = -0.8f;
-                t.MaxLife = 0.5f;
-                t.FadeStart = 0.2f;
+                Debris tumor = Debris.Spawn(CancerArt.Tumor, at, 1.1f, new Color(0.6f, 1f, 0.35f, 0.95f), Layer, 24);
+                tumor.Velocity = new Vector2(i * 4f, VisualRandom.Range(-1f, 1f));
+                tumor.Drag = 4f;
+                tumor.Growth = -0.8f;
+                tumor.MaxLife = 0.5f;
+                tumor.FadeStart = 0.2f;
             }
             Debris flash = Debris.Spawn(IceArt.Glow, at, 3f, new Color(0.7f, 1f, 0.45f, 0.9f), Layer, 23);
             flash.Growth = 1.8f;

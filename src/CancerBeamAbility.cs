@@ -29,14 +29,14 @@ namespace MiraVia.Abilities.CancerBeam
             SpaceTrash.OnRadioactiveBlast += (at, owner) =>
             {
                 RadZones.Cloud(at, CancerTuning.MeltdownRadius, CancerTuning.MeltdownLife, owner);
-                CancerBolts.Starburst(at, 6, owner, CancerRandom.Range(Fix.Zero, Fix.PiTimes2));
+                CancerBolts.Starburst(at, CancerTuning.MeltdownBolts, owner, CancerRandom.Range(Fix.Zero, Fix.PiTimes2));
                 RadioactiveLook.Burst((Vector2)at, (float)CancerTuning.MeltdownRadius, RadioactiveLook.Style.Meltdown);
             };
         }
 
         private static void SetupTemplate(GameObject template, NamedSprite source)
         {
-            var scale = template.GetComponent<ShootScaleChange>();
+            var oldGun = template.GetComponent<ShootScaleChange>();
             // Art and sounds are built here at template setup, before any match uses them.
             CancerArt.Warmup();
             SickArt.Warmup();
@@ -46,7 +46,7 @@ namespace MiraVia.Abilities.CancerBeam
 
             // DestroyImmediate, not Destroy, so the old gun is gone before the new one is added
             // and the template never holds both.
-            UnityEngine.Object.DestroyImmediate(scale);
+            UnityEngine.Object.DestroyImmediate(oldGun);
             template.AddComponent<CancerBeamGun>();
 
             var ability = template.GetComponent<Ability>();

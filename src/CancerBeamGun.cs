@@ -198,8 +198,7 @@ namespace MiraVia.Abilities.CancerBeam
                         if (r > 0.88f) c = dark;
                         // Alpha falls to zero over the last 2/n of radius, about one pixel of
                         // anti-aliasing at the disc edge.
-                        float a = Mathf.Clamp01((1f - r) * n * 0.5f);
-                        c.a = a;
+                        c.a = Mathf.Clamp01((1f - r) * n * 0.5f);
                         px[y * n + x] = c;
                     }
                 return trefoil = Make(New(n, n, px), 128f);
@@ -318,12 +317,12 @@ namespace MiraVia.Abilities.CancerBeam
                 var field = new float[n * n];
                 // Fixed seed, so the vein pattern is identical on every run.
                 var rnd = new System.Random(7);
-                var queue = new System.Collections.Generic.Stack<float[]>();
+                var branches = new System.Collections.Generic.Stack<float[]>();
                 for (int k = 0; k < 5; k++)
-                    queue.Push(new[] { n / 2f, n / 2f, (float)(k * Mathf.PI * 2f / 5f + rnd.NextDouble() * 0.6f), 3.2f, 0f });
-                while (queue.Count > 0)
+                    branches.Push(new[] { n / 2f, n / 2f, (float)(k * Mathf.PI * 2f / 5f + rnd.NextDouble() * 0.6f), 3.2f, 0f });
+                while (branches.Count > 0)
                 {
-                    var s = queue.Pop();
+                    var s = branches.Pop();
                     float px = s[0], py = s[1], dir = s[2], rad = s[3];
                     const int steps = 60;
                     // A branch ends after 60 steps, once its radius shrinks to 0.5, or when it
@@ -349,7 +348,7 @@ namespace MiraVia.Abilities.CancerBeam
                         // Branching is 6% per step and only while the radius exceeds 1.2. Each
                         // child is 0.75 times thinner, so the stack stays finite.
                         if (rnd.NextDouble() < 0.06f && rad > 1.2f)
-                            queue.Push(new[] { px, py, dir + (rnd.NextDouble() < 0.5 ? 0.7f : -0.7f), rad * 0.75f, 0f });
+                            branches.Push(new[] { px, py, dir + (rnd.NextDouble() < 0.5 ? 0.7f : -0.7f), rad * 0.75f, 0f });
                     }
                 }
                 var c = new Color[n * n];

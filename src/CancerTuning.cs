@@ -28,7 +28,7 @@ namespace MiraVia.Abilities.CancerBeam
 
         public static readonly BoplFixedMath.Fix IceMaxBoost = (BoplFixedMath.Fix)2.6;
 
-        // The contamination aura around a lingering bolt.
+        // The slowing field around a charging beam.
         public static readonly BoplFixedMath.Fix AuraMinRadius = (BoplFixedMath.Fix)2.5;
         /// <summary>
         /// The aura radius and slow each range between these min and max values.

@@ -15,10 +15,10 @@ namespace MiraVia.Abilities.CancerBeam
         /// <summary>Normalized progress in [0, 1].</summary>
         public float Progress => Mathf.Clamp01((float)(Time / CancerTuning.ChargeTime));
 
+        public bool Active;
         /// <summary>
         /// Owner is -1 while no player owns the charge.
         /// </summary>
-        public bool Active;
         public int Owner = -1;
         /// <summary>
         /// Released power starts at One, so a bolt fired without a recorded release gets full

@@ -13,7 +13,7 @@ internal sealed class FalloutVisual : MonoBehaviour
 {
     private RadSpecials.Particle p;
     private SpriteRenderer body, glow;
-    private float t, trail, spin;
+    private float t, trailTimer, spin;
     private bool done;
 
     /// <summary>
@@ -98,10 +98,10 @@ internal sealed class FalloutVisual : MonoBehaviour
             glow.color = new Color(0.45f, 1f, 0.25f, 0.6f);
 
             // One trail blob every 0.02 s, about fifty a second, each shrinking out over 0.3 s.
-            trail -= dt;
-            if (trail <= 0)
+            trailTimer -= dt;
+            if (trailTimer <= 0)
             {
-                trail = 0.02f;
+                trailTimer = 0.02f;
                 var d = Debris.Spawn(IceArt.Glow, pos, 0.8f, new Color(0.45f, 1f, 0.25f, 0.45f), Layer, 19);
                 d.Growth = -1f;
                 d.MaxLife = 0.3f;

@@ -330,7 +330,7 @@ namespace MiraVia.Abilities.CancerBeam
             public Fix Speed, Accel, AirAccel, Jump;
         }
 
-        [HarmonyPriority(500)]
+        [HarmonyPriority(Priority.HigherThanNormal)]
         private static void Prefix(PlayerPhysics __instance, out Saved __state)
         {
             __state = default;
@@ -352,7 +352,7 @@ namespace MiraVia.Abilities.CancerBeam
             __instance.jumpStrength = __instance.jumpStrength * (Fix.One + (f - Fix.One) * (Fix)(0.5));
         }
 
-        [HarmonyPriority(300)]
+        [HarmonyPriority(Priority.LowerThanNormal)]
         private static Exception Finalizer(PlayerPhysics __instance, Saved __state, Exception __exception)
         {
             if (__state.Active)

@@ -119,7 +119,7 @@ namespace MiraVia.Abilities.CancerBeam
             }
             // Galaxy rotation + breathing.
             float spin = t * 1.2f;
-            float worldPerPixel = IceArt.Glow.bounds.size.x;
+            float glowWidth = IceArt.Glow.bounds.size.x;
             for (int i = 0; i < clouds.Count; i++)
             {
                 Vector2 p = (Vector2)(Quaternion.Euler(0f, 0f, spin) * cloudPos[i]);
@@ -127,7 +127,7 @@ namespace MiraVia.Abilities.CancerBeam
                 clouds[i].transform.localPosition = p;
                 float sz = cloudSize[i] * (0.9f + 0.1f * Mathf.Sin(t * 0.5f + i))
                            * Mathf.Lerp(0.4f, 1f, Mathf.Clamp01(t / 2.5f));
-                clouds[i].transform.localScale = new Vector3(sz / worldPerPixel, sz * 0.75f / worldPerPixel, 1f);
+                clouds[i].transform.localScale = new Vector3(sz / glowWidth, sz * 0.75f / glowWidth, 1f);
                 Color c = clouds[i].color;
                 c.a = 0.55f * master;
                 clouds[i].color = c;

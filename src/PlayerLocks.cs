@@ -134,7 +134,7 @@ namespace MiraVia.Abilities.CancerBeam
     [HarmonyPatch(typeof(SlimeController), "UpdateSim")]
     internal static class Patch_Slime_Locked
     {
-        [HarmonyPriority(600)]
+        [HarmonyPriority(Priority.High)]
         private static bool Prefix(SlimeController __instance)
         {
             // Skips the slime's own simulation step for any locked player; the Any test avoids the

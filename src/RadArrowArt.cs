@@ -59,7 +59,7 @@ namespace MiraVia.Abilities.CancerBeam
             float d = Mathf.Min(flare, Mathf.Min(rightH, leftH));
             // The ripple is clamped to zero at and below y = 0.7 and reaches full strength by 0.8,
             // so only the tip edge wavers.
-            return d + 0.005f * Mathf.Sin((y) * 75f) * Mathf.Clamp01((y - 0.7f) * 10f);
+            return d + 0.005f * Mathf.Sin(y * 75f) * Mathf.Clamp01((y - 0.7f) * 10f);
         }
 
         private static float Shaft(float x, float y) => Box(x, y, 0.045f, -0.84f, 0.62f);

@@ -71,12 +71,11 @@ namespace MiraVia.Abilities.CancerBeam
         // a fan of lumps thrown upward from the hit point
         public static void Fallout(Vec2 at, int owner)
         {
-            const int count = 7;
-            for (int i = 0; i < count; i++)
+            for (int i = 0; i < CancerTuning.FalloutLumps; i++)
             {
                 // The seven lumps fan evenly from 0.12 pi to 0.88 pi (upward) with a jitter of up
                 // to 0.12 pi each; they start 0.4 out from the hit.
-                Fix angle = Fix.Pi * (Fix)0.12 + Fix.Pi * (Fix)0.76 * (Fix)i / (Fix)(count - 1) + CancerRandom.Range(-(Fix)0.12, (Fix)0.12);
+                Fix angle = Fix.Pi * (Fix)0.12 + Fix.Pi * (Fix)0.76 * (Fix)i / (Fix)(CancerTuning.FalloutLumps - 1) + CancerRandom.Range(-(Fix)0.12, (Fix)0.12);
                 // Only CancerRandom drives gameplay state, so all clients roll the same lumps;
                 // VisualRandom is left to look-only effects.
                 Fix speed = CancerRandom.Range(CancerTuning.FalloutSpeedMin, CancerTuning.FalloutSpeedMax);

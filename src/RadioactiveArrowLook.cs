@@ -14,7 +14,7 @@ namespace MiraVia.Abilities.CancerBeam
         private Transform holder;
         private float t, moteTimer, dripTimer;
         private Arrow arrow;
-        private Color player = Color.white;
+        private Color playerColor = Color.white;
         private static readonly int MainId = Shader.PropertyToID("_MainColor");
         internal static int Built;
         internal SpriteRenderer DebugBody { get { return body; } }
@@ -54,8 +54,8 @@ namespace MiraVia.Abilities.CancerBeam
             if (original == null || original.sprite == null) return;
             // the player colour comes from the original's material
             var mat = original.sharedMaterial;
-            if (mat != null && mat.HasProperty(MainId)) player = mat.GetColor(MainId);
-            player.a = 1f;
+            if (mat != null && mat.HasProperty(MainId)) playerColor = mat.GetColor(MainId);
+            playerColor.a = 1f;
 
             // holder under the original, centred on its sprite and scaled to its long side,
             // so the parts line up for a held and a thrown arrow alike
@@ -80,15 +80,15 @@ namespace MiraVia.Abilities.CancerBeam
             }
             // The parts are drawn upright, so a sprite wider than tall is turned -90 degrees and
             // the longer side always sets the scale.
-            bool landscape = localSize.y >= localSize.x;
-            float size = landscape ? localSize.y : localSize.x;
+            bool portrait = localSize.y >= localSize.x;
+            float size = portrait ? localSize.y : localSize.x;
             holder.localPosition = localCenter;
-            holder.localRotation = landscape ? Quaternion.identity : Quaternion.Euler(0f, 0f, -90f);
+            holder.localRotation = portrait ? Quaternion.identity : Quaternion.Euler(0f, 0f, -90f);
             holder.localScale = new Vector3(size, size, 1f);
             glow = Part("Glow", IceArt.Glow, original.sortingOrder - 1);
             fletch = Part("Fletch", RadArrowArt.Fletch, original.sortingOrder);
             body = Part("Body", RadArrowArt.Body, original.sortingOrder);
-            fletch.color = player;
+            fletch.color = playerColor;
             // The original is only hidden, never destroyed; OnDestroy enables it again and removes
             // the parts, so the plain arrow comes back when the look goes.
             original.enabled = false;

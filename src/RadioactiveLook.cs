@@ -155,11 +155,11 @@ internal sealed class RadioactiveLook : MonoBehaviour
     /// </summary>
     public static void Burst(Vector2 at, float radius, Style style)
     {
-        int effect = SortingLayer.NameToID("explosion");
+        int layer = SortingLayer.NameToID("explosion");
         // Radius below 1 is treated as 1, so tiny hits still make a readable burst.
         float size = Mathf.Max(1f, radius);
 
-        var flash = Debris.Spawn(IceArt.Glow, at, size * 1.6f, new Color(0.75f, 1f, 0.5f, 1f), effect, 28);
+        var flash = Debris.Spawn(IceArt.Glow, at, size * 1.6f, new Color(0.75f, 1f, 0.5f, 1f), layer, 28);
         flash.Growth = 1.5f;
         flash.MaxLife = 0.3f;
 
@@ -169,7 +169,7 @@ internal sealed class RadioactiveLook : MonoBehaviour
          {
         for (int i = 0; i < 3; i++)
         {
-            var ring = Debris.Spawn(CancerArt.BoldRing, at, size * (0.4f + 0.25f * i), Color.white, effect, 29);
+            var ring = Debris.Spawn(CancerArt.BoldRing, at, size * (0.4f + 0.25f * i), Color.white, layer, 29);
             ring.Growth = 2.5f + i * 0.6f;
             ring.MaxLife = 0.45f;
             ring.FadeStart = 0.3f;
@@ -183,7 +183,7 @@ internal sealed class RadioactiveLook : MonoBehaviour
             var cloud = Debris.Spawn(IceArt.Glow, arrangedPos,
                 VisualRandom.Range(1.2f, 2.4f) * Mathf.Sqrt(size / 3f),
                 Color.Lerp(new Color(0.25f, 0.9f, 0.1f, 0.9f), new Color(0.9f, 1f, 0.45f, 0.9f), VisualRandom.Range(0f, 1f)),
-                effect, 26);
+                layer, 26);
             cloud.Velocity = VisualRandom.InsideUnitCircle() * size * 1.4f + Vector2.up * 1.5f;
             cloud.Drag = 2f;
             cloud.Growth = 1.4f;
@@ -195,7 +195,7 @@ internal sealed class RadioactiveLook : MonoBehaviour
         {
             Vector2 at2 = at + VisualRandom.InsideUnitCircle() * size * 0.4f;
             var smoke = Debris.Spawn(IceArt.Glow, at2, VisualRandom.Range(1.6f, 2.8f) * Mathf.Sqrt(size / 3f),
-                new Color(0.12f, 0.2f, 0.08f, 0.55f), effect, 24);
+                new Color(0.12f, 0.2f, 0.08f, 0.55f), layer, 24);
             smoke.Velocity = VisualRandom.InsideUnitCircle() * 2f + Vector2.up * 2.2f;
             smoke.Drag = 1f;
             smoke.Growth = 1.1f;
@@ -207,7 +207,7 @@ internal sealed class RadioactiveLook : MonoBehaviour
         for (int i = 0; i < 16; i++)
         {
             var chunk = Debris.Spawn(CancerArt.Dot, at, VisualRandom.Range(0.15f, 0.3f),
-                i % 2 == 0 ? CancerArt.Core : CancerArt.Glow, effect, 30);
+                i % 2 == 0 ? CancerArt.Core : CancerArt.Glow, layer, 30);
             // Normalized so each chunk's speed is the drawn range, not shrunk by a short random
             // vector.
             chunk.Velocity = VisualRandom.InsideUnitCircle().normalized * VisualRandom.Range(10f, 22f)
@@ -220,7 +220,7 @@ internal sealed class RadioactiveLook : MonoBehaviour
         for (int i = 0; i < 8; i++)
         {
             var tumor = Debris.Spawn(CancerArt.Tumor, at, VisualRandom.Range(0.25f, 0.5f), Color.white,
-                effect, 27);
+                layer, 27);
             tumor.Velocity = VisualRandom.InsideUnitCircle().normalized * VisualRandom.Range(6f, 14f)
                 + Vector2.up * 5f;
             tumor.Gravity = 22f;
@@ -236,12 +236,12 @@ internal sealed class RadioactiveLook : MonoBehaviour
                 // The helper also returns a factor to scale its sprite to a unit size.
                 Sprite dirtyRad = CancerArt.RadiationIconUnit(out float dirtyK);
                 var rad = Debris.Spawn(dirtyRad, at, size * 0.9f * dirtyK, new Color(1f, 1f, 1f, 0.95f),
-                    effect, 31);
+                    layer, 31);
                 rad.Growth = 1.2f;
                 rad.Spin = 120f;
                 rad.MaxLife = 0.5f;
                 rad.FadeStart = 0.3f;
-                var dirtyRing = Debris.Spawn(CancerArt.BoldRing, at, size * 0.8f, new Color(1f, 1f, 1f, 0.8f), effect, 29);
+                var dirtyRing = Debris.Spawn(CancerArt.BoldRing, at, size * 0.8f, new Color(1f, 1f, 1f, 0.8f), layer, 29);
                 dirtyRing.Growth = 4.5f;
                 dirtyRing.MaxLife = 0.5f;
                 IceVisuals.ShakeCamera(0.55f);
@@ -251,15 +251,15 @@ internal sealed class RadioactiveLook : MonoBehaviour
                 // part.
                 for (int i = -1; i <= 1; i += 2)
                 {
-                    var t = Debris.Spawn(CancerArt.Tumor, at, 1.8f, new Color(0.7f, 1f, 0.45f, 1f), effect, 31);
-                    t.Velocity = new Vector2(i * 6f, 1.5f);
-                    t.Drag = 3f;
-                    t.Growth = -0.6f;
-                    t.MaxLife = 0.6f;
-                    t.FadeStart = 0.4f;
+                    var tumor = Debris.Spawn(CancerArt.Tumor, at, 1.8f, new Color(0.7f, 1f, 0.45f, 1f), layer, 31);
+                    tumor.Velocity = new Vector2(i * 6f, 1.5f);
+                    tumor.Drag = 3f;
+                    tumor.Growth = -0.6f;
+                    tumor.MaxLife = 0.6f;
+                    tumor.FadeStart = 0.4f;
                 }
 
-                var split = Debris.Spawn(IceArt.Glow, at, 1.6f, new Color(0.6f, 1f, 0.35f, 0.7f), effect, 30);
+                var split = Debris.Spawn(IceArt.Glow, at, 1.6f, new Color(0.6f, 1f, 0.35f, 0.7f), layer, 30);
                 split.GrowX = 3f;
                 split.MaxLife = 0.35f;
                 split.FadeStart = 0.2f;
@@ -272,13 +272,13 @@ internal sealed class RadioactiveLook : MonoBehaviour
             // debris and fire.
             case Style.Meltdown:
                 var wave = Debris.Spawn(IceArt.Glow, at, size * 5f, new Color(1f, 1f, 0.9f, 0.85f),
-                    effect, 32);
+                    layer, 32);
                 wave.Growth = 1f;
                 wave.MaxLife = 0.25f;
                 for (int i = 0; i < 2; i++)
                 {
                     var ring = Debris.Spawn(CancerArt.BoldRing, at, size * (0.6f + 0.4f * i),
-                        new Color(1f, 1f, 1f, 0.9f), effect, 31);
+                        new Color(1f, 1f, 1f, 0.9f), layer, 31);
                     ring.Growth = 5f + 2f * i;
                     ring.MaxLife = 0.7f;
                     ring.FadeStart = 0.35f;
@@ -289,7 +289,7 @@ internal sealed class RadioactiveLook : MonoBehaviour
                     Vector2 at2 = at + new Vector2(VisualRandom.Range(-0.6f, 0.6f),
                         VisualRandom.Range(0f, size * 0.5f));
                     var column = Debris.Spawn(IceArt.Glow, at2, VisualRandom.Range(1.4f, 2.2f),
-                        new Color(0.4f, 0.9f, 0.2f, 0.55f), effect, 27);
+                        new Color(0.4f, 0.9f, 0.2f, 0.55f), layer, 27);
                     column.Velocity = Vector2.up * VisualRandom.Range(4f, 7f);
                     column.Drag = 1.2f;
                     column.MaxLife = 1.6f;
@@ -302,7 +302,7 @@ internal sealed class RadioactiveLook : MonoBehaviour
                     Vector2 at2 = at + new Vector2(VisualRandom.Range(-size * 0.5f, size * 0.5f), size * 0.7f
                         + VisualRandom.Range(-0.5f, 0.8f));
                     var cap = Debris.Spawn(IceArt.Glow, at2, VisualRandom.Range(2f, 3.4f),
-                        new Color(0.5f, 1f, 0.25f, 0.5f), effect, 27);
+                        new Color(0.5f, 1f, 0.25f, 0.5f), layer, 27);
                     cap.Velocity = new Vector2(VisualRandom.Range(-2f, 2f), VisualRandom.Range(1f, 3f));
                     cap.Growth = 0.6f;
                     cap.Drag = 1f;
@@ -313,13 +313,13 @@ internal sealed class RadioactiveLook : MonoBehaviour
                 if (style == Style.Nuke)
                 {
                     var bluef = Debris.Spawn(IceArt.Glow, at, size * 3.5f, new Color(0.35f, 0.75f, 1f, 0.9f),
-                        effect, 33);
+                        layer, 33);
                     bluef.Growth = 1.4f;
                     bluef.MaxLife = 0.5f;
                     for (int i = 0; i < 14; i++)
                     {
                         var b = Debris.Spawn(IceArt.RandomChunk(), at, VisualRandom.Range(0.3f, 0.7f),
-                            new Color(0.5f, 0.55f, 0.6f, 1f), effect, 28);
+                            new Color(0.5f, 0.55f, 0.6f, 1f), layer, 28);
                         b.Velocity = VisualRandom.InsideUnitCircle().normalized * VisualRandom.Range(10f, 22f)
                             + Vector2.up * 6f;
                         b.Gravity = 22f;
@@ -330,7 +330,7 @@ internal sealed class RadioactiveLook : MonoBehaviour
                     for (int i = 0; i < 8; i++)
                     {
                         var fire = Debris.Spawn(CancerArt.Dot, at, 0.45f, new Color(0.55f, 1f, 0.4f, 1f),
-                            effect, 29);
+                            layer, 29);
                         fire.Velocity = VisualRandom.InsideUnitCircle().normalized * VisualRandom.Range(12f, 20f)
                             + Vector2.up * 8f;
                         fire.Gravity = 18f;
@@ -346,13 +346,13 @@ internal sealed class RadioactiveLook : MonoBehaviour
                 {
                     // Sixteen evenly spaced directions, 22.5 degrees apart.
                     float rad2 = i * (Mathf.PI * 2f) / 16f;
-                    var p = Debris.Spawn(CancerArt.Dot, at, 0.5f, CancerArt.Core, effect, 31);
+                    var p = Debris.Spawn(CancerArt.Dot, at, 0.5f, CancerArt.Core, layer, 31);
                     p.Velocity = new Vector2(Mathf.Cos(rad2), Mathf.Sin(rad2)) * 30f;
                     p.Drag = 3f;
                     p.MaxLife = 0.35f;
                     p.Stretch = true;
                 }
-                var midf = Debris.Spawn(IceArt.Glow, at, size * 3f, new Color(0.9f, 1f, 0.8f, 0.9f), effect, 32);
+                var midf = Debris.Spawn(IceArt.Glow, at, size * 3f, new Color(0.9f, 1f, 0.8f, 0.9f), layer, 32);
                 midf.Growth = 1.5f;
                 midf.MaxLife = 0.2f;
                 IceVisuals.ShakeCamera(0.8f);
@@ -361,7 +361,7 @@ internal sealed class RadioactiveLook : MonoBehaviour
                 for (int i = 0; i < 10; i++)
                 {
                     var cloud = Debris.Spawn(IceArt.Glow, at + VisualRandom.InsideUnitCircle() * size * 0.5f,
-                        VisualRandom.Range(1.5f, 2.5f), new Color(0.35f, 0.9f, 0.15f, 0.5f), effect, 25);
+                        VisualRandom.Range(1.5f, 2.5f), new Color(0.35f, 0.9f, 0.15f, 0.5f), layer, 25);
                     cloud.Velocity = VisualRandom.InsideUnitCircle() * 4f;
                     cloud.Drag = 2f;
                     cloud.Growth = 1.2f;
@@ -376,13 +376,13 @@ internal sealed class RadioactiveLook : MonoBehaviour
                     float angle = VisualRandom.Range(0f, Mathf.PI * 2f);
                     var outward = new Vector2(Mathf.Cos(angle), Mathf.Sin(angle));
                     var chunk = Debris.Spawn(CancerArt.Dot, at + outward * size * 1.4f,
-                        VisualRandom.Range(0.2f, 0.4f), CancerArt.Glow, effect, 30);
+                        VisualRandom.Range(0.2f, 0.4f), CancerArt.Glow, layer, 30);
                     // Starts 1.4 size out, moving inward and sideways so the dots swirl into the
                     // centre.
                     chunk.Velocity = -outward * size * 3f + new Vector2(-outward.y, outward.x) * size * 2f;
                     chunk.MaxLife = 0.4f;
                 }
-                var rip = Debris.Spawn(CancerArt.BoldRing, at, size * 3f, Color.white, effect, 29);
+                var rip = Debris.Spawn(CancerArt.BoldRing, at, size * 3f, Color.white, layer, 29);
                 // Negative growth makes the ring contract.
                 rip.Growth = -2.5f;
                 rip.MaxLife = 0.35f;

@@ -32,7 +32,7 @@ namespace MiraVia.Abilities.CancerBeam
         {
             // Uses Unity's overloaded null check so destroyed marks count as null and report zero
             // heat.
-            if (!(m != null)) return Fix.Zero;
+            if (m == null) return Fix.Zero;
             // Heat reaches 1 when Timer hits ReactorHeatTime; the overheat phase after that stays
             // clamped at 1.
             return Fix.Clamp01(m.Timer / CancerTuning.ReactorHeatTime);
@@ -147,7 +147,7 @@ namespace MiraVia.Abilities.CancerBeam
             var center = (Vector2)bounds.center;
             var up = (Vector2)transform.up;
             // Size of the first renderer, at least 0.8, used to scale every overlay to the body.
-            var hr = Mathf.Max(0.8f, Mathf.Max(bounds.size.x, bounds.size.y)); // gövde büyüklüğü
+            var bodySize = Mathf.Max(0.8f, Mathf.Max(bounds.size.x, bounds.size.y)); // gövde büyüklüğü
 
             // Titreşim sadece aşırı ısınmada
             var shake = overheat ? VisualRandom.InsideUnitCircle() * 0.12f : Vector2.zero;
@@ -164,15 +164,15 @@ namespace MiraVia.Abilities.CancerBeam
             }
 
             // Çekirdek + parlama: ısıyla dolar
-            float b2 = 0.5f + 0.5f * Mathf.Sin(t * Mathf.Lerp(6f, 40f, heat));
+            float corePulse = 0.5f + 0.5f * Mathf.Sin(t * Mathf.Lerp(6f, 40f, heat));
             var glowCol = heat < 0.5f
                 ? Color.Lerp(new Color(0.4f, 1f, 0.3f, 1f), new Color(1f, 1f, 0.3f, 1f), heat * 2f)
                 : Color.Lerp(new Color(1f, 1f, 0.3f, 1f), Color.white, (heat - 0.5f) * 2f);
             core.transform.position = center + shake;
-            core.transform.localScale = Vector3.one * hr * (0.35f + 0.2f * b2 + 0.2f * heat);
+            core.transform.localScale = Vector3.one * bodySize * (0.35f + 0.2f * corePulse + 0.2f * heat);
             core.color = glowCol;
             glow.transform.position = center + shake;
-            float gs = hr * (2.4f + 1.6f * heat + 0.4f * b2) / IceArt.Glow.bounds.size.x;
+            float gs = bodySize * (2.4f + 1.6f * heat + 0.4f * corePulse) / IceArt.Glow.bounds.size.x;
             glow.transform.localScale = new Vector3(gs, gs, 1f);
             glow.color = new Color(glowCol.r * 0.6f, 1f, glowCol.b * 0.6f + 0.2f, 0.4f + 0.4f * heat);
 
@@ -186,20 +186,20 @@ namespace MiraVia.Abilities.CancerBeam
                 // per second.
                 rings[i].transform.rotation = Quaternion.Euler(0f, 0f, baseAngle + t * (90f + 240f * heat) * (i % 2 == 0 ? 1f : -1f) * 0.15f);
                 float pulse = Mathf.Abs(Mathf.Sin(t * (5f + 10f * heat) + i * 2.1f));
-                rings[i].transform.localScale = new Vector3(hr * 1.7f, hr * 1.7f * (0.25f + 0.25f * pulse), 1f);
+                rings[i].transform.localScale = new Vector3(bodySize * 1.7f, bodySize * 1.7f * (0.25f + 0.25f * pulse), 1f);
                 rings[i].color = new Color(1f, 1f, 1f, 0.75f);
             }
 
             // Radyasyon simgesi, gövdenin üst yanında
-            icon.transform.position = center + shake + up * hr * 0.15f;
-            icon.transform.localScale = Vector3.one * iconUnit * hr * 0.5f;
+            icon.transform.position = center + shake + up * bodySize * 0.15f;
+            icon.transform.localScale = Vector3.one * iconUnit * bodySize * 0.5f;
             icon.color = new Color(1f, 1f, 1f, 0.9f);
 
             // Alarm lambası: ısıyla 2 Hz'ten 14 Hz'e hızlanır, aşırı ısınmada daha da hızlı yanıp söner.
             float flashRate = Mathf.Lerp(2f, 14f, heat) * (overheat ? 1.6f : 1f);
             bool lampOn = Mathf.Repeat(t * flashRate, 1f) < 0.5f;
-            beacon.transform.position = center + shake + up * hr * 0.45f;
-            beacon.transform.localScale = Vector3.one * hr * (lampOn ? 0.3f : 0.18f);
+            beacon.transform.position = center + shake + up * bodySize * 0.45f;
+            beacon.transform.localScale = Vector3.one * bodySize * (lampOn ? 0.3f : 0.18f);
             beacon.color = lampOn ? new Color(1f, 0.25f, 0.1f, 1f) : new Color(0.5f, 0.15f, 0.05f, 0.6f);
             alarmTimer -= dt;
             if (alarmTimer <= 0f)
@@ -210,16 +210,14 @@ namespace MiraVia.Abilities.CancerBeam
                 CancerSounds.Alarm(heat);
             }
 
-            int effectLayer = SortingLayer.NameToID("effect");
-
             // Buhar: gövde yanlarından dışarı, ısıyla sıklaşıyor.
             steamTimer -= dt;
             if (steamTimer <= 0f)
             {
                 steamTimer = Mathf.Lerp(0.18f, 0.04f, heat);
                 var side = new Vector2(-up.y, up.x) * (VisualRandom.Range(0f, 1f) < 0.5f ? 1f : -1f);
-                var d = Debris.Spawn(IceArt.Glow, center + side * hr * 0.3f,
-                    VisualRandom.Range(0.5f, 0.9f), new Color(0.85f, 1f, 0.9f, 0.5f), effectLayer, 5);
+                var d = Debris.Spawn(IceArt.Glow, center + side * bodySize * 0.3f,
+                    VisualRandom.Range(0.5f, 0.9f), new Color(0.85f, 1f, 0.9f, 0.5f), Layer, 5);
                 d.Velocity = side * VisualRandom.Range(3f, 6f);
                 d.Growth = 1.5f;
                 d.MaxLife = 0.35f;
@@ -232,9 +230,9 @@ namespace MiraVia.Abilities.CancerBeam
             while (trailTimer <= 0f)
             {
                 trailTimer += 0.012f;
-                var pos = center - up * hr * 0.5f;
+                var pos = center - up * bodySize * 0.5f;
                 var d = Debris.Spawn(IceArt.Glow, pos + VisualRandom.InsideUnitCircle() * 0.15f,
-                    VisualRandom.Range(0.6f, 1f) * (1f + heat), Color.Lerp(new Color(0.3f, 0.8f, 1f, 0.7f), new Color(0.5f, 1f, 0.6f, 0.7f), VisualRandom.Range(0f, 1f)), effectLayer, 3);
+                    VisualRandom.Range(0.6f, 1f) * (1f + heat), Color.Lerp(new Color(0.3f, 0.8f, 1f, 0.7f), new Color(0.5f, 1f, 0.6f, 0.7f), VisualRandom.Range(0f, 1f)), Layer, 3);
                 d.Velocity = -up * VisualRandom.Range(2f, 5f);
                 d.Growth = 0.8f;
                 d.MaxLife = 0.45f;

@@ -79,13 +79,13 @@ namespace MiraVia.Abilities.CancerBeam
             var s = Find(e);
             if (s == null || e == null || e.IsDestroyed) return;
             if (!e.IsEngineOn() || stoppingRef(e) || GameTime.IsTimeStopped()) return;
-            var srr2 = srrRef(e);
+            var srr = srrRef(e);
             var body = bodyRef(e);
             var hb = hitboxRef(e);
-            if (srr2 == null || srr2.IsDestroyed || body == null || body.IsDestroyed || hb == null) return;
+            if (srr == null || srr.IsDestroyed || body == null || body.IsDestroyed || hb == null) return;
 
-            Vec2 tip = srr2.PositionFromLocalPlayerPos(e.LocalPlatformPosition, Fix.Zero);
-            Vec2 nrm = srr2.currentNormal(tip);
+            Vec2 tip = srr.PositionFromLocalPlayerPos(e.LocalPlatformPosition, Fix.Zero);
+            Vec2 nrm = srr.currentNormal(tip);
             // Mirrors the rocket's thrust against the surface normal and applies it reversed at
             // the rocket's contact point, cancelling its push on the platform so only the spin
             // acts.
@@ -121,7 +121,7 @@ namespace MiraVia.Abilities.CancerBeam
             if (!s.Flung && Fix.Abs(w) > CancerTuning.SpinnerFlingAngular)
             {
                 s.Flung = true;
-                Fling(srr2, body, w);
+                Fling(srr, body, w);
             }
         }
 
@@ -139,7 +139,7 @@ namespace MiraVia.Abilities.CancerBeam
                 Vec2 rel = slime.body.position - body.position;
                 // Tangent direction around the platform centre, signed by the spin direction, plus
                 // an upward kick of 8.
-                Vec2 dir = Vec2.NormalizedSafe(new Vec2(-rel.y, rel.x)) * (Fix)Fix.Sign(w);
+                Vec2 dir = Vec2.NormalizedSafe(new Vec2(-rel.y, rel.x)) * Fix.Sign(w);
                 // Ungrounds the player first, otherwise ground contact would override the new
                 // velocity.
                 slime.playerPhysics.UnGround(true, true);

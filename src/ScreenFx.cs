@@ -5,7 +5,7 @@ namespace MiraVia.Abilities.CancerBeam
 {
     /// <summary>Ekran cakmasi, kenar karartmasi ve renk tonu — kameranin onunde kendi
     /// renderer'larina cizilir, oyunun kamerasina dokunmaz.</summary>
-    internal sealed class ScreenFx : UnityEngine.MonoBehaviour
+    internal sealed class ScreenFx : MonoBehaviour
     {
         private static ScreenFx instance;
         private SpriteRenderer flash, vignette, tint;

@@ -30,12 +30,12 @@ namespace MiraVia.Abilities.CancerBeam
         /// <summary>Radyal tarama icin: yerel noktadan kaynak dokuya gidis haritasi.</summary>
         private sealed class Map
         {
+            public Tex T;
+            public Vector2 P0, E1, E2, Uv0, F1, F2;
             /// <summary>
             /// Det is the cross product of E1 and E2; Sample divides by it, so a Map is only built
             /// when it is not near zero.
             /// </summary>
-            public Tex T;
-            public Vector2 P0, E1, E2, Uv0, F1, F2;
             public float Det;
             public float Step;          // ornek basina ~yarim piksel
             public float MaxR;

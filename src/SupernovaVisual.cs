@@ -85,9 +85,7 @@ namespace MiraVia.Abilities.CancerBeam
                 v.flarePhase[i] = VisualRandom.Range(0f, 6.28f);
             }
             v.core = v.Sprite(IceArt.Glow, 33);
-            // CoronaCount is used here as a sorting order. It evaluates to 34, which keeps the
-            // pinpoint one step above the core at 33.
-            v.pinpoint = v.Sprite(CancerArt.Dot, CoronaCount); // en üstte: ardından beyaza patlayacak nokta
+            v.pinpoint = v.Sprite(CancerArt.Dot, 34); // en üstte: ardından beyaza patlayacak nokta
             v.MakeSign();
             v.swellSound = CancerSounds.StartSwell();
             // This seeds the centre so that Explode has a valid position even if it runs before
@@ -391,9 +389,9 @@ namespace MiraVia.Abilities.CancerBeam
             disk2.color = new Color(1f, 1f, 1f, 0.35f + 0.4f * e);
 
             // İçeri çekilmenin ikinci yarısında merkezde titreyen bir ışık noktası belirir.
-            float return01 = imploding ? Mathf.Clamp01((p - 0.5f) * 2f) : 0f;
-            pinpoint.transform.localScale = Vector3.one * (0.4f + 0.5f * return01 * (0.6f + 0.4f * Mathf.Sin(t * 70f)));
-            pinpoint.color = new Color(1f, 1f, 1f, return01);
+            float pinpointFade = imploding ? Mathf.Clamp01((p - 0.5f) * 2f) : 0f;
+            pinpoint.transform.localScale = Vector3.one * (0.4f + 0.5f * pinpointFade * (0.6f + 0.4f * Mathf.Sin(t * 70f)));
+            pinpoint.color = new Color(1f, 1f, 1f, pinpointFade);
 
             UpdateSign(c, r, e, imploding);
 

@@ -178,8 +178,8 @@ internal sealed class ToxicHoleMap : MonoBehaviour
         float len = (float)t.Drilled, rad = (float)t.Radius + BurnWidth + 0.8f;
         // Reaches 0.6 units behind the entry and 0.6 past the drilled depth, which covers the 0.3
         // and 0.6 overshoot used in Rebuild.
-        Vector2 far = e - d * 0.6f, near = e + d * (len + 0.6f);
-        Vector2 a = Vector2.Min(far, near) - Vector2.one * rad, b = Vector2.Max(far, near) + Vector2.one * rad;
+        Vector2 start = e - d * 0.6f, end = e + d * (len + 0.6f);
+        Vector2 a = Vector2.Min(start, end) - Vector2.one * rad, b = Vector2.Max(start, end) + Vector2.one * rad;
         int x0 = int.MaxValue, y0 = int.MaxValue, x1 = int.MinValue, y1 = int.MinValue;
         Transform tr = platform.transform;
         // All four corners are projected because the platform may be rotated, so a world box maps
@@ -296,14 +296,14 @@ internal sealed class ToxicHoleMap : MonoBehaviour
         Vector2 axisY = (Vector2)l2w.MultiplyVector(new Vector3(0f, 1f / ppu, 0f));
         // When box is true, texels outside the platform's rounded shape are cleared so the burn
         // never spills past the edge.
-        bool box = ToxicTunnels.Shape(platform, out Vector2 center, out Vector2 rnx, out Vector2 uny,
-                                      out float exx, out float eyx, out float corner);
+        bool box = ToxicTunnels.Shape(platform, out Vector2 center, out Vector2 right, out Vector2 up,
+                                      out float ex, out float ey, out float corner);
 
         // Each live tunnel as a segment: its start, its vector, the inverse of its squared length and its radius.
         int n = tunnels.Count;
-        var worldDir = new Vector2[n];
-        var worldP = new Vector2[n];
-        var worldInv = new float[n];
+        var segStart = new Vector2[n];
+        var segVec = new Vector2[n];
+        var segInvLenSq = new float[n];
         var radius = new float[n];
         for (int ti = 0; ti < n; ti++)
         {
@@ -311,17 +311,17 @@ internal sealed class ToxicHoleMap : MonoBehaviour
             // A radius of -1 marks a dead or undrilled tunnel, which the texel loop skips.
             if (!t.Alive || t.Drilled <= Fix.Zero) { radius[ti] = -1f; continue; }
             Vector2 d = t.Dir;
-            // Despite its name, this holds the segment start, set 0.3 units before the entry.
-            worldDir[ti] = t.Entry - d * 0.3f;
+            // The segment start, set 0.3 units before the entry.
+            segStart[ti] = t.Entry - d * 0.3f;
             // The segment vector; it runs 0.3 past the depth while drilling and 0.6 once finished.
-            worldP[ti] = d * ((float)t.Drilled + (t.Drilling ? 0.3f : 0.6f));
-            float pq = worldP[ti].sqrMagnitude;
-            worldInv[ti] = pq > 1e-6f ? 1f / pq : 0f;
+            segVec[ti] = d * ((float)t.Drilled + (t.Drilling ? 0.3f : 0.6f));
+            float pq = segVec[ti].sqrMagnitude;
+            segInvLenSq[ti] = pq > 1e-6f ? 1f / pq : 0f;
             radius[ti] = (float)t.Radius;
         }
 
         Color amb = new Color(0.04f, 0.08f, 0.03f, 1f);
-        Color rim = new Color(BurnWidth, 1f, 0.25f, 1f);
+        Color rim = new Color(0.55f, 1f, 0.25f, 1f);
         Color dep = new Color(0.12f, 0.16f, 0.06f, 1f);
 
         for (int y = r.yMin; y < r.yMax; y++)
@@ -337,22 +337,22 @@ internal sealed class ToxicHoleMap : MonoBehaviour
                 for (int ti = 0; ti < n; ti++)
                 {
                     if (radius[ti] < 0f) continue;
-                    float s = DistSeg(p, worldDir[ti], worldP[ti], worldInv[ti]);
+                    float s = DistSeg(p, segStart[ti], segVec[ti], segInvLenSq[ti]);
                     float sd = s - radius[ti];
                     // edge is 1 on the tunnel axis and 0 at the wall.
                     if (sd < d) { d = sd; edge = 1f - Mathf.Clamp01(s / Mathf.Max(0.01f, radius[ti])); }
                 }
 
-                if (d >= BurnWidth || (box && SdRoundedRect(p, center, rnx, uny, exx, eyx, corner) > 0f))
+                if (d >= BurnWidth || (box && SdRoundedRect(p, center, right, up, ex, ey, corner) > 0f))
                 { px[idx] = default; continue; }
 
-                float n2 = Hash(x, y);
+                float noise = Hash(x, y);
                 Color c;
                 if (d < 0f)
                 {
                     // Inside the hole: dark substrate, brighter toward the wall.
                     c = Color.Lerp(rim, amb, Mathf.Clamp01(edge * 1.6f));
-                    c = Color.Lerp(c, amb, 0.15f * n2);   // per-texel speckle
+                    c = Color.Lerp(c, amb, 0.15f * noise);   // per-texel speckle
                     c.a = 0.92f;
                 }
                 else
@@ -362,7 +362,7 @@ internal sealed class ToxicHoleMap : MonoBehaviour
                     // The 1.8 factor means the rim reaches the full deposit colour by about 55% of
                     // the burn width.
                     c = Color.Lerp(rim, dep, Mathf.Clamp01(f * 1.8f));
-                    c.a = Mathf.Clamp01((1f - f) * (0.85f + 0.15f * n2));
+                    c.a = Mathf.Clamp01((1f - f) * (0.85f + 0.15f * noise));
                 }
                 px[idx] = c;
             }

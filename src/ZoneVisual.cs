@@ -90,9 +90,9 @@ internal sealed class ZoneVisual : MonoBehaviour
         // The zone radius is the core times BlackHoleZoneScale, so dividing it back gives the
         // drawn core. The scale is floored at 0.1.
         float core = zoneR / Mathf.Max(0.1f, (float)CancerTuning.BlackHoleZoneScale);
-        float cored = core * (5 + 1.2f * pulse) / IceArt.Glow.bounds.size.x;
+        float coronaScale = core * (5 + 1.2f * pulse) / IceArt.Glow.bounds.size.x;
         corona.transform.position = c;
-        corona.transform.localScale = new Vector3(cored, cored, 1);
+        corona.transform.localScale = new Vector3(coronaScale, coronaScale, 1);
         corona.color = new Color(0.35f, 1f, 0.15f, 0.35f * fade);
 
         // Two rings tilted off each other, one swaying and one turning.
@@ -109,10 +109,10 @@ internal sealed class ZoneVisual : MonoBehaviour
         for (int i = 0; i < lumps.Length; i++)
         {
             float a = lumpPhase[i] + t * (0.6f + 0.15f * (i % 3));
-            float pulsePhase = 0.75f + 0.35f * Mathf.Sin(t * (2.5f + i * 0.4f) + lumpPhase[i]);
+            float lumpPulse = 0.75f + 0.35f * Mathf.Sin(t * (2.5f + i * 0.4f) + lumpPhase[i]);
             var p = c + new Vector2(Mathf.Cos(a), Mathf.Sin(a)) * core * (0.95f + 0.12f * Mathf.Sin(t * 3 + i));
             lumps[i].transform.position = p;
-            lumps[i].transform.localScale = Vector3.one * core * 0.75f * pulsePhase;
+            lumps[i].transform.localScale = Vector3.one * core * 0.75f * lumpPulse;
             lumps[i].transform.rotation = Quaternion.Euler(0, 0, a * Mathf.Rad2Deg);
             lumps[i].color = new Color(1f, 1f, 1f, fade);
         }
